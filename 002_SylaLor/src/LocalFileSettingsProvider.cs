@@ -1,0 +1,107 @@
+using ModuleShared;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using PeNet;
+using System;
+using System.Configuration;
+using System.IO;
+using System.Management;
+using System.Reflection.Metadata;
+using System.Runtime.CompilerServices;
+using System.Runtime.ConstrainedExecution;
+using System.Text.Json.Serialization;
+
+namespace SylaLor
+{
+    //
+    // This class implements IConfigSerializer; it reads and writes a plugin's settings store to its own file.
+    public class LocalFileSettingsProvider : IConfigSerializer
+    {
+        /// <summary>
+        /// HostPlugin is never assigned here, so the default file name is built from its current
+        /// value plus the lowercased save method, e.g. ".ini" or ".json".
+        /// </summary>
+        private readonly string HostPlugin;
+        public PluginSaveMethod SaveMethod { get; set; }
+        public string KVPSeparator { get; set; } = "=";
+
+        public void Save(SettingStore Store, string Filename = "")
+        {
+            // An empty Filename falls back to the plugin-derived name; Load uses the same rule so
+            // both touch the same file.
+            string FullPath = !string.IsNullOrEmpty(Filename) ? Filename : $"{HostPlugin}.{SaveMethod.ToString().ToLower()}";
+            switch (SaveMethod)
+            {
+                case PluginSaveMethod.Ini:
+                    Settings.WriteToFile(FullPath, Store, Comments: false, KVPSeparator, CommentCharacter: "#");
+                    break;
+                case PluginSaveMethod.INISP:
+                    Settings.WriteToFile(FullPath, Store, Comments: false, KVPSeparator, CommentCharacter: ";", WriteHeadings: true);
+                    break;
+                case PluginSaveMethod.Json:
+                    // Unlike the INI paths, JSON is written straight to the target with no
+                    // temporary file or ".old" copy.
+                    File.WriteAllTextAsync(FullPath, Store.SerializeToJSON()).UnwrapTask();
+                    break;
+                case PluginSaveMethod.Xml:
+                    throw new NotImplementedException("XML is currently not supported.");
+                default:
+                    throw new InvalidOperationException("No method for the current PluginSaveMethod");
+            }
+        }
+
+        /// <summary>
+        /// T must be a SettingStore or derive from one, since the store is reached through an "as"
+        /// cast.
+        /// </summary>
+        public T Load<T>(string Filename = "", bool AutoSave = true, T? ExistingSettingsObject = null) where T : class
+        {
+            T settings = ExistingSettingsObject ?? Activator.CreateInstance<T>();
+
+            SettingStore Store = settings as SettingStore;
+            string FullPath = !string.IsNullOrEmpty(Filename) ? Filename : $"{HostPlugin}.{SaveMethod.ToString().ToLower()}";
+
+
+            // A missing file resets the store to its defaults and writes it out, and no autosave
+            // handler is attached on this path.
+            if (!File.Exists(FullPath))
+            {
+                Store.Reset();
+                Save(Store);
+                return settings;
+            }
+
+            if (AutoSave)
+            {
+                // The handler is attached before the file is read, so any SettingModified raised
+                // while reading will also trigger a save.
+                Store.SettingModified += (s, e) =>
+                {
+                    Save(Store);
+                };
+            }
+
+
+            switch (SaveMethod)
+            {
+                case PluginSaveMethod.Ini:
+                    Settings.ReadFromFile(FullPath, Store, KVPSeparator);
+                    break;
+                case PluginSaveMethod.INISP:
+                    Settings.ReadFromFile(FullPath, Store, KVPSeparator, true);
+                    break;
+                case PluginSaveMethod.Json:
+                    // JSON replaces the settings object with a new instance, so
+                    // ExistingSettingsObject and the autosave handler stay bound to the old one.
+                    settings = Serialization.Deserialize<T>(File.ReadAllText(FullPath));
+                    break;
+                case PluginSaveMethod.Xml:
+                    throw new NotImplementedException("XML is currently not supported.");
+                default:
+                    throw new InvalidOperationException("No method for the current PluginSaveMethod");
+            }
+
+            return settings;
+        }
+    }
+}
