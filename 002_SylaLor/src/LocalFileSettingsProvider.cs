@@ -1,15 +1,8 @@
 using ModuleShared;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using PeNet;
 using System;
-using System.Configuration;
 using System.IO;
-using System.Management;
-using System.Reflection.Metadata;
-using System.Runtime.CompilerServices;
-using System.Runtime.ConstrainedExecution;
-using System.Text.Json.Serialization;
 
 namespace SylaLor
 {
@@ -18,10 +11,16 @@ namespace SylaLor
     public class LocalFileSettingsProvider : IConfigSerializer
     {
         /// <summary>
-        /// HostPlugin is never assigned here, so the default file name is built from its current
-        /// value plus the lowercased save method, e.g. ".ini" or ".json".
+        /// The default file name is the plugin's name plus the lowercased save method, e.g.
+        /// "CubeWorldModule.ini".
         /// </summary>
         private readonly string HostPlugin;
+
+        public LocalFileSettingsProvider(string HostPlugin, PluginSaveMethod SaveMethod = PluginSaveMethod.Ini)
+        {
+            this.HostPlugin = HostPlugin;
+            this.SaveMethod = SaveMethod;
+        }
         public PluginSaveMethod SaveMethod { get; set; }
         public string KVPSeparator { get; set; } = "=";
 
@@ -62,23 +61,22 @@ namespace SylaLor
             string FullPath = !string.IsNullOrEmpty(Filename) ? Filename : $"{HostPlugin}.{SaveMethod.ToString().ToLower()}";
 
 
-            // A missing file resets the store to its defaults and writes it out, and no autosave
-            // handler is attached on this path.
-            if (!File.Exists(FullPath))
-            {
-                Store.Reset();
-                Save(Store);
-                return settings;
-            }
-
             if (AutoSave)
             {
                 // The handler is attached before the file is read, so any SettingModified raised
                 // while reading will also trigger a save.
                 Store.SettingModified += (s, e) =>
                 {
-                    Save(Store);
+                    Save(Store, FullPath);
                 };
+            }
+
+            // A missing file resets the store to its defaults and writes it out.
+            if (!File.Exists(FullPath))
+            {
+                Store.Reset();
+                Save(Store, FullPath);
+                return settings;
             }
 
 

@@ -3,7 +3,7 @@ using Newtonsoft.Json;
 using System.Collections.Concurrent;
 using System.Reflection;
 using System.Text.RegularExpressions;
-using static ExtensionMethods;
+using static SylaLor.ExtensionMethods;
 namespace SylaLor {
     public partial class Scheduler : IDisposable {
         private readonly ModuleShared.ILogger log;

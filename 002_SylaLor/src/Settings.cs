@@ -1,4 +1,3 @@
-using Google.Authenticator;
 using SylaLor;
 using SylaLor.Providers;
 using ModuleShared;

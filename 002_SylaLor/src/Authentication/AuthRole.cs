@@ -6,7 +6,6 @@ using ModuleShared;
 using Newtonsoft.Json;
 using SQLite;
 using BCrypt.Net;
-using ModuleShared.Web;
 using SQLiteNetExtensions.Attributes;
 
 namespace SylaLor.Authentication

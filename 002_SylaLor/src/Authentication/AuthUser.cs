@@ -1,5 +1,4 @@
 using Google.Authenticator;
-using ModuleShared.Web;
 using Newtonsoft.Json;
 using SQLite;
 using SQLiteNetExtensions.Attributes;
@@ -107,9 +106,11 @@ namespace SylaLor.Authentication
             {
                 case HashType.Bcrypt:
                     // An empty or whitespace hash is refused before Verify is called, so an
-                    // account with no password set cannot log in. Any hash type other than Bcrypt
-                    // always fails.
+                    // account with no password set cannot log in. Hash types other than Bcrypt
+                    // and SHA256_CRYPT always fail.
                     return !string.IsNullOrWhiteSpace(PasswordHash) && BCrypt.Net.BCrypt.Verify(password, PasswordHash, hashType:BCrypt.Net.HashType.SHA384);
+                case HashType.SHA256_CRYPT:
+                    return CryptoHelpers.VerifySha256Crypt(password, PasswordHash);
                 default: 
                     return false;
             }

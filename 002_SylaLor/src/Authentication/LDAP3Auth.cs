@@ -2,7 +2,6 @@ using System.DirectoryServices.Protocols;
 using System.Linq;
 using System.Net;
 using System.Text;
-using SylaLor.Interfaces;
 using ModuleShared;
 
 namespace SylaLor.Authentication
@@ -57,6 +56,44 @@ namespace SylaLor.Authentication
             // through this connection.
             connection.SessionOptions.ReferralChasing = ReferralChasingOptions.None;
             return connection;
+        }
+
+        private SearchResultEntry FindUser(LdapConnection connection, string username)
+        {
+            string name = stripDomainFromFilter ? username.Split('@')[0].Split('\\').Last() : username;
+            var request = new SearchRequest(userFilterDN, $"(&(objectClass=user)(sAMAccountName={EscapeLdapSearchFilter(name)}))", SearchScope.Subtree, "distinguishedName", "memberOf");
+            return ((SearchResponse)connection.SendRequest(request)).Entries.Cast<SearchResultEntry>().FirstOrDefault();
+        }
+
+        /// <summary>Finds the user with the query account, then binds as that user with the password.</summary>
+        public LDAPAuthResponse Authenticate(string username, string password)
+        {
+            try
+            {
+                using LdapConnection connection = GetLDAPConnection();
+                SearchResultEntry user = FindUser(connection, username);
+                if (user == null) return new LDAPAuthResponse(false, null, null, "Invalid username");
+                using var userConnection = new LdapConnection(LDAPHost) { AuthType = AuthType.Basic };
+                userConnection.SessionOptions.ProtocolVersion = 3;
+                userConnection.Bind(new NetworkCredential(user.DistinguishedName, password));
+                return new LDAPAuthResponse(true, GetUserGroups(username).ToList(), username, "Success");
+            }
+            catch (LdapException e)
+            {
+                log.Debug($"LDAP3 authentication failed: {e.Message}");
+                return new LDAPAuthResponse(false, null, null, "The user credentials were refused: " + e.Message);
+            }
+        }
+
+        /// <summary>The names (CN) of the user's groups that start with the group prefix.</summary>
+        public IEnumerable<string> GetUserGroups(string username)
+        {
+            using LdapConnection connection = GetLDAPConnection();
+            DirectoryAttribute groups = FindUser(connection, username)?.Attributes["memberOf"];
+            if (groups == null) return [];
+            return groups.GetValues(typeof(string)).Cast<string>()
+                .Select(dn => dn.Split(',')[0].Replace("CN=", "", StringComparison.OrdinalIgnoreCase))
+                .Where(cn => string.IsNullOrEmpty(groupPrefix) || cn.StartsWith(groupPrefix)).ToList();
         }
 
         /// <summary>

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Runtime.Versioning;
 using System.Text;
 using System.Text.RegularExpressions;
-using SylaLor.Interfaces;
 using ModuleShared;
 using static System.Text.RegularExpressions.Regex;
 

@@ -161,7 +161,7 @@ public class NullAuth : IAuthenticationProvider, ITokenRequester
 
     public Task<ActionResult> DeleteInstanceUsers(Guid InstanceId)
     {
-        return ActionResult.Success;
+        return Task.FromResult(ActionResult.Success);
     }
 
     public bool IsIPBanned(IPAddress IP)

@@ -1,13 +1,5 @@
-using ABI.CCL.FSharp.Internal;
 using BCrypt.Net;
-using SylaLor.Account;
 using SylaLor.Authentication;
-using SylaLor.Battlemetrics;
-using SylaLor.Http;
-using SylaLor.Networking;
-using SylaLor.PackageDeployment;
-using SylaLor.RCON;
-using SylaLor.Scheduling;
 using Microsoft.AspNetCore.Http;
 using ModuleShared;
 using Newtonsoft.Json;
@@ -20,6 +12,7 @@ using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Threading.Tasks;
 using Unity;
+using Unity.Resolution;
 using static SylaLor.WebServer.WebMethods;
 
 namespace SylaLor.WebServer
@@ -29,7 +22,7 @@ namespace SylaLor.WebServer
 	/// </summary>
 	[Description("Core functionality built into AMP itself")]
 	[DisplayName("AMPCore")]
-	public class WebMethods : WebMethodsBase
+	public partial class WebMethods : WebMethodsBase
 	{
 		private readonly object _methodSyncLock = new object();
 		private readonly IUnityContainer container;

@@ -1,9 +1,6 @@
-using CaldaNix.LicencingClient.Licencing;
+using static CaldaNix.LicencingClient.Licencing;
 using SylaLor.Authentication;
-using SylaLor.Database;
-using SylaLor.Security;
 using SylaLor.WebServer;
-using SylaLor.WebServer.Sessions;
 using ModuleShared;
 using Newtonsoft.Json;
 using System.Collections;
@@ -15,7 +12,6 @@ using System.Net;
 using System.Reflection;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography;
-using SylaLor.Runtime;
 
 namespace SylaLor.WebServer
 {

@@ -13,6 +13,11 @@ namespace SylaLor
 		public const string BuildSpec = "Preview";
 		public const string BuildUser = "CALDANIX/buildbot";
 		public const string BuildNumber = "20240903.1";
+		/// <summary>
+		/// The build that the release manifest's LatestBuild names; empty for a development build,
+		/// which never checks for updates.
+		/// </summary>
+		public const string BuildTimestamp = BuildNumber;
 		public const AMPReleaseStreams ReleaseStream = AMPReleaseStreams.Preview;
 		public const string Codename = "Callisto";
 

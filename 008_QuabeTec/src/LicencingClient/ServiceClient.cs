@@ -14,21 +14,6 @@ namespace QuabeTec.LicencingClient
         {
         }
 
-        public ServiceClient(string endpointConfigurationName) :
-                base(endpointConfigurationName)
-        {
-        }
-
-        public ServiceClient(string endpointConfigurationName, string remoteAddress) :
-                base(endpointConfigurationName, remoteAddress)
-        {
-        }
-
-        public ServiceClient(string endpointConfigurationName, EndpointAddress remoteAddress) :
-                base(endpointConfigurationName, remoteAddress)
-        {
-        }
-
         public ServiceClient(System.ServiceModel.Channels.Binding binding, EndpointAddress remoteAddress) :
                 base(binding, remoteAddress)
         {
