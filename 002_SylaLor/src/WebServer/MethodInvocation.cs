@@ -112,7 +112,9 @@ internal static class MethodInvocation
             context.Response.Headers.ContentEncoding = new StringValues("identity");
         }
 
-        if (RequestIsValid(context.Request) == false && Method.GetCustomAttribute<PermissiveAcceptHeaderAttribute>() is null)
+        // Websocket calls reuse the upgrade request, which carries no Accept header, so only
+        // plain HTTP calls are checked.
+        if (!context.WebSockets.IsWebSocketRequest && RequestIsValid(context.Request) == false && Method.GetCustomAttribute<PermissiveAcceptHeaderAttribute>() is null)
         {
             return new ErrorResponse("Invalid accept header value", "'accept' header value must be one of " + string.Join(", ", AcceptContentTypes));
         }

@@ -1,0 +1,63 @@
+using System.Net.WebSockets;
+using System.Text;
+using Newtonsoft.Json.Linq;
+
+namespace Tests;
+
+[Collection("server")]
+public class ServerStartTests
+{
+    [Fact]
+    public async Task AdminLogsInAndReadsStatusAndStillLogsInAfterRestart()
+    {
+        string folder;
+        await using (var server = new Server())
+        {
+            folder = server.Folder;
+            await server.StartAsync();
+            Assert.Contains("<html", await (await server.Get("/")).Content.ReadAsStringAsync());
+
+            JToken login = await server.Call("Login", new { username = "admin", password = Server.AdminPassword, token = "", rememberMe = false });
+            Assert.True((bool)login["success"]);
+            string session = (string)login["sessionID"];
+            JToken status = await server.Call("GetStatus", session: session);
+            Assert.Equal(0, (int)status["State"]);
+            Assert.NotNull(status["Uptime"]);
+
+            JToken wrong = await server.Call("Login", new { username = "admin", password = "wrong", token = "", rememberMe = false });
+            Assert.False((bool)wrong["success"]);
+            Assert.Equal("Unauthorized Access", (string)(await server.Call("GetStatus"))["Title"]);
+
+            using var socket = new ClientWebSocket();
+            await socket.ConnectAsync(new Uri($"ws://127.0.0.1:{server.Port}/stream/{session}"), default);
+            await socket.SendAsync(Encoding.UTF8.GetBytes("{\"Module\":\"Core\",\"Method\":\"GetStatus\",\"Params\":{},\"MessageId\":7}"), WebSocketMessageType.Text, true, default);
+            var buffer = new byte[65536];
+            JObject reply;
+            do
+            {
+                var received = await socket.ReceiveAsync(buffer, new CancellationTokenSource(5000).Token);
+                reply = JObject.Parse(Encoding.UTF8.GetString(buffer, 0, received.Count));
+            } while (reply["__MESSAGEID"] == null);
+            Assert.Equal(7, (int)reply["__MESSAGEID"]);
+            Assert.NotNull(reply["State"]);
+        }
+
+        await using (var again = new Server(folder))
+        {
+            await again.StartAsync("+Core.AMP.FriendlyName", "Again");
+            Assert.NotNull(await again.Login());
+        }
+    }
+
+    [Fact]
+    public async Task CommandLineSetsAndSavesConfigValues()
+    {
+        var config = new SylaLor.Config(Path.Combine(Directory.CreateTempSubdirectory().FullName, "test.conf"));
+        SylaLor.Core.ApplyCommandLine(["+Core.Webserver.Port", "8123", "+Core.AMP.Suspended", "true", "-setpass", Convert.ToBase64String("pw"u8.ToArray())], config);
+        var reloaded = new SylaLor.Config(config.FileName);
+        Assert.Equal(8123, reloaded.Global.Webserver.Port);
+        Assert.True(reloaded.Global.AMP.Suspended);
+        Assert.True(SylaLor.CryptoHelpers.VerifySha256Crypt("pw", reloaded.Global.Login.PasswordHash));
+        Assert.Throws<ArgumentException>(() => SylaLor.Core.ApplyCommandLine(["+Core.Webserver.Nope", "1"], config));
+    }
+}
