@@ -37,6 +37,11 @@ public static class Core
             e.Cancel = true;
             RequestStop(AMPExitCode.Normal, "Ctrl+C");
         };
+        using var terminate = System.Runtime.InteropServices.PosixSignalRegistration.Create(System.Runtime.InteropServices.PosixSignal.SIGTERM, c =>
+        {
+            c.Cancel = true;
+            RequestStop(AMPExitCode.Normal, "SIGTERM");
+        });
         return (int)RunAsync(args).GetAwaiter().GetResult();
     }
 
