@@ -44,6 +44,8 @@ namespace CubeWorldModule {
 		private const int consoleBackscrollLength = 40;
 		private readonly List<ConsoleEntry> consoleLines = new List<ConsoleEntry>();
 
+		public new IEnumerable<ConsoleEntry> GetConsoleEntriesSince(DateTime since) => consoleLines.Where(c => c.Timestamp > since).ToList();
+
 		public CubeWorldApp(ModuleMain module) :base(null) {
 			this.module = module;
 			Users = new List<SimpleUser>();

@@ -110,6 +110,7 @@ public static class Core
         await auth.InitAsync(features);
 
         IApplicationWrapper app = container.Resolve<IApplicationWrapper>();
+        features.RegisterFeature(new VdsTransferHandler(app));
         foreach (object target in loader.GetLoadedPlugins(true, false).Select(p => p.Instance).Append(app))
             RegisterScheduleItems(scheduler, target);
         scheduler.PostInit(app);

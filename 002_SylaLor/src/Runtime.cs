@@ -151,6 +151,23 @@ public class RunningTasksManager(PluginMessagePusher messages) : IRunningTasksMa
 }
 
 /// <summary>The audit log, kept in the data store.</summary>
+/// <summary>Maps vds://vds/&lt;path&gt; into the app's base folder for /fetch and /post.</summary>
+public class VdsTransferHandler(IApplicationWrapper app) : IWSTransferHandler
+{
+    private string MapPath(Uri path) => Path.Combine(Path.GetFullPath(app.BaseDirectory), Uri.UnescapeDataString(path.AbsolutePath).TrimStart('/'));
+
+    public FileInfo GetFile(Uri path, IWebSession session) => new FileInfo(MapPath(path));
+
+    public async Task<bool> SetFileAsync(Uri path, IWebSession session, Stream data)
+    {
+        string target = MapPath(path);
+        Directory.CreateDirectory(Path.GetDirectoryName(target));
+        await using var file = File.Create(target);
+        await data.CopyToAsync(file);
+        return true;
+    }
+}
+
 public class AuditLog : IAuditLog
 {
     public class AuditLogEntry : IAuditLogEntry
