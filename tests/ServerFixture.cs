@@ -69,3 +69,30 @@ public sealed class Server : IAsyncDisposable
 /// <summary>The server tests share the process's working folder, so they run one at a time.</summary>
 [CollectionDefinition("server", DisableParallelization = true)]
 public class ServerCollection { }
+
+/// <summary>Runs one of the stand-in servers from stubs/servers on a free loopback port.</summary>
+public sealed class StandIn : IDisposable
+{
+    public int Port { get; }
+    private readonly System.Diagnostics.Process process;
+
+    public StandIn(string script, params string[] extraArgs)
+    {
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        Port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        var start = new System.Diagnostics.ProcessStartInfo("python3") { RedirectStandardError = true };
+        start.ArgumentList.Add(Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../stubs/servers", script)));
+        start.ArgumentList.Add(Port.ToString());
+        foreach (string arg in extraArgs) start.ArgumentList.Add(arg);
+        process = System.Diagnostics.Process.Start(start);
+        for (int i = 0; i < 50; i++)
+        {
+            try { using var client = new System.Net.Sockets.TcpClient("127.0.0.1", Port); return; }
+            catch (System.Net.Sockets.SocketException) { Thread.Sleep(100); }
+        }
+    }
+
+    public void Dispose() { process.Kill(); process.WaitForExit(); }
+}

@@ -228,11 +228,9 @@ public class LicenceManager
 
     public async Task<ActionResult<LicenceInfo>> ActivateLicenceWithResult(string key)
     {
-        if (!Guid.TryParse(key?.Trim(), out _))
-            return ActionResult<LicenceInfo>.FailureReason("The licence key is not valid.");
         try
         {
-            ActivationResult result = await licencing.PerformActivation(key, config.Global.Webserver.Port);
+            ActivationResult result = await licencing.PerformActivation(key ?? "", config.Global.Webserver.Port);
             if (result != ActivationResult.Success)
                 return ActionResult<LicenceInfo>.FailureReason($"Licence activation failed: {result}");
             return ActionResult<LicenceInfo>.Success(await licencing.GetLicenceInfo(key));
