@@ -82,7 +82,7 @@ public sealed class StandIn : IDisposable
         listener.Start();
         Port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
-        var start = new System.Diagnostics.ProcessStartInfo("python3") { RedirectStandardError = true };
+        var start = new System.Diagnostics.ProcessStartInfo("python3");
         start.ArgumentList.Add(Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../stubs/servers", script)));
         start.ArgumentList.Add(Port.ToString());
         foreach (string arg in extraArgs) start.ArgumentList.Add(arg);

@@ -18,7 +18,7 @@ public class UpdateHandler(ILogger log, IPlatformInfo platform) : IAMPUpdateHand
 
 	public event EventHandler<UpdateAvailableEventArgs> NewVersionAvailable;
 
-	public bool NewVersionWaiting { get; private set; }
+	public bool NewVersionWaiting { get; set; }
 
 	public async Task<bool> CheckLatestVersion()
 	{

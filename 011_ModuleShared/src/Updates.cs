@@ -48,12 +48,13 @@ namespace ModuleShared
         /// <summary>Fetches the platform's manifest, at most once an hour unless ignoreCache; null when it can't be had.</summary>
         public static async Task<VersionManifest> GetCachedPlatformManifest(string platform, bool ignoreCache)
         {
-            if (!ignoreCache && cache.TryGetValue(platform, out var cached) && DateTime.UtcNow - cached.at < TimeSpan.FromHours(1))
+            string url = string.Format(ManifestURL, platform);
+            if (!ignoreCache && cache.TryGetValue(url, out var cached) && DateTime.UtcNow - cached.at < TimeSpan.FromHours(1))
                 return cached.manifest;
             try
             {
-                var manifest = JsonConvert.DeserializeObject<VersionManifest>(await http.GetStringAsync(string.Format(ManifestURL, platform)));
-                cache[platform] = (DateTime.UtcNow, manifest);
+                var manifest = JsonConvert.DeserializeObject<VersionManifest>(await http.GetStringAsync(url));
+                cache[url] = (DateTime.UtcNow, manifest);
                 return manifest;
             }
             catch (Exception ex)

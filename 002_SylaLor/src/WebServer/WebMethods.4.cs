@@ -303,6 +303,31 @@ namespace SylaLor.WebServer
             ["Module"] = Application?.ModuleName ?? "None", ["SharedSetup"] = systemInfo.IsSharedSetup.ToString()
         };
 
+        [JSONMethod("Gets the newest release in the version manifest and whether it is newer than this build.")]
+        public Dictionary<string, object> GetUpdateInfo() => new()
+        {
+            ["UpdateAvailable"] = updates.NewVersionWaiting, ["Version"] = updates.LatestVersion?.ToString(), ["Build"] = updates.LatestPatch,
+            ["IsPatchOnly"] = updates.LatestIsPatchOnly, ["ReleaseNotesURL"] = updates.ReleaseNotesURL,
+            ["CurrentVersion"] = Shared.ApplicationVersion.ToString(), ["CurrentBuild"] = Build.BuildNumber
+        };
+
+        [JSONMethod("Dismisses the notice of a new release.")]
+        public void AcknowledgeAMPUpdate() => updates.NewVersionWaiting = false;
+
+        [JSONMethod("Stops this instance so that the instance manager can update it and start it again.")]
+        [RequiresPermissions(SpecialPermissions.UpdateAMP)]
+        public ActionResult UpdateAMPInstance()
+        {
+            if (!Core.CanApplySelfUpdate())
+                return ActionResult.FailureReason("The instance manager tools are missing or too old to apply an update.");
+            Core.RequestStop(AMPExitCode.RestartAMP, "Update requested");
+            return ActionResult.Success;
+        }
+
+        [JSONMethod("Stops this instance with the restart exit code.")]
+        [RequiresPermissions(SpecialPermissions.RestartAMP)]
+        public void RestartAMP() => Core.RequestStop(AMPExitCode.RestartAMP, "Restart requested");
+
         [JSONMethod("Gets the newest audit log entries, newest first.")]
         [RequiresPermissions(SpecialPermissions.ViewAuditLog)]
         public IEnumerable<IAuditLogEntry> GetAuditLogEntries(DateTime? Before = null, int Count = 50) => audit.GetAuditLogEntries(Before, Count);
