@@ -24,6 +24,7 @@ namespace SylaLor
                 Settings.ReadFromFile(fileName, Global);
             else
                 Save();
+            Global.SettingModified += (s, e) => Save();
         }
 
         public void Save() => Settings.WriteToFile(FileName, Global);
@@ -45,6 +46,7 @@ namespace SylaLor.AMPSettings
 
     public class AMPSettings : SettingSectionStore
     {
+        [WebSetting("Instance ID", "Set by the instance manager when the instance is created.", ReadOnly = true)]
         public Guid InstanceID = Guid.NewGuid();
         public string FriendlyName = "AMP";
         /// <summary>The application module to load, by the name of its assembly.</summary>

@@ -88,7 +88,7 @@ namespace SylaLor.WebServer
                                 Node = node, Name = setting.Name, Description = setting.Description, Category = category, Subcategory = setting.Subcategory,
                                 Tag = setting.Key, ValType = type.Name, Placeholder = setting.Placeholder, IsAdvanced = setting.IsAdvanced,
                                 RequiresRestart = setting.RequiresRestart, SelectionSource = selection,
-                                IsProvisionSpec = field.GetCustomAttribute<ProvisionSettingAttribute>() != null,
+                                IsProvisionSpec = field.GetCustomAttribute<ProvisionSettingAttribute>() != null, ReadOnlyProvision = setting.ReadOnly,
                                 InputType = setting.CustomFieldType is "Password" or "RandomPassword" or "UserPassword" ? "password"
                                     : selection != null || type.IsEnum ? "enum" : type == typeof(bool) ? "checkbox"
                                     : type.IsPrimitive && type != typeof(char) ? "number" : "text",
