@@ -1891,7 +1891,7 @@ public partial class InternalAuth : IAuthenticationProvider, ITokenRequester, ID
 
 		if (targetToken is null)
 		{
-			return ActionResult<AuthToken>.FailureReason($"No such token {Token[^12..]} exists.");
+			return ActionResult<AuthToken>.FailureReason($"No such token {Token[^Math.Min(12, Token.Length)..]} exists.");
 		}
 
 		// If token has an expiry and it has expired
