@@ -103,6 +103,82 @@ public class AccountTests
         Assert.True((bool)(await LoginRaw(server, "carol", "", $"{signature}:{Convert.ToBase64String(data)}:rsa-sha2-256"))["success"]);
     }
 
+    private static string B64Url(byte[] data) => Convert.ToBase64String(data).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+
+    [Fact]
+    public async Task WebauthnCredentialRegistersLogsInAndIsRevoked()
+    {
+        await using var server = new Server();
+        await server.StartAsync();
+        string admin = await server.Login();
+        using var key = System.Security.Cryptography.ECDsa.Create(System.Security.Cryptography.ECCurve.NamedCurves.nistP256);
+        var point = key.ExportParameters(false).Q;
+        byte[] rpIdHash = System.Security.Cryptography.SHA256.HashData("127.0.0.1"u8.ToArray());
+        byte[] credentialId = Guid.NewGuid().ToByteArray();
+        var cose = PeterO.Cbor.CBORObject.NewMap().Add(1, 2).Add(3, -7).Add(-1, 1).Add(-2, point.X).Add(-3, point.Y);
+        byte[] authData = [.. rpIdHash, 0x41, 0, 0, 0, 0, .. new byte[16], 0, (byte)credentialId.Length, .. credentialId, .. cose.EncodeToBytes()];
+        byte[] ClientData(string type, string challenge) =>
+            System.Text.Encoding.UTF8.GetBytes($"{{\"type\":\"{type}\",\"challenge\":\"{B64Url(System.Text.Encoding.UTF8.GetBytes(challenge))}\",\"origin\":\"http://127.0.0.1\"}}");
+
+        string challenge = (string)(await server.Call("GetWebauthnChallenge", session: admin))["Result"];
+        var attestation = PeterO.Cbor.CBORObject.NewMap().Add("fmt", "none").Add("attStmt", PeterO.Cbor.CBORObject.NewMap()).Add("authData", authData);
+        var wrong = new { attestationObject = B64Url(attestation.EncodeToBytes()), clientDataJSON = Convert.ToBase64String(ClientData("webauthn.create", "nope")), description = "Key" };
+        Assert.Equal("Challenge does not match", (string)(await server.Call("WebauthnRegister", wrong, admin))["Reason"]);
+        challenge = (string)(await server.Call("GetWebauthnChallenge", session: admin))["Result"];
+        Assert.True((bool)(await server.Call("WebauthnRegister", wrong with { clientDataJSON = Convert.ToBase64String(ClientData("webauthn.create", challenge)) }, admin))["Status"]);
+        int credential = (int)(await server.Call("GetWebauthnCredentialSummaries", session: admin)).Single()["ID"];
+
+        var login = await server.Call("GetWebauthnCredentialIDs", new { username = "admin" });
+        Assert.Equal(Convert.ToBase64String(credentialId), (string)login["Ids"].Single());
+        byte[] assertionData = [.. rpIdHash, 0x01, 0, 0, 0, 1];
+        byte[] clientData = ClientData("webauthn.get", (string)login["Challenge"]);
+        byte[] signature = key.SignData([.. assertionData, .. System.Security.Cryptography.SHA256.HashData(clientData)],
+            System.Security.Cryptography.HashAlgorithmName.SHA256, System.Security.Cryptography.DSASignatureFormat.Rfc3279DerSequence);
+        string token = B64Url(System.Text.Encoding.UTF8.GetBytes(new JObject { ["signature"] = B64Url(signature), ["authenticatorData"] = B64Url(assertionData), ["clientDataJSON"] = B64Url(clientData) }.ToString()));
+        Assert.True((bool)(await LoginRaw(server, "admin", "", token))["success"]);
+
+        Assert.True((bool)(await server.Call("RevokeWebauthnCredential", new { ID = credential }, admin))["Status"]);
+        Assert.Empty(await server.Call("GetWebauthnCredentialSummaries", session: admin));
+    }
+
+    [Fact]
+    public async Task OidcLoginReachesTheProviderAndIsRefusedWithoutALicence()
+    {
+        using var idp = new StandIn("oidc-server.py", "amp", "amp-secret", "olga");
+        string endpoint = $"http://127.0.0.1:{idp.Port}";
+        await using var server = new Server();
+        await server.StartAsync("+Core.Login.OIDCAuthorizeEndpoint", endpoint + "/authorize", "+Core.Login.OIDCTokenEndpoint", endpoint + "/token",
+            "+Core.Login.OIDCUserInfoEndpoint", endpoint + "/userinfo", "+Core.Login.OIDCLogoutEndpoint", endpoint + "/logout",
+            "+Core.Login.OIDCClientID", "amp", "+Core.Login.OIDCClientSecret", "amp-secret", "+Core.Login.OIDCRedirectUri", $"http://127.0.0.1:{server.Port}/oidc");
+
+        string url = (string)await server.Call("GetOIDCLoginURL");
+        var redirect = await new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }).GetAsync(url);
+        var query = System.Web.HttpUtility.ParseQueryString(redirect.Headers.Location!.Query);
+        Assert.Equal("The login request is not valid or has expired.", (string)(await server.Call("OIDCLogin", new { code = query["code"], state = "forged" }))["resultReason"]);
+        var login = await server.Call("OIDCLogin", new { code = query["code"], state = query["state"] });
+        Assert.Equal("OIDC authentication is not available - no licence present that permits this feature.", (string)login["resultReason"]);
+
+        string admin = await server.Login();
+        Assert.StartsWith(endpoint + "/logout?client_id=amp", (string)await server.Call("GetOIDCLogoutUrl", session: admin));
+        await server.Call("CreateUser", new { Username = "olga" }, admin);
+        Assert.True((bool)(await server.Call("ConvertUserToOIDC", new { Username = "olga", OIDCSub = "sub-olga" }, admin))["Status"]);
+        Assert.True((bool)(await server.Call("UpdateOIDCSub", new { Username = "olga", OIDCSub = "sub-2" }, admin))["Status"]);
+        Assert.Equal("sub-2", (string)(await server.Call("GetAMPUserInfo", new { Username = "olga" }, admin))["OIDCSub"]);
+        Assert.True((bool)(await server.Call("RevertUserFromOIDC", new { Username = "olga" }, admin))["Status"]);
+        Assert.False((bool)(await server.Call("GetAMPUserInfo", new { Username = "olga" }, admin))["IsOIDCUser"]);
+    }
+
+    [Fact]
+    public async Task LoginsFromAnAddressAreRefusedAfterTheConfiguredFailures()
+    {
+        await using var server = new Server();
+        await server.StartAsync("+Core.Security.AuthFailureAttemptsInWindow", "3");
+        for (int i = 0; i < 2; i++)
+            Assert.Equal(1, (int)(await LoginRaw(server, "admin", "wrong"))["result"]);
+        Assert.Equal(2, (int)(await LoginRaw(server, "admin", "wrong"))["result"]);
+        Assert.Equal(3, (int)(await LoginRaw(server, "admin", Server.AdminPassword))["result"]);
+    }
+
     private static byte[] SshRsaBlob(System.Security.Cryptography.RSA rsa)
     {
         var p = rsa.ExportParameters(false);

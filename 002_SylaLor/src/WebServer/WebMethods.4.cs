@@ -4,6 +4,7 @@ using Microsoft.AspNetCore.Http;
 using Newtonsoft.Json;
 using SylaLor.Authentication;
 using Unity;
+using Unity.Resolution;
 using static CaldaNix.LicencingClient.Licencing;
 
 namespace SylaLor.WebServer
@@ -147,7 +148,11 @@ namespace SylaLor.WebServer
             if (auth.IsIPBanned(remote))
                 return new LoginResponse { result = AuthenticationResult.TooManyAttempts, resultReason = "Too many login attempts. Please try again later." };
 
-            AuthenticationResponse response = await auth.Authenticate(request, username, password, token, rememberMe);
+            return LoginResult(await auth.Authenticate(request, username, password, token, rememberMe));
+        }
+
+        private static LoginResponse LoginResult(AuthenticationResponse response)
+        {
             WebSession session = response.Session;
             if (response.Result != AuthenticationResult.Success || session == null)
                 return new LoginResponse { result = response.Result, resultReason = response.Reason ?? response.Result.ToString() };
@@ -158,6 +163,22 @@ namespace SylaLor.WebServer
                 success = true, result = response.Result, resultReason = response.Reason, permissions = response.Permissions,
                 rememberMeToken = response.NewToken, userInfo = response.UserInfo, sessionID = session.SessionID
             };
+        }
+
+        [JSONMethod("Completes an OIDC login with the code and state that the identity provider sent back.")]
+        [NoLoginRequired]
+        public async Task<LoginResponse> OIDCLogin(HttpRequest request, string code, string state, string redirect_uri = null, Guid? serverId = null)
+        {
+            using var oidc = container.Resolve<OidcAuth>(new ParameterOverride("settings", config.Global.Login));
+            if (!oidc.ValidateAndConsumeState(state, out string nonce))
+                return new LoginResponse { result = AuthenticationResult.Failure, resultReason = "The login request is not valid or has expired." };
+            OidcTokenResponse tokens = await oidc.ExchangeAuthCodeForTokenAsync(code, redirect_uri);
+            OidcUserInfo user = tokens == null ? null : await oidc.GetUserInfoAsync(tokens, nonce);
+            if (user == null)
+                return new LoginResponse { result = AuthenticationResult.Failure, resultReason = "The identity provider did not confirm the login." };
+            AuthenticationResponse response = await container.Resolve<InternalAuth>().AuthenticateOIDCUser(request, user, serverId);
+            if (response.Session != null) response.Session.ExtAuthToken = tokens.IdToken;
+            return LoginResult(response);
         }
 
         [JSONMethod("Ends the current session.")]
