@@ -52,7 +52,7 @@ class SpigetEntry(SpigetResource spigetResource) : IStoreEntry
     public string IconUrl => string.IsNullOrWhiteSpace(res.Icon.Data)
         ? string.IsNullOrWhiteSpace(res.Icon.Url) 
             ? string.Empty
-            : $"https://api.spiget.org/v2/{res.Icon.Url}"
+            : $"{SpigetStore.SpigetServerBaseURI}{res.Icon.Url}"
         : $"data:image/jpg;base64,{res.Icon.Data}";
 
     public string DiscussionUrl => $"https://www.spigotmc.org/resources/{Id}";

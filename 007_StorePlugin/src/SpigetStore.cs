@@ -21,7 +21,7 @@ class SpigetStore : StoreBase
     public override string BrandColor2 => "#333";
     public override string BrandColor3 => "#fff";
 
-    private const string SpigetServerBaseURI = "https://api.spiget.org/v2/";
+    internal static string SpigetServerBaseURI = "https://api.spiget.org/v2/";
     private const string PopularMetaCategory = "__POPULAR__";
 
     private readonly Dictionary<string, string> CategoryIconHints = new()
