@@ -25,7 +25,7 @@ public sealed class Server : IAsyncDisposable
     public async Task StartAsync(params string[] extraArgs)
     {
         Environment.SetEnvironmentVariable("AMP_BASEPATH", AppContext.BaseDirectory);
-        string stubs = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../stubs/bin"));
+        string stubs = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../stubs/commands"));
         if (!Environment.GetEnvironmentVariable("PATH")!.StartsWith(stubs))
             Environment.SetEnvironmentVariable("PATH", stubs + ":" + Environment.GetEnvironmentVariable("PATH"));
         Directory.SetCurrentDirectory(Folder);
