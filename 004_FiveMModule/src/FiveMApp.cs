@@ -406,12 +406,15 @@ public class FiveMApp(FiveMConfig settings, ILogger log, IPlatformInfo platform,
 
     /// <summary>
     /// Once the server says goodbye the process is killed, so the Exited handler runs straight
-    /// away.
+    /// away; a restart keeps its Restarting state so that the Exited handler starts it again.
     /// </summary>
     [MessageHandler(@"^\[Console\] Goodbye!$")]
     internal bool ServerReadyShutdown(Match match)
     {
-        Kill();
+        if (State == ApplicationState.Restarting)
+            ApplicationProcess?.Kill();
+        else
+            Kill();
         return true;
     }
 
@@ -465,8 +468,9 @@ public class FiveMApp(FiveMConfig settings, ILogger log, IPlatformInfo platform,
             settings.ServerSettings.Resources.Select(res => "ensure " + res).ForEach(outputLines.Add);
             
             // String values are wrapped in quotes and other types are written as-is, for example
-            // "set sv_maxclients 32".
-            configValues.ForEach(kvp => outputLines.Add("set " + kvp.Key + " " + (kvp.Value is string ? "\"" + kvp.Value.ToString() + "\"" : kvp.Value.ToString())));
+            // "set sv_maxclients 32". A setting name that holds its own command word ("sets
+            // banner_detail") gets no "set" in front.
+            configValues.ForEach(kvp => outputLines.Add((kvp.Key.Contains(' ') ? "" : "set ") + kvp.Key + " " + (kvp.Value is string ? "\"" + kvp.Value.ToString() + "\"" : kvp.Value.ToString())));
 
             if (!settings.ServerSettings.ShowOnServerList)
             {

@@ -63,8 +63,7 @@ public class FiveMConfig : SettingStore
         public string LicenseKey = "";
 
         /// <summary>
-        /// This settingName includes its own "set" command word, and WriteConfig puts another "set"
-        /// in front of it.
+        /// This settingName includes its own "set" command word, so WriteConfig writes it as it is.
         /// </summary>
         [WebSetting("Steam API Key", "Your Steam API key for this server - [Get one here](https://steamcommunity.com/dev/apikey)", settingName: "set steam_webApiKey", providerHint:SettingProviderHint.Password)]
         [StoreEncrypted(true)]
@@ -123,6 +122,9 @@ public class FiveMConfig : SettingStore
         /// </summary>
         [WebSetting("Release Stream", "Which release stream should be fetched when downloading FiveM updates")]
         public ReleaseStream UpdateReleaseStream;
+
+        [WebSetting("Release Server", "Where the server builds of each release stream are downloaded from", true)]
+        public string ReleaseServerURL = "http://127.0.0.1:8085/";
     }
 
     public FiveMServerSettings ServerSettings = new();
