@@ -7,13 +7,6 @@ namespace Tests;
 [Collection("server")]
 public class FiveMTests
 {
-    private static async Task Until(Func<Task<bool>> condition)
-    {
-        bool met = false;
-        for (int i = 0; i < 100 && !(met = await condition()); i++) await Task.Delay(100);
-        Assert.True(met);
-    }
-
     [Fact]
     public async Task FiveMInstallsStartsSeesPlayersRestartsAndStops()
     {
@@ -30,11 +23,11 @@ public class FiveMTests
 
         Assert.Equal("Updating FiveM", (string)(await server.Call("Start", session: s))["Name"]);
         string binary = Path.Combine(server.Folder, "fivem/server-bin/alpine/opt/cfx-server/ld-musl-x86_64.so.1");
-        await Until(async () => File.Exists(binary) && await State() == 0);
+        await Server.Until(async () => File.Exists(binary) && await State() == 0);
         Assert.StartsWith("You need to specify a FiveM licence key", (string)(await server.Call("Start", session: s))["Reason"]);
         await server.Call("SetConfig", new { node = "FiveMModule.ServerSettings.LicenseKey", value = "test-key" }, s);
         Assert.True((bool)(await server.Call("Start", session: s))["Status"]);
-        await Until(async () => await State() == 20);
+        await Server.Until(async () => await State() == 20);
         string config = File.ReadAllText(Path.Combine(server.Folder, "fivem/server-data/server.cfg"));
         Assert.Contains("set sv_hostname \"Test Server\"", config);
         Assert.Contains($"endpoint_add_udp \"0.0.0.0:{gamePort}\"", config);
@@ -44,21 +37,21 @@ public class FiveMTests
         await server.Call("AddEventTrigger", new { triggerId = joins }, s);
         await server.Call("AddTask", new { TriggerID = joins, MethodID = "Event.FiveMModule.SendConsole", ParameterMapping = new Dictionary<string, string> { ["Input"] = "say Welcome {@UserName}" } }, s);
         await server.Call("SendConsoleMessage", new { message = "standin_join Bob 127.0.0.1" }, s);
-        await Until(async () => (await Console()).Any(e => (string)e["Contents"] == "say Welcome Bob"));
+        await Server.Until(async () => (await Console()).Any(e => (string)e["Contents"] == "say Welcome Bob"));
         Assert.Equal("Bob", (string)((JObject)await server.Call("GetUserList", session: s)).Properties().Single().Value);
         await server.Call("SendConsoleMessage", new { message = "standin_chat Bob hello" }, s);
-        await Until(async () => (await Console()).Any(e => (string)e["Type"] == "Chat" && (string)e["Source"] == "Bob"));
+        await Server.Until(async () => (await Console()).Any(e => (string)e["Type"] == "Chat" && (string)e["Source"] == "Bob"));
         await server.Call("SendConsoleMessage", new { message = "standin_leave Bob" }, s);
-        await Until(async () => !((JObject)await server.Call("GetUserList", session: s)).HasValues);
+        await Server.Until(async () => !((JObject)await server.Call("GetUserList", session: s)).HasValues);
 
         await server.Call("Restart", session: s);
-        await Until(async () => File.ReadAllText(Path.Combine(server.Folder, "fivem/server-data/server.cfg")) != config && await State() == 20);
+        await Server.Until(async () => File.ReadAllText(Path.Combine(server.Folder, "fivem/server-data/server.cfg")) != config && await State() == 20);
         await server.Call("Kill", session: s);
-        await Until(async () => await State() == 0);
+        await Server.Until(async () => await State() == 0);
         await server.Call("Start", session: s);
-        await Until(async () => await State() == 20);
+        await Server.Until(async () => await State() == 20);
         await server.Call("Stop", session: s);
-        await Until(async () => await State() == 0);
+        await Server.Until(async () => await State() == 0);
     }
 
     [Fact]

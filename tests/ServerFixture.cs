@@ -56,6 +56,14 @@ public sealed class Server : IAsyncDisposable
 
     public Task<HttpResponseMessage> Get(string path) => http.GetAsync(path);
 
+    /// <summary>Waits up to ten seconds for the condition.</summary>
+    public static async Task Until(Func<Task<bool>> condition)
+    {
+        bool met = false;
+        for (int i = 0; i < 100 && !(met = await condition()); i++) await Task.Delay(100);
+        Assert.True(met);
+    }
+
     public async ValueTask DisposeAsync()
     {
         if (Run is { IsCompleted: false })

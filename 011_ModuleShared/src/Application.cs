@@ -91,6 +91,13 @@ namespace ModuleShared
         /// <summary>Windows-only console helpers; other systems start the process plainly.</summary>
         public bool Win32RequiresConsoleAssistant { get; set; }
         public bool Win32CAUnityCompatibility { get; set; }
+
+        /// <summary>The process is always watched, so Exited is raised even where EnableRaisingEvents was left false.</summary>
+        public new bool Start()
+        {
+            EnableRaisingEvents = true;
+            return base.Start();
+        }
     }
 
     /// <summary>Marks a method that handles console lines matching the pattern; lower priority runs first.</summary>
@@ -124,7 +131,7 @@ namespace ModuleShared
             get => state;
             set
             {
-                if (value == ApplicationState.Starting && state != ApplicationState.Starting)
+                if (state == ApplicationState.Stopped && value != ApplicationState.Stopped)
                     StartTime = DateTime.UtcNow;
                 state = value;
             }
