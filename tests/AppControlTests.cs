@@ -46,7 +46,9 @@ public class AppControlTests
 
         Assert.True((bool)(await server.Call("Start", session: session))["Status"]);
         await WaitForState(server, session, 20);
+        await server.Call("GetUpdates", session: session);
         await server.Call("Kill", session: session);
+        await Server.Until(async () => (await server.Call("GetUpdates", session: session))["ConsoleEntries"].Any(e => ((string)e["Contents"]).StartsWith("Server started")));
         await WaitForState(server, session, 20);
         await server.Call("Stop", session: session);
         await WaitForState(server, session, 0);

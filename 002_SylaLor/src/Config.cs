@@ -49,6 +49,11 @@ namespace SylaLor.AMPSettings
         [WebSetting("Instance ID", "Set by the instance manager when the instance is created.", ReadOnly = true)]
         public Guid InstanceID = Guid.NewGuid();
         public string FriendlyName = "AMP";
+        /// <summary>Set by the instance manager when it creates the instance, as are the licence key and advertised address.</summary>
+        public string InstanceName = "";
+        public string LicenceKey = "";
+        public string AdvertisedAddress = "";
+        public bool AdvertisedAddressIncludesPort = false;
         /// <summary>The application module to load, by the name of its assembly.</summary>
         public string AppModule = "CubeWorldModule";
         /// <summary>The plugins to load besides the module's dependencies, by assembly name.</summary>

@@ -67,14 +67,20 @@ public class Detection : IDetection
 
 public class PlatformInfo : IPlatformInfo
 {
-    public PlatformType SystemType => OperatingSystem.IsWindows() ? PlatformType.Windows : OperatingSystem.IsMacOS() ? PlatformType.MacOS : PlatformType.Linux;
-    public string OSName => RuntimeInformation.OSDescription;
-    public string CPUModel => File.Exists("/proc/cpuinfo") ? File.ReadLines("/proc/cpuinfo").FirstOrDefault(l => l.StartsWith("model name"))?.Split(':', 2)[1].Trim() : RuntimeInformation.ProcessArchitecture.ToString();
-    public int CPUCores => Environment.ProcessorCount;
-    public long InstalledRAMMB => GC.GetGCMemoryInfo().TotalAvailableMemoryBytes / 1048576;
+    public ProcessorInfo CPUInfo { get; } = new()
+    {
+        Description = File.Exists("/proc/cpuinfo") ? File.ReadLines("/proc/cpuinfo").FirstOrDefault(l => l.StartsWith("model name"))?.Split(':', 2)[1].Trim() : RuntimeInformation.ProcessArchitecture.ToString(),
+        Cores = Environment.ProcessorCount
+    };
+    public int InstalledRAMMB => (int)(GC.GetGCMemoryInfo().TotalAvailableMemoryBytes / 1048576);
+    public SupportedOS OS => OperatingSystem.IsWindows() ? SupportedOS.Windows : SupportedOS.Linux;
+    public string PlatformName => RuntimeInformation.OSDescription;
+    public ModuleShared.Architecture SystemType => OperatingSystem.IsWindows() ? ModuleShared.Architecture.Windows_x86_64
+        : RuntimeInformation.OSArchitecture == System.Runtime.InteropServices.Architecture.Arm64 ? ModuleShared.Architecture.Linux_AArch64 : ModuleShared.Architecture.Linux_x86_64;
+    public VirtualizationType Virtualization => File.Exists("/.dockerenv") ? VirtualizationType.Container : VirtualizationType.Unknown;
+    public bool DockerNetworkIsHostMode => false;
 }
 
-/// <summary>Keeps what plugins offer each other, by type.</summary>
 public class FeatureManager : IFeatureManager
 {
     private readonly List<object> features = [];
@@ -87,6 +93,8 @@ public class InstanceInfo(Config config, LicenceManager licence) : IAMPInstanceI
 {
     public Guid InstanceId => config.Global.AMP.InstanceID;
     public string InstanceName => config.Global.AMP.FriendlyName;
+    public Version AMPVersion => Shared.ApplicationVersion;
+    public string AMPBuild => Build.BuildNumber;
     public IEnumerable<LicenceFeatures> LicencedFeatures => licence.Features;
     public bool HasFeature(LicenceFeatures feature) => licence.Features.Contains(feature);
 }

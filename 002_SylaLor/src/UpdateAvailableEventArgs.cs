@@ -1,6 +1,6 @@
 using System;
 
-namespace SylaLor;
+namespace ModuleShared.PluginFeatures;
 
 /// <summary>
 /// Immutable snapshot; the constructor checks no argument, so nulls pass through unchanged.

@@ -12,7 +12,7 @@ public class Updater(IPlatformInfo platform, IRunningTasksManager taskManager, I
     public RunningTask Update(string baseDir)
     {
         string stream = settings.ServerSettings.UpdateReleaseStream.ToString().ToLower();
-        string url = $"{settings.ServerSettings.ReleaseServerURL.TrimEnd('/')}/{stream}/{platform.SystemType.ToString().ToLower()}.zip";
+        string url = $"{settings.ServerSettings.ReleaseServerURL.TrimEnd('/')}/{stream}/{platform.OS.ToString().ToLower()}.zip";
         RunningTask task = taskManager.CreateTask("Updating FiveM", $"Downloading the {stream} server build", false, true);
         _ = Task.Run(async () =>
         {

@@ -6,6 +6,7 @@ namespace InstanceManagerPlugin
 	public enum AMPReleaseStreams
 	{
 		NotSpecified = 0,
+		None = NotSpecified,
 		LTS = 5,
 		Mainline = 10,
 		FastTrack = 100,

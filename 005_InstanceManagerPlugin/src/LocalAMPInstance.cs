@@ -59,7 +59,7 @@ namespace InstanceManagerPlugin
         /// Path is returned as is.
         /// </summary>
         [JsonIgnore]
-        public string ResolvedPath => ReferenceInstanceManager?.Platform.OS == System.Runtime.InteropServices.OSPlatform.Linux ? Utilities.ResolveSymbolicLinks(Path) : Path;
+        public string ResolvedPath => ReferenceInstanceManager?.Platform.OS == SupportedOS.Linux ? Utilities.ResolveSymbolicLinks(Path) : Path;
 
         [JsonIgnore]
         public override IEnumerable<EndpointInfo> ApplicationEndpoints

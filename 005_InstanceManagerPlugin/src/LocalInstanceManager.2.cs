@@ -1,10 +1,8 @@
 using LocalInstance = InstanceManagerPlugin.LocalInstanceManager;
 using ModuleShared;
-using ModuleShared.Plugins;
 
 using Newtonsoft.Json;
 
-using Platform;
 
 using System.IO.Compression;
 using System.Management;
@@ -581,7 +579,7 @@ namespace InstanceManagerPlugin
 		{
 			// Do not poll Docker if we've been told not to
 			// this means we'll just ask whatever status we last found
-			if (!SuppressDockerPsOnEveryInstanceRunningCheck)
+			if (!PreferCachedDockerRunningInfo)
 			{
 				RefreshRunningDockerInstances(SuppressEvents: true);
 			}

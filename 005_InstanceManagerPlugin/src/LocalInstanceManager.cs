@@ -82,7 +82,7 @@ public sealed partial class LocalInstanceManager: IInstanceManager, IDisposable
 		if (_LocalInstances.Exists(i => i.InstanceName.Equals(localInstance.InstanceName, StringComparison.InvariantCultureIgnoreCase)))
 			return ActionResult.FailureReason("Another AMP instance already exists with this name.");
 
-		if (!InstanceNameValidator().IsMatch(localInstance.InstanceName))
+		if (!AMPInstanceBase.InstanceNameRules().IsMatch(localInstance.InstanceName))
 			return ActionResult.FailureReason($"The specified instance name '{localInstance.InstanceName}' is invalid. It must start with a letter, and contain only letters, numbers, dashes and underscores.");
 
 		if (!InstanceBindingValid(localInstance, out AMPInstanceBase conflict))
@@ -355,11 +355,11 @@ public sealed partial class LocalInstanceManager: IInstanceManager, IDisposable
 	}
 
 	public static string GetUrlForRelease(ReleaseVersion release, AMPReleaseStreams stream) =>
-		$"https://downloads.example/AMP/{stream}/{release.LatestBuild}/AMP_{release.Platform}.zip";
+		new Uri(new Uri(VersionManifest.ManifestURL), $"/AMP/{stream}/{release.LatestBuild}/AMP_{release.Platform}.zip").ToString();
 	public string GetLocalPathForRelease(ReleaseVersion release, AMPReleaseStreams stream) =>
 		Path.Combine(VersionsStorePath, stream.ToString(), release.LatestBuild.ToString(), $"AMP_{release.Platform}.zip");
 
-	public async Task<ActionResult> PrefetchFromUpdateInfo(PluginFeatures.UpdateAvailableEventArgs updateInfo, AMPReleaseStreams stream)
+	public async Task<ActionResult> PrefetchFromUpdateInfo(ModuleShared.PluginFeatures.UpdateAvailableEventArgs updateInfo, AMPReleaseStreams stream)
 	{
 		VersionManifest manifest = await GetManifest(true);
 

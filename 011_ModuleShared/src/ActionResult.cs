@@ -24,6 +24,7 @@ namespace ModuleShared
         public static ActionResult Success => new() { Status = true };
         public static ActionResult Failure => new() { Status = false };
         public static ActionResult FailureReason(string reason) => new() { Status = false, Reason = reason };
+        public static ActionResult FailureReason(string reason, string supportURL, string supportTitle) => new() { Status = false, Reason = reason, SupportURL = supportURL, SupportTitle = supportTitle };
         public static ActionResult FailureReason(RawString reason) => FailureReason(reason.Value);
         public static ActionResult AccessDeniedReason(string reason) => new() { Status = false, Reason = reason, AccessDenied = true };
         public static ActionResult FromBool(bool status) => new() { Status = status };
@@ -125,6 +126,12 @@ namespace ModuleShared
 
         public void Complete(string message = null) { StateMessage = message ?? StateMessage; Progress = 100; State = TaskState.Complete; }
         public void Fail(string reason) { Reason = StateMessage = reason; State = TaskState.Failed; }
+        /// <summary>Ends the task in the given state: completed, or failed with the message as its reason.</summary>
+        public void End(TaskState state, string message = null)
+        {
+            if (state == TaskState.Completed) Complete(message);
+            else { Status = false; Reason = StateMessage = message; State = state; }
+        }
 
         public ActionResult Cancel()
         {

@@ -98,6 +98,21 @@ namespace ModuleShared
             EnableRaisingEvents = true;
             return base.Start();
         }
+
+        /// <summary>Starts a program, waiting for it to be ready for input where asked (Windows only).</summary>
+        public static Process Start(ProcessStartInfo info, bool waitForInputIdle)
+        {
+            Process process = Process.Start(info);
+            if (waitForInputIdle && OperatingSystem.IsWindows()) process?.WaitForInputIdle();
+            return process;
+        }
+
+        /// <summary>Waits at most the given time for the process to end.</summary>
+        public static async Task WaitForExitAsync(Process process, int milliseconds)
+        {
+            using var timeout = new System.Threading.CancellationTokenSource(milliseconds);
+            try { await process.WaitForExitAsync(timeout.Token); } catch (OperationCanceledException) { } catch (InvalidOperationException) { }
+        }
     }
 
     /// <summary>Marks a method that handles console lines matching the pattern; lower priority runs first.</summary>

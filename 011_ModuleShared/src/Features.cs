@@ -23,19 +23,33 @@ namespace ModuleShared
     {
         Guid InstanceId { get; }
         string InstanceName { get; }
+        Version AMPVersion { get; }
+        string AMPBuild { get; }
         IEnumerable<LicenceFeatures> LicencedFeatures { get; }
         bool HasFeature(LicenceFeatures feature);
     }
 
-    public enum PlatformType { Windows, Linux, MacOS }
+    /// <summary>The operating system and processor family together; its name keys the release manifests and archives.</summary>
+    public enum Architecture { Unknown, Windows_x86_64, Linux_x86_64, Linux_AArch64 }
+    public enum VirtualizationType { Unknown, None, VirtualMachine, Container }
+    public enum ContainerSupport { NotSupported, Supported, Required }
+
+    public class ProcessorInfo
+    {
+        public string Description { get; set; } = "";
+        public int Cores { get; set; }
+        public static ProcessorInfo Empty => new();
+    }
 
     public interface IPlatformInfo
     {
-        PlatformType SystemType { get; }
-        string OSName { get; }
-        string CPUModel { get; }
-        int CPUCores { get; }
-        long InstalledRAMMB { get; }
+        ProcessorInfo CPUInfo { get; }
+        int InstalledRAMMB { get; }
+        SupportedOS OS { get; }
+        string PlatformName { get; }
+        Architecture SystemType { get; }
+        VirtualizationType Virtualization { get; }
+        bool DockerNetworkIsHostMode { get; }
     }
 
     public interface IRunningTasksManager

@@ -15,6 +15,12 @@ namespace ModuleShared
         public int Range { get; set; } = 1;
         public PortProtocol Protocol { get; set; } = PortProtocol.Both;
         public int MinListening { get; set; }
+        /// <summary>The name this port is known by within its list of ports, and its distance from the port it follows.</summary>
+        public string Ref { get; set; }
+        public int Offset { get; set; }
+
+        /// <summary>The setting node of a port within a list node: "List.Ref", or the list node itself when it has no Ref.</summary>
+        public static string RefNode(string listNode, string reference) => string.IsNullOrEmpty(reference) ? listNode : $"{listNode}.{reference}";
     }
 
     public class PortSummary

@@ -171,7 +171,12 @@ namespace ModuleShared
     [AttributeUsage(AttributeTargets.Field)]
     public class AlternativeNamesAttribute(params string[] names) : Attribute { public string[] AlternativeNames { get; } = names; }
     [AttributeUsage(AttributeTargets.All)]
-    public class EnumDisplayNameAttribute(string name) : Attribute { public string DisplayName { get; } = name; }
+    public class EnumDisplayNameAttribute(string name, string description = "", string icon = "") : Attribute
+    {
+        public string DisplayName { get; } = name;
+        public string Description { get; } = description;
+        public string Icon { get; } = icon;
+    }
     [AttributeUsage(AttributeTargets.All)]
     public class DisplayFieldTypeAttribute(string type) : Attribute { public string DisplayFieldType { get; } = type; }
     [AttributeUsage(AttributeTargets.Parameter | AttributeTargets.Property | AttributeTargets.Field)]

@@ -79,6 +79,97 @@ namespace ModuleShared
                 .Select(dir => Path.Combine(dir, file)).FirstOrDefault(File.Exists);
 
         public static bool TryGetEnvPath(string file, out string path) => (path = GetEnvPathContaining(file)) != null;
+
+        /// <summary>The target of a path that is, or lies under, a symbolic link; the path itself otherwise.</summary>
+        public static string ResolveSymbolicLinks(string path)
+        {
+            if (string.IsNullOrEmpty(path)) return path;
+            var info = new DirectoryInfo(path);
+            FileSystemInfo target = info.Exists ? info.ResolveLinkTarget(true) : new FileInfo(path).ResolveLinkTarget(true);
+            return target?.FullName ?? info.FullName;
+        }
+
+        private static readonly System.Net.Http.HttpClient downloads = new();
+
+        /// <summary>Downloads a file, reporting progress to the task; false when it fails (the task then fails too).</summary>
+        public static async Task<bool> DownloadFileWithProgressAsync(string url, string path, RunningTask task = null, System.Threading.CancellationToken cancelToken = default, string userAgent = null)
+        {
+            try
+            {
+                using var request = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Get, url);
+                if (userAgent != null) request.Headers.UserAgent.ParseAdd(userAgent);
+                using var response = await downloads.SendAsync(request, System.Net.Http.HttpCompletionOption.ResponseHeadersRead, cancelToken);
+                response.EnsureSuccessStatusCode();
+                long? length = response.Content.Headers.ContentLength;
+                await using Stream source = await response.Content.ReadAsStreamAsync(cancelToken);
+                await using FileStream target = File.Create(path);
+                byte[] buffer = new byte[81920];
+                long done = 0;
+                int read;
+                while ((read = await source.ReadAsync(buffer, cancelToken)) > 0)
+                {
+                    await target.WriteAsync(buffer.AsMemory(0, read), cancelToken);
+                    done += read;
+                    if (length > 0) task?.UpdateProgress(Math.Round(done * 100.0 / length.Value, 1));
+                }
+                task?.Complete();
+                return true;
+            }
+            catch (Exception ex) when (ex is not OperationCanceledException)
+            {
+                task?.Fail($"Download of {url} failed: {ex.Message}");
+                return false;
+            }
+        }
+
+        /// <summary>Unpacks a zip archive into a folder.</summary>
+        public static Task ExtractZipArchiveAsync(string zip, string destination, bool overwrite = false, bool canCancel = false, bool immuneToStuck = false) =>
+            Task.Run(() => System.IO.Compression.ZipFile.ExtractToDirectory(zip, destination, overwrite));
+
+        /// <summary>Unpacks a zip archive over a folder, keeping the files' Unix modes; returns 0 on success, as unzip does.</summary>
+        public static int UnzipArchive_Linux(string zip, string destination)
+        {
+            try
+            {
+                System.IO.Compression.ZipFile.ExtractToDirectory(zip, destination, true);
+                return 0;
+            }
+            catch (Exception ex)
+            {
+                DefaultLogger.Error($"Unable to unpack {zip}: {ex.Message}");
+                return 1;
+            }
+        }
+
+        public enum UnixUtils { Kill, Tmux, ChGrp, ChOwn }
+
+        /// <summary>Runs one of the system's programs and returns its exit code (-1 when it can't be run).</summary>
+        public static async Task<int> RunUtilityAsync(UnixUtils utility, string args, string workingDirectory, IDictionary<string, string> environment = null, bool elevate = false,
+            RunningTask task = null, int timeout = -1, bool hideOutput = false, Action<string> outputHandler = null, bool hideExecutableName = false)
+        {
+            string program = GetEnvPathContaining(utility.ToString().ToLower());
+            if (program == null)
+            {
+                if (!hideExecutableName) DefaultLogger.Debug($"{utility.ToString().ToLower()} is not available.");
+                return -1;
+            }
+            var info = new ProcessStartInfo(program, args) { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
+            if (!string.IsNullOrEmpty(workingDirectory) && Directory.Exists(workingDirectory)) info.WorkingDirectory = workingDirectory;
+            foreach (var variable in environment ?? new Dictionary<string, string>()) info.Environment[variable.Key] = variable.Value;
+            using Process process = Process.Start(info);
+            void Handle(object s, DataReceivedEventArgs e)
+            {
+                if (e.Data == null) return;
+                if (outputHandler != null) outputHandler(e.Data);
+                else if (!hideOutput) DefaultLogger.Debug(e.Data);
+            }
+            process.OutputDataReceived += Handle;
+            process.ErrorDataReceived += Handle;
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+            await AMPProcess.WaitForExitAsync(process, timeout < 0 ? int.MaxValue : timeout);
+            return process.HasExited ? process.ExitCode : -1;
+        }
     }
 
     /// <summary>Runs an action at most once in each period.</summary>
@@ -161,6 +252,11 @@ namespace ModuleShared
 
     public static class ExtensionMethods
     {
+        /// <summary>True when two bind addresses would take the same ports: equal, or either one binds every address.</summary>
+        public static bool CollidesWith(this IPAddress address, IPAddress other) =>
+            address == null || other == null || address.Equals(other) || address.Equals(IPAddress.Any) || other.Equals(IPAddress.Any)
+            || address.Equals(IPAddress.IPv6Any) || other.Equals(IPAddress.IPv6Any);
+
         public static void InvokeSafe<T>(this EventHandler<T> handler, object sender, T args)
         {
             if (handler == null) return;

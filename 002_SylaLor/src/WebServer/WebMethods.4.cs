@@ -318,8 +318,8 @@ namespace SylaLor.WebServer
         [JSONMethod("Gets information about the machine and the program, for support.")]
         public Dictionary<string, string> GetDiagnosticsInfo() => new()
         {
-            ["OS"] = platformInfo.SystemType.ToString(), ["OSName"] = platformInfo.OSName, ["CPU"] = platformInfo.CPUModel,
-            ["CPUCores"] = platformInfo.CPUCores.ToString(), ["InstalledRAM"] = $"{platformInfo.InstalledRAMMB} MB",
+            ["OS"] = platformInfo.SystemType.ToString(), ["OSName"] = platformInfo.PlatformName, ["CPU"] = platformInfo.CPUInfo.Description,
+            ["CPUCores"] = platformInfo.CPUInfo.Cores.ToString(), ["InstalledRAM"] = $"{platformInfo.InstalledRAMMB} MB",
             ["Runtime"] = Environment.Version.ToString(), ["AMPVersion"] = Shared.ApplicationVersion.ToString(), ["AMPBuild"] = Build.BuildNumber,
             ["Module"] = Application?.ModuleName ?? "None", ["SharedSetup"] = systemInfo.IsSharedSetup.ToString()
         };
