@@ -25,7 +25,7 @@ public class CliTests
     }
 
     [Fact]
-    public void CommandsListCreateStartStopUpgradeAndRemoveAnInstance()
+    public async Task CommandsListCreateStartStopUpgradeAndRemoveAnInstance()
     {
         using var releases = new StandIn("release-server.py", InstanceTests.Release.Value);
         string data = Directory.CreateTempSubdirectory("ampdata").FullName;
@@ -48,12 +48,12 @@ public class CliTests
         Assert.Equal(2, Cli("a\nb\n", "create", "CubeWorldModule", "Cli1", "127.0.0.1", port.ToString(), Guid.NewGuid().ToString(), "admin").Item1);
         Assert.Equal(0, Cli($"{InstanceTests.Password}\n{InstanceTests.Password}\n", "create", "CubeWorldModule", "Cli1", "127.0.0.1", port.ToString(), Guid.NewGuid().ToString(), "admin").Item1);
         Assert.Contains("Cli1 (Cli1) - CubeWorldModule - Running", Cli("", "list").Item2);
-        Assert.NotNull(InstanceTests.LoginTo(port).Result);
+        Assert.NotNull(await InstanceTests.LoginTo(port));
         Assert.Equal(0, Cli("", "stop", "Cli1").Item1);
         Assert.Contains("Stopped", Cli("", "status").Item2);
         Assert.Equal(0, Cli("", "upgrade", "Cli1").Item1);
         Assert.Equal(0, Cli("", "start", "Cli1").Item1);
-        Assert.NotNull(InstanceTests.LoginTo(port).Result);
+        Assert.NotNull(await InstanceTests.LoginTo(port));
         Assert.Equal(0, Cli("Cli1\nCli1\n", "remove").Item1);
         Assert.Contains("There are no instances.", Cli("", "list").Item2);
         Assert.Equal(1, Cli("", "start", "Cli1").Item1);
