@@ -2,10 +2,11 @@
 """Stand-in for the FiveM server (FXServer, outside this project), installed by the module's Updater
 as server-bin/alpine/opt/cfx-server/ld-musl-x86_64.so.1. It reads the +exec'd server.cfg for
 udpLogAddress, rcon_password and endpoint_add_udp, sends its log lines to the UDP log address, and
-answers Quake-style RCON on the endpoint. Besides "shutdown" (says "[Console] Goodbye!" and exits),
-it takes three commands that stand for players: "standin_join <name> <ip>", "standin_chat <name>
-<message>" and "standin_leave <name>"; any other command is echoed to the log as console output.
-It writes the arguments it was started with to fxserver-args.txt in its working folder."""
+answers Quake-style RCON on the endpoint. "shutdown" says "[Console] Goodbye!" and exits ten seconds
+later unless ended before. Three commands stand for players: "standin_join <name> <ip>",
+"standin_chat <name> <message>" and "standin_leave <name>"; any other command is echoed to the log
+as console output. It writes the arguments it was started with to fxserver-args.txt in its working
+folder."""
 import hashlib, shlex, socket, sys, time
 
 args = sys.argv[1:]
@@ -49,8 +50,9 @@ while True:
     name, _, rest = command.partition(' ')
     rcon.sendto(b'\xff\xff\xff\xffprint\n' + command.encode(), sender)
     if name == 'shutdown':
+        # The module ends the process when it reads the goodbye; left alone, it ends by itself later.
         log('[Console] Goodbye!')
-        time.sleep(0.5)
+        time.sleep(10)
         sys.exit(0)
     elif name == 'standin_join':
         player, ip = rest.rsplit(' ', 1)
