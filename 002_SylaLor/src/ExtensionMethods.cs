@@ -140,7 +140,7 @@ namespace SylaLor
         /// readers must treat a missing property as null. Formatting.None writes everything on one
         /// line.
         /// </summary>
-        private readonly static JsonSerializerSettings settings = new JsonSerializerSettings() { DateFormatHandling = DateFormatHandling.MicrosoftDateFormat, NullValueHandling = NullValueHandling.Ignore, DateTimeZoneHandling = DateTimeZoneHandling.Utc, Formatting = Newtonsoft.Json.Formatting.None };
+        private readonly static JsonSerializerSettings settings = new JsonSerializerSettings() { DateFormatHandling = DateFormatHandling.MicrosoftDateFormat, NullValueHandling = NullValueHandling.Ignore, DateTimeZoneHandling = DateTimeZoneHandling.Utc, Formatting = Newtonsoft.Json.Formatting.None, Converters = { new IPAddressConverter() } };
 
         /// <summary>
         /// Serializes an object to XML

@@ -251,6 +251,14 @@ public class LicenceManager
     }
 }
 
+/// <summary>Writes addresses in the API's answers and pushes as their text ("127.0.0.1"), and reads them back.</summary>
+public class IPAddressConverter : JsonConverter<IPAddress>
+{
+    public override void WriteJson(JsonWriter writer, IPAddress value, JsonSerializer serializer) => writer.WriteValue(value?.ToString());
+    public override IPAddress ReadJson(JsonReader reader, Type objectType, IPAddress existingValue, bool hasExistingValue, JsonSerializer serializer) =>
+        reader.Value is string text ? IPAddress.Parse(text) : null;
+}
+
 public class SettingCacheEntry
 {
     public SettingStore Store { get; set; }

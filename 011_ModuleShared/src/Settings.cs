@@ -220,9 +220,7 @@ namespace ModuleShared
         public bool? ReadOnlyProvision { get; set; }
         public double? MinValue { get; set; }
         public double? MaxValue { get; set; }
-        private object currentValue;
-        /// <summary>An address is given as its text, as the settings file and the clients write it.</summary>
-        public object CurrentValue { get => currentValue; set => currentValue = value is System.Net.IPAddress address ? address.ToString() : value; }
+        public object CurrentValue { get; set; }
         public IDictionary<string, string> EnumValues { get; set; }
         public bool EnumValuesAreDeferred { get; set; }
         [Newtonsoft.Json.JsonIgnore] public StringSelectionSourceAttribute SelectionSource { get; set; }

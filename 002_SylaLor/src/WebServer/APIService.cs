@@ -51,7 +51,7 @@ namespace SylaLor.WebServer
 
 		private const string SessionKeyVar = "SESSIONID";
 
-		private readonly JsonSerializer APISer = JsonSerializer.Create();
+		private readonly JsonSerializer APISer = JsonSerializer.Create(new JsonSerializerSettings { Converters = { new IPAddressConverter() } });
 
 
 		public ApiService(IUnityContainer container, Config config, ILogger log, IAMPInstanceInfo info)
