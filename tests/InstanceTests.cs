@@ -40,12 +40,12 @@ public class InstanceTests
     private static async Task<LocalInstanceManager> ManagerFromPlugin()
     {
         var features = new SylaLor.FeatureManager();
-        var plugin = new PluginMain(Utilities.DefaultLogger, new Audit(), new SylaLor.PlatformInfo(), new InstanceManagerCLITasks(), features, null, null);
+        var plugin = new PluginMain(Utilities.DefaultLogger, new Audit(), new SylaLor.PlatformInfo(), new UnkeptTasks(), features, null, null);
         Assert.Null(await plugin.InitAsync());
         return features.RequestFeature<LocalInstanceManager>();
     }
 
-    private sealed class InstanceManagerCLITasks : IRunningTasksManager
+    private sealed class UnkeptTasks : IRunningTasksManager
     {
         public RunningTask CreateTask(string Name, string Description = "", bool Cancellable = false, bool Indeterminate = false, bool PrimaryTask = false, Guid? WithId = null, bool Hidden = false, bool DontPropagate = false) => new(this) { Name = Name };
         public ActionResult DismissAll(Guid userId, bool otherUsers = false) => ActionResult.Success;
@@ -104,7 +104,7 @@ public class InstanceTests
 
         await using (var server = new Server())
         {
-            await server.StartAsync("+Core.AMP.LoadPlugins", "[\"InstanceManagerPlugin\"]");
+            await server.StartAsync("+Core.AMP.LoadPlugins", "[\"InstanceManagerPlugin\"]", "+Core.AMP.VersionManifestURL", VersionManifest.ManifestURL);
             using var socket = new ClientWebSocket();
             await socket.ConnectAsync(new Uri($"ws://127.0.0.1:{server.Port}/stream/{instance.InstanceID}/{session}"), default);
             await socket.SendAsync(Encoding.UTF8.GetBytes("{\"Module\":\"Core\",\"Method\":\"GetModuleInfo\",\"Params\":{},\"MessageId\":3}"), WebSocketMessageType.Text, true, default);
@@ -117,7 +117,8 @@ public class InstanceTests
 
         Assert.True(await manager.StopInstance(instance.InstanceID));
         Assert.False(instance.Running);
-        Assert.True((await manager.UpgradeInstance(instance.InstanceID)).Status);
+        var upgraded = await manager.UpgradeInstance(instance.InstanceID);
+        Assert.True(upgraded.Status, upgraded.Reason);
         Assert.True((await manager.StartInstance(instance.InstanceID)).Status);
         Assert.NotNull(await LoginTo(port));
         Assert.True(await manager.RemoveInstance(instance.InstanceID));

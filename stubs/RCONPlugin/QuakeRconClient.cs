@@ -16,8 +16,6 @@ namespace RCONPlugin
         private UdpClient client;
         private string password;
 
-        public object Context { get; } = context;
-
         public Task Connect(IPAddress address, int port, string password, CancellationToken token)
         {
             client = new UdpClient(address.AddressFamily);
