@@ -14,7 +14,7 @@ public class AccountTests
     [Fact]
     public async Task UsersRolesAndSessionsWorkAndSurviveRestart()
     {
-        string folder;
+        string folder, bobToken, adminToken, remoteToken;
         await using (var server = new Server())
         {
             folder = server.Folder;
@@ -58,12 +58,21 @@ public class AccountTests
             Assert.Equal("Users must be disabled before they can be deleted.", (string)(await server.Call("DeleteUser", new { Username = "temp" }, admin))["Reason"]);
             await server.Call("UpdateUserInfo", new { Username = "temp", Disabled = true, PasswordExpires = false, CannotChangePassword = false, MustChangePassword = false }, admin);
             Assert.True((bool)(await server.Call("DeleteUser", new { Username = "temp" }, admin))["Status"]);
+
+            Assert.True((bool)(await server.Call("ResetUserPassword", new { Username = "bob", NewPassword = Password + "y" }, admin))["Status"]);
+            bobToken = (string)(await LoginRaw(server, "bob", Password + "y", rememberMe: true))["rememberMeToken"];
+            adminToken = (string)(await LoginRaw(server, "admin", Server.AdminPassword, rememberMe: true))["rememberMeToken"];
+            remoteToken = (string)await server.Call("GetRemoteLoginToken", new { Description = "test" }, admin);
         }
 
         await using (var again = new Server(folder))
         {
             await again.StartAsync();
-            Assert.NotNull(await again.Login("bob", Password + "x"));
+            Assert.False((bool)(await LoginRaw(again, "bob", Password + "x"))["success"]);
+            Assert.NotNull(await again.Login("bob", Password + "y"));
+            Assert.True((bool)(await LoginRaw(again, "bob", "", bobToken))["success"]);
+            Assert.True((bool)(await LoginRaw(again, "admin", "", adminToken))["success"]);
+            Assert.True((bool)(await LoginRaw(again, "admin", "", remoteToken))["success"]);
             string admin = await again.Login();
             string role = (string)(await again.Call("GetRoleIds", session: admin)).Cast<JProperty>().Single(p => (string)p.Value == "Auditors").Name;
             Assert.True((bool)(await again.Call("DeleteRole", new { RoleId = role }, admin))["Status"]);
@@ -106,39 +115,50 @@ public class AccountTests
     private static string B64Url(byte[] data) => Convert.ToBase64String(data).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 
     [Fact]
-    public async Task WebauthnCredentialRegistersLogsInAndIsRevoked()
+    public async Task WebauthnCredentialsRegisterLogInAndAreRevokedOneByOne()
     {
         await using var server = new Server();
         await server.StartAsync();
         string admin = await server.Login();
-        using var key = System.Security.Cryptography.ECDsa.Create(System.Security.Cryptography.ECCurve.NamedCurves.nistP256);
-        var point = key.ExportParameters(false).Q;
         byte[] rpIdHash = System.Security.Cryptography.SHA256.HashData("127.0.0.1"u8.ToArray());
-        byte[] credentialId = Guid.NewGuid().ToByteArray();
-        var cose = PeterO.Cbor.CBORObject.NewMap().Add(1, 2).Add(3, -7).Add(-1, 1).Add(-2, point.X).Add(-3, point.Y);
-        byte[] authData = [.. rpIdHash, 0x41, 0, 0, 0, 0, .. new byte[16], 0, (byte)credentialId.Length, .. credentialId, .. cose.EncodeToBytes()];
         byte[] ClientData(string type, string challenge) =>
             System.Text.Encoding.UTF8.GetBytes($"{{\"type\":\"{type}\",\"challenge\":\"{B64Url(System.Text.Encoding.UTF8.GetBytes(challenge))}\",\"origin\":\"http://127.0.0.1\"}}");
+        async Task<JToken> Register(System.Security.Cryptography.ECDsa key, byte[] credentialId, bool rightChallenge = true)
+        {
+            var point = key.ExportParameters(false).Q;
+            var cose = PeterO.Cbor.CBORObject.NewMap().Add(1, 2).Add(3, -7).Add(-1, 1).Add(-2, point.X).Add(-3, point.Y);
+            byte[] authData = [.. rpIdHash, 0x41, 0, 0, 0, 0, .. new byte[16], 0, (byte)credentialId.Length, .. credentialId, .. cose.EncodeToBytes()];
+            string challenge = (string)(await server.Call("GetWebauthnChallenge", session: admin))["Result"];
+            var attestation = PeterO.Cbor.CBORObject.NewMap().Add("fmt", "none").Add("attStmt", PeterO.Cbor.CBORObject.NewMap()).Add("authData", authData);
+            return await server.Call("WebauthnRegister", new { attestationObject = B64Url(attestation.EncodeToBytes()),
+                clientDataJSON = Convert.ToBase64String(ClientData("webauthn.create", rightChallenge ? challenge : "nope")), description = "Key" }, admin);
+        }
+        async Task<bool> LogIn(System.Security.Cryptography.ECDsa key)
+        {
+            var login = await server.Call("GetWebauthnCredentialIDs", new { username = "admin" });
+            byte[] assertionData = [.. rpIdHash, 0x01, 0, 0, 0, 1];
+            byte[] clientData = ClientData("webauthn.get", (string)login["Challenge"]);
+            byte[] signature = key.SignData([.. assertionData, .. System.Security.Cryptography.SHA256.HashData(clientData)],
+                System.Security.Cryptography.HashAlgorithmName.SHA256, System.Security.Cryptography.DSASignatureFormat.Rfc3279DerSequence);
+            string token = B64Url(System.Text.Encoding.UTF8.GetBytes(new JObject { ["signature"] = B64Url(signature), ["authenticatorData"] = B64Url(assertionData), ["clientDataJSON"] = B64Url(clientData) }.ToString()));
+            return (bool)(await LoginRaw(server, "admin", "", token))["success"];
+        }
 
-        string challenge = (string)(await server.Call("GetWebauthnChallenge", session: admin))["Result"];
-        var attestation = PeterO.Cbor.CBORObject.NewMap().Add("fmt", "none").Add("attStmt", PeterO.Cbor.CBORObject.NewMap()).Add("authData", authData);
-        var wrong = new { attestationObject = B64Url(attestation.EncodeToBytes()), clientDataJSON = Convert.ToBase64String(ClientData("webauthn.create", "nope")), description = "Key" };
-        Assert.Equal("Challenge does not match", (string)(await server.Call("WebauthnRegister", wrong, admin))["Reason"]);
-        challenge = (string)(await server.Call("GetWebauthnChallenge", session: admin))["Result"];
-        Assert.True((bool)(await server.Call("WebauthnRegister", wrong with { clientDataJSON = Convert.ToBase64String(ClientData("webauthn.create", challenge)) }, admin))["Status"]);
-        int credential = (int)(await server.Call("GetWebauthnCredentialSummaries", session: admin)).Single()["ID"];
+        using var first = System.Security.Cryptography.ECDsa.Create(System.Security.Cryptography.ECCurve.NamedCurves.nistP256);
+        using var second = System.Security.Cryptography.ECDsa.Create(System.Security.Cryptography.ECCurve.NamedCurves.nistP256);
+        byte[] firstId = Guid.NewGuid().ToByteArray();
+        Assert.Equal("Challenge does not match", (string)(await Register(first, firstId, false))["Reason"]);
+        Assert.True((bool)(await Register(first, firstId))["Status"]);
+        Assert.True((bool)(await Register(second, Guid.NewGuid().ToByteArray()))["Status"]);
+        int[] ids = (await server.Call("GetWebauthnCredentialSummaries", session: admin)).Select(c => (int)c["ID"]).ToArray();
+        Assert.Equal(2, ids.Distinct().Count());
+        Assert.Contains(Convert.ToBase64String(firstId), (await server.Call("GetWebauthnCredentialIDs", new { username = "admin" }))["Ids"].Select(i => (string)i));
+        Assert.True(await LogIn(first));
 
-        var login = await server.Call("GetWebauthnCredentialIDs", new { username = "admin" });
-        Assert.Equal(Convert.ToBase64String(credentialId), (string)login["Ids"].Single());
-        byte[] assertionData = [.. rpIdHash, 0x01, 0, 0, 0, 1];
-        byte[] clientData = ClientData("webauthn.get", (string)login["Challenge"]);
-        byte[] signature = key.SignData([.. assertionData, .. System.Security.Cryptography.SHA256.HashData(clientData)],
-            System.Security.Cryptography.HashAlgorithmName.SHA256, System.Security.Cryptography.DSASignatureFormat.Rfc3279DerSequence);
-        string token = B64Url(System.Text.Encoding.UTF8.GetBytes(new JObject { ["signature"] = B64Url(signature), ["authenticatorData"] = B64Url(assertionData), ["clientDataJSON"] = B64Url(clientData) }.ToString()));
-        Assert.True((bool)(await LoginRaw(server, "admin", "", token))["success"]);
-
-        Assert.True((bool)(await server.Call("RevokeWebauthnCredential", new { ID = credential }, admin))["Status"]);
-        Assert.Empty(await server.Call("GetWebauthnCredentialSummaries", session: admin));
+        Assert.True((bool)(await server.Call("RevokeWebauthnCredential", new { ID = ids[0] }, admin))["Status"]);
+        Assert.False(await LogIn(first));
+        Assert.True(await LogIn(second));
+        Assert.Equal(ids[1], (int)(await server.Call("GetWebauthnCredentialSummaries", session: admin)).Single()["ID"]);
     }
 
     [Fact]

@@ -1,4 +1,6 @@
 using System.Net.Http.Headers;
+using System.Net.WebSockets;
+using System.Text;
 using Newtonsoft.Json.Linq;
 
 namespace Tests;
@@ -58,6 +60,44 @@ public class AppControlTests
         Assert.NotNull(api["CubeWorldModule"] ?? api["CubeWorld"]);
     }
 
+    /// <summary>True once a pushed console entry with these contents arrives within the time given.</summary>
+    private static async Task<bool> ReceivesConsoleLine(ClientWebSocket socket, string contents, int milliseconds)
+    {
+        var buffer = new byte[65536];
+        using var timeout = new CancellationTokenSource(milliseconds);
+        try
+        {
+            while (true)
+            {
+                JObject message = JObject.Parse(Encoding.UTF8.GetString(buffer, 0, (await socket.ReceiveAsync(buffer, timeout.Token)).Count));
+                if ((string)message["Type"] == "ConsoleEntry" && (string)message["Data"]["Contents"] == contents) return true;
+            }
+        }
+        catch (OperationCanceledException) { return false; }
+    }
+
+    [Fact]
+    public async Task ConsoleIsPushedToSessionsThatMayReadItAndUpdatesCarryThePorts()
+    {
+        await using var server = new Server();
+        await server.StartAsync("+Core.Monitoring.CustomMonitoredPorts", $"[{{\"Name\":\"Panel\",\"Port\":{server.Port}}}]");
+        string session = await server.Login();
+        string dave = await SettingsAndScheduleTests.UserWithRole(server, session, "dave");
+        Assert.Equal(server.Port, (int)(await server.Call("GetUpdates", session: session))["Ports"].Single()["Port"]);
+        Assert.True((bool)(await server.Call("Start", session: session))["Status"]);
+        await WaitForState(server, session, 20);
+
+        using var reader = new ClientWebSocket();
+        await reader.ConnectAsync(new Uri($"ws://127.0.0.1:{server.Port}/stream/{session}"), default);
+        using var other = new ClientWebSocket();
+        await other.ConnectAsync(new Uri($"ws://127.0.0.1:{server.Port}/stream/{dave}"), default);
+        await server.Call("SendConsoleMessage", new { message = "Hello over the websocket" }, session);
+        Assert.True(await ReceivesConsoleLine(reader, "Hello over the websocket", 10000));
+        Assert.False(await ReceivesConsoleLine(other, "Hello over the websocket", 1000));
+        await server.Call("Stop", session: session);
+        await WaitForState(server, session, 0);
+    }
+
     [Fact]
     public async Task UploadedFileIsFetchedBackFromTheAppFolder()
     {
@@ -72,6 +112,12 @@ public class AppControlTests
         Assert.Equal("hello", await (await server.Get($"/fetch/{session}/saves/notes.txt")).Content.ReadAsStringAsync());
         Assert.Equal(404, (int)(await server.Get($"/fetch/{session}/saves/missing.txt")).StatusCode);
         Assert.Equal(404, (int)(await server.Get($"/fetch/{Guid.NewGuid()}/saves/notes.txt")).StatusCode);
+
+        Assert.Equal(404, (int)(await server.Get($"/fetch/{session}/..%2fsecret.key")).StatusCode);
+        Assert.Equal(404, (int)(await server.Get($"/fetch/{session}/saves%2F..%2F..%2FAMPConfig.conf")).StatusCode);
+        var escape = new MultipartFormDataContent { { new ByteArrayContent("evil"u8.ToArray()), "file", "evil.txt" } };
+        Assert.Equal(500, (int)(await new HttpClient().PostAsync($"http://127.0.0.1:{server.Port}/post/{session}/..%2fevil.txt", escape)).StatusCode);
+        Assert.False(File.Exists(Path.Combine(server.Folder, "evil.txt")));
     }
 
     [Fact]

@@ -23,7 +23,7 @@ public class AuditAndUpdateTests
     {
         string releases = Directory.CreateTempSubdirectory().FullName;
         Directory.CreateDirectory(Path.Combine(releases, "manifest"));
-        File.WriteAllText(Path.Combine(releases, "manifest/Linux_x86_64.json"),
+        File.WriteAllText(Path.Combine(releases, $"manifest/{new SylaLor.PlatformInfo().SystemType}.json"),
             "{\"Streams\":{\"Stable\":{\"MinimumVersion\":\"0.1\",\"Versions\":[{\"Version\":\"999.0.0.0\",\"LatestBuild\":\"20261201.1\",\"Platform\":\"Linux\"}]}}}");
         using var releaseServer = new StandIn("release-server.py", releases);
         await using var server = new Server();

@@ -92,19 +92,21 @@ public class InstanceTests
         using var releases = Serve(data);
         LocalInstanceManager manager = await ManagerFromPlugin();
         int port = FreePort();
-
-        Assert.StartsWith("The specified instance name '1st' is invalid.", (await manager.CreateInstance(Spec("1st", port))).Reason);
-        Assert.Equal("No licence was specified.", (await manager.CreateInstance(Spec("Cube", port, ""))).Reason);
-        Assert.True((await manager.CreateInstance(Spec("Cube", port))).Status);
-        Assert.StartsWith("The IP address and port combination is already in use", (await manager.CreateInstance(Spec("Other", port))).Reason);
-        AMPInstanceBase instance = Assert.Single(manager.Instances);
-        Assert.True(instance.Running);
-        string session = await LoginTo(port);
-        Assert.NotNull(session);
+        AMPInstanceBase instance;
 
         await using (var server = new Server())
         {
             await server.StartAsync("+Core.AMP.LoadPlugins", "[\"InstanceManagerPlugin\"]", "+Core.AMP.VersionManifestURL", VersionManifest.ManifestURL);
+            Assert.StartsWith("The specified instance name '1st' is invalid.", (await manager.CreateInstance(Spec("1st", port))).Reason);
+            Assert.Equal("No licence was specified.", (await manager.CreateInstance(Spec("Cube", port, ""))).Reason);
+            Assert.True((await manager.CreateInstance(Spec("Cube", port))).Status);
+            Assert.StartsWith("The IP address and port combination is already in use", (await manager.CreateInstance(Spec("Other", port))).Reason);
+            instance = Assert.Single(manager.Instances);
+            Assert.True(instance.Running);
+            Assert.Contains("AMP.VersionManifestURL=" + VersionManifest.ManifestURL, File.ReadAllText(Path.Combine(instance.Path, "AMPConfig.conf")));
+            string session = await LoginTo(port);
+            Assert.NotNull(session);
+
             using var socket = new ClientWebSocket();
             await socket.ConnectAsync(new Uri($"ws://127.0.0.1:{server.Port}/stream/{instance.InstanceID}/{session}"), default);
             await socket.SendAsync(Encoding.UTF8.GetBytes("{\"Module\":\"Core\",\"Method\":\"GetModuleInfo\",\"Params\":{},\"MessageId\":3}"), WebSocketMessageType.Text, true, default);
@@ -115,6 +117,12 @@ public class InstanceTests
             Assert.Equal(instance.InstanceID.ToString(), (string)reply["InstanceId"]);
         }
 
+        Assert.False((await manager.ApplyInstanceConfiguration(instance.InstanceID, new() { ["Core.Bogus.Field"] = "1" })).Status);
+        Assert.True(instance.Running);
+        Assert.False(instance.DeploymentArgs.ContainsKey("Core.Bogus.Field"));
+        Assert.True((await manager.ApplyInstanceConfiguration(instance.InstanceID, new() { ["Core.AMP.FriendlyName"] = "Renamed" })).Status);
+        Assert.Contains("AMP.FriendlyName=Renamed", File.ReadAllText(Path.Combine(instance.Path, "AMPConfig.conf")));
+
         Assert.True(await manager.StopInstance(instance.InstanceID));
         Assert.False(instance.Running);
         var upgraded = await manager.UpgradeInstance(instance.InstanceID);
@@ -124,6 +132,27 @@ public class InstanceTests
         Assert.True(await manager.RemoveInstance(instance.InstanceID));
         Assert.False(Directory.Exists(instance.Path));
         Assert.Empty((await ManagerFromPlugin()).Instances);
+    }
+
+    [Fact]
+    public async Task ATakenPortFailsTheCreateAndModulePortsReachTheModuleSettings()
+    {
+        string data = Directory.CreateTempSubdirectory("ampdata").FullName;
+        using var releases = Serve(data);
+        LocalInstanceManager manager = await ManagerFromPlugin();
+
+        var taken = await manager.CreateInstance(Spec("Taken", releases.Port));
+        Assert.False(taken.Status);
+        Assert.Contains("address already in use", taken.Reason);
+        Assert.Empty(manager.Instances);
+
+        LocalAMPInstance five = Spec("Five", FreePort());
+        five.Module = "FiveMModule";
+        Assert.True((await manager.CreateInstance(five)).Status);
+        int gamePort = FreePort();
+        await manager.UpdateInstancePortMappings(five.InstanceID, new() { ["FiveMModule.ServerSettings.Port"] = gamePort }, mustStop: true);
+        Assert.Contains($"ServerSettings.Port={gamePort}", File.ReadAllText(Path.Combine(five.Path, "FiveMModule.ini")));
+        Assert.True(await manager.RemoveInstance(five.InstanceID));
     }
 
     [Fact]

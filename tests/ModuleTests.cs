@@ -29,6 +29,31 @@ public class ModuleTests
         Assert.Equal("Bob", joined.User.Name);
     }
 
+    [Fact]
+    public async Task CubeWorldConsoleIsReadWhileTheServerPrintsALot()
+    {
+        string stubs = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../stubs/commands"));
+        if (!Environment.GetEnvironmentVariable("PATH")!.StartsWith(stubs))
+            Environment.SetEnvironmentVariable("PATH", stubs + ":" + Environment.GetEnvironmentVariable("PATH"));
+        var module = new ModuleMain(new ConsoleLogger(), new NullSerializer(), SupportedOS.Linux, null);
+        module.Init(out IApplicationWrapper wrapper, out _);
+        var app = (CubeWorldApp)wrapper;
+        app.BaseDirectory = Directory.CreateTempSubdirectory().FullName;
+        File.WriteAllBytes(Path.Combine(app.BaseDirectory, "Server.exe"), new byte[180000]);
+        Assert.True(app.Start().Status);
+
+        var printing = Task.Run(() =>
+        {
+            for (int i = 0; i < 30; i++)
+                app.WriteLine(string.Join("\n", Enumerable.Range(0, 200).Select(n => $"line {i}.{n}")));
+        });
+        var until = DateTime.UtcNow.AddSeconds(30);
+        while (!app.GetConsoleEntriesSince(DateTime.MinValue).Any(l => l.Contents == "line 29.199") && DateTime.UtcNow < until) { }
+        await printing;
+        Assert.Contains(app.GetConsoleEntriesSince(DateTime.MinValue), l => l.Contents == "line 29.199");
+        app.Stop();
+    }
+
     private class Ordered : AppServerBase
     {
         public readonly List<string> Calls = [];

@@ -14,8 +14,16 @@ public class ServerStartTests
         await using (var server = new Server())
         {
             folder = server.Folder;
-            await server.StartAsync();
+            string theme = Path.Combine(AppContext.BaseDirectory, "WebRoot/Themes/AMPThemes/Testing");
+            Directory.CreateDirectory(theme);
+            File.WriteAllText(Path.Combine(theme, "Testing.css"), "body { color: teal; }");
+            File.WriteAllBytes(Path.Combine(theme, "preview.png"), [0x89, 0x50, 0x4E, 0x47]);
+            await server.StartAsync("+Core.AMP.Theme", "Testing");
             Assert.Contains("<html", await (await server.Get("/")).Content.ReadAsStringAsync());
+            Assert.Equal("body { color: teal; }", await (await server.Get("/theme")).Content.ReadAsStringAsync());
+            Assert.Equal("body { color: teal; }", await (await server.Get("/theme/Testing")).Content.ReadAsStringAsync());
+            Assert.Equal(200, (int)(await server.Get("/theme/Testing/preview.png")).StatusCode);
+            Directory.Delete(theme, true);
 
             JToken login = await server.Call("Login", new { username = "admin", password = Server.AdminPassword, token = "", rememberMe = false });
             Assert.True((bool)login["success"]);

@@ -76,7 +76,9 @@ public class SettingsAndScheduleTests
             Assert.Equal(["Event.CubeWorldModule.Start", "Event.CubeWorldModule.Stop"],
                 Tasks(await server.Call("GetScheduleData", session: admin)).OrderBy(t => (int)t["Order"]).Select(t => (string)t["TaskMethodName"]));
             Assert.True((bool)(await server.Call("DeleteTask", new { TriggerID = id, TaskID = stop }, admin))["Status"]);
-            Assert.True((bool)(await server.Call("SetTriggerEnabled", new { Id = id, Enabled = false }, admin))["Status"]);
+            for (int i = 0; i < 2; i++)
+                Assert.True((bool)(await server.Call("SetTriggerEnabled", new { Id = id, Enabled = false }, admin))["Status"]);
+            Assert.Equal(0, (int)(await server.Call("GetScheduleData", session: admin))["PopulatedTriggers"].Single()["EnabledState"]);
             Assert.True((bool)(await server.Call("SetTriggerEnabled", new { Id = id, Enabled = true }, admin))["Status"]);
             Assert.Equal("No such trigger with the specified Event ID exists", (string)(await server.Call("AddEventTrigger", new { triggerId = Guid.NewGuid() }, admin))["Reason"]);
         }

@@ -28,6 +28,9 @@ public class StoreTests
         Assert.Equal($"http://127.0.0.1:{spiget.Port}/v2/resources/icons/101.png", (string)entry["IconUrl"]);
         Assert.Equal("resources/101/download?version=3", (string)entry["DownloadUrl"]);
         Assert.Equal("data:image/jpg;base64,iVBORw0KGgo=", (string)(await server.Call("GetEntry", new { Id = "102" }, session, "StorePlugin"))["IconUrl"]);
+        var premium = await server.Call("GetEntries", new { CategoryId = "22" }, session, "StorePlugin");
+        Assert.Equal(["ShopKeeper"], premium["Records"].Select(r => (string)r["Name"]));
+        Assert.Equal("ShopKeeper", (string)(await server.Call("GetEntry", new { Id = "2201" }, session, "StorePlugin"))["Name"]);
         Assert.Equal(Newtonsoft.Json.Linq.JTokenType.Null, (await server.Call("GetEntry", new { Id = "999" }, session, "StorePlugin")).Type);
     }
 }

@@ -44,7 +44,10 @@ namespace CubeWorldModule {
 		private const int consoleBackscrollLength = 40;
 		private readonly List<ConsoleEntry> consoleLines = new List<ConsoleEntry>();
 
-		public new IEnumerable<ConsoleEntry> GetConsoleEntriesSince(DateTime since) => consoleLines.Where(c => c.Timestamp > since).ToList();
+		public new IEnumerable<ConsoleEntry> GetConsoleEntriesSince(DateTime since) {
+			lock(consoleLines)
+				return consoleLines.Where(c => c.Timestamp > since).ToList();
+		}
 
 		public CubeWorldApp(ModuleMain module) :base(null) {
 			this.module = module;
@@ -113,11 +116,13 @@ namespace CubeWorldModule {
 				Type = "Console",
 				Timestamp = DateTime.UtcNow
 			};
-			consoleLines.Add(line);
 			// Keeps at most the 40 newest lines; the oldest is dropped first once the 41st
 			// arrives.
-			if(consoleLines.Count > consoleBackscrollLength)
-				consoleLines.RemoveAt(0);
+			lock(consoleLines) {
+				consoleLines.Add(line);
+				if(consoleLines.Count > consoleBackscrollLength)
+					consoleLines.RemoveAt(0);
+			}
 			module.log.ConsoleOutput(e.Data);
 			// Lines from both stdout and stderr pass through here and are matched against the
 			// MessageHandler patterns.

@@ -79,6 +79,7 @@ public static class Core
         container.RegisterInstance<IFeatureManager>(features);
         var api = container.Resolve<ApiService>();
         container.RegisterInstance(api);
+        logger.Pusher = api;
         var pusher = new PluginMessagePusher(api);
         container.RegisterInstance(pusher);
         container.RegisterInstance<IPluginMessagePusher>(pusher);
@@ -118,6 +119,7 @@ public static class Core
         scheduler.Start();
 
         webServer.Start();
+        ApplyPluginCommandLine(args, (WebMethods)api.WebMethodObjects["Core"]);
         webServer.PushMethodsFeatureRefresh(features);
         _ = updates.CheckLatestVersion();
 
@@ -133,8 +135,9 @@ public static class Core
     }
 
     /// <summary>
-    /// "+Store.Section.Field value" sets and saves a config value (Store is Core), and
-    /// "-setpass base64" sets the password of the admin named by Core.Login.Username.
+    /// "+Core.Section.Field value" sets and saves a config value, and "-setpass base64" sets the
+    /// password of the admin named by Core.Login.Username. Other stores' values are set once their
+    /// module or plugin is loaded (ApplyPluginCommandLine).
     /// </summary>
     public static void ApplyCommandLine(string[] args, Config config)
     {
@@ -142,7 +145,7 @@ public static class Core
         {
             if (args[i] == "-setpass")
                 config.Global.Login.PasswordHash = CryptoHelpers.Sha256Crypt(Encoding.UTF8.GetString(Convert.FromBase64String(args[++i])));
-            else if (args[i].StartsWith('+') && args[i].Split('.') is [_, string section, string field])
+            else if (args[i].StartsWith('+') && args[i].Split('.') is ["+Core", string section, string field])
             {
                 object store = config.Global.GetType().GetField(section, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase)?.GetValue(config.Global);
                 FieldInfo target = store?.GetType().GetField(field, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase)
@@ -151,6 +154,17 @@ public static class Core
             }
         }
         config.Save();
+    }
+
+    /// <summary>"+Store.Section.Field value" for the loaded module's and plugins' stores: set as SetConfig sets them, and saved to their files.</summary>
+    private static void ApplyPluginCommandLine(string[] args, WebMethods methods)
+    {
+        for (int i = 0; i + 1 < args.Length; i++)
+        {
+            if (args[i] == "-setpass") i++;
+            else if (args[i].StartsWith('+') && !args[i].StartsWith("+Core.") && methods.SetConfigFromCommandLine(args[i][1..], args[++i]) is { Status: false } result)
+                throw new ArgumentException($"{result.Reason}: {args[i - 1]}");
+        }
     }
 
     private static void RegisterScheduleItems(Scheduler scheduler, object target)

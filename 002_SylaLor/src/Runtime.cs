@@ -32,8 +32,22 @@ public class Logger(string logFile = null) : ModuleShared.ILogger
     public void Activity(string message) => Write("Activity", message);
     public void Warning(string message) => Write("Warning", message);
     public void Error(string message) => Write("Error", message);
-    public void ConsoleOutput(string message) => Write("Console", message);
-    public void Chat(string user, string message) => Write("Chat", $"{user}: {message}");
+    /// <summary>Pushes console and chat lines to the websocket sessions that may read the console.</summary>
+    public ApiService Pusher { get; set; }
+    private void PushConsole(ConsoleEntry entry) =>
+        Pusher?.Broadcast(new PushedMessage<ConsoleEntry>("Core", "ConsoleEntry", entry), WebMethods.AppManagementPermissions.ReadConsole);
+
+    public void ConsoleOutput(string message)
+    {
+        Write("Console", message);
+        PushConsole(new ConsoleEntry { Source = "Console", Type = "Console", Contents = message });
+    }
+
+    public void Chat(string user, string message)
+    {
+        Write("Chat", $"{user}: {message}");
+        PushConsole(new ConsoleEntry { Source = user, Type = "Chat", Contents = message });
+    }
     public void WriteException(Exception ex) => Write("Error", ex.ToString());
     public void WriteExceptionDebug(Exception ex) => Debug(ex.ToString());
     public void SetContext(string value) => context.Value = value;
@@ -69,7 +83,7 @@ public class PlatformInfo : IPlatformInfo
 {
     public ProcessorInfo CPUInfo { get; } = new()
     {
-        Description = File.Exists("/proc/cpuinfo") ? File.ReadLines("/proc/cpuinfo").FirstOrDefault(l => l.StartsWith("model name"))?.Split(':', 2)[1].Trim() : RuntimeInformation.ProcessArchitecture.ToString(),
+        Description = (File.Exists("/proc/cpuinfo") ? File.ReadLines("/proc/cpuinfo").FirstOrDefault(l => l.StartsWith("model name"))?.Split(':', 2)[1].Trim() : null) ?? RuntimeInformation.ProcessArchitecture.ToString(),
         Cores = Environment.ProcessorCount
     };
     public int InstalledRAMMB => (int)(GC.GetGCMemoryInfo().TotalAvailableMemoryBytes / 1048576);
@@ -158,17 +172,23 @@ public class RunningTasksManager(PluginMessagePusher messages) : IRunningTasksMa
     }
 }
 
-/// <summary>The audit log, kept in the data store.</summary>
 /// <summary>Maps vds://vds/&lt;path&gt; into the app's base folder for /fetch and /post.</summary>
 public class VdsTransferHandler(IApplicationWrapper app) : IWSTransferHandler
 {
-    private string MapPath(Uri path) => Path.Combine(Path.GetFullPath(app.BaseDirectory), Uri.UnescapeDataString(path.AbsolutePath).TrimStart('/'));
+    /// <summary>The full path in the app's folder, or null for one that leads out of it.</summary>
+    private string MapPath(Uri path)
+    {
+        string root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(app.BaseDirectory)) + Path.DirectorySeparatorChar;
+        string target = Path.GetFullPath(Path.Combine(root, Uri.UnescapeDataString(path.AbsolutePath).TrimStart('/')));
+        return target.StartsWith(root) ? target : null;
+    }
 
-    public FileInfo GetFile(Uri path, IWebSession session) => new FileInfo(MapPath(path));
+    public FileInfo GetFile(Uri path, IWebSession session) => MapPath(path) is { } target ? new FileInfo(target) : null;
 
     public async Task<bool> SetFileAsync(Uri path, IWebSession session, Stream data)
     {
         string target = MapPath(path);
+        if (target == null) return false;
         Directory.CreateDirectory(Path.GetDirectoryName(target));
         await using var file = File.Create(target);
         await data.CopyToAsync(file);
@@ -176,6 +196,7 @@ public class VdsTransferHandler(IApplicationWrapper app) : IWSTransferHandler
     }
 }
 
+/// <summary>The audit log, kept in the data store.</summary>
 public class AuditLog : IAuditLog
 {
     public class AuditLogEntry : IAuditLogEntry

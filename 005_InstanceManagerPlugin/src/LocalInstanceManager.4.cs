@@ -23,7 +23,7 @@ public sealed partial class LocalInstanceManager : IInstanceAuthInfoProvider
 	private readonly IAuditLog audit;
 	private readonly IRunningTasksManager tasks;
 	private readonly IAMPInstanceInfo instinfo;
-	private readonly List<LocalAMPInstance> _LocalInstances = [];
+	private readonly List<LocalAMPInstance> _LocalInstances;
 	private readonly HttpClient cl = new();
 	private readonly SemaphoreSlim NoConcurrentVersionChecks = new(1, 1);
 	private readonly List<string> RunningDockerInstances = [];
@@ -40,10 +40,16 @@ public sealed partial class LocalInstanceManager : IInstanceAuthInfoProvider
 		VersionsStorePath = Path.Combine(DataPath, "Versions");
 		containerManagerPath = Utilities.GetEnvPathContaining("docker") ?? Utilities.GetEnvPathContaining("podman");
 		RunningAsRoot = !OperatingSystem.IsWindows() && Environment.UserName == "root";
+		_LocalInstances = ReadInstanceList();
+	}
+
+	/// <summary>The saved instance list (instances.json), its instances managed by this manager.</summary>
+	private List<LocalAMPInstance> ReadInstanceList()
+	{
 		string list = Path.Combine(DataPath, "instances.json");
-		if (File.Exists(list))
-			_LocalInstances = JsonConvert.DeserializeObject<List<LocalAMPInstance>>(File.ReadAllText(list)) ?? [];
-		_LocalInstances.ForEach(i => i.ReferenceInstanceManager = this);
+		var instances = File.Exists(list) ? JsonConvert.DeserializeObject<List<LocalAMPInstance>>(File.ReadAllText(list)) ?? [] : [];
+		instances.ForEach(i => i.ReferenceInstanceManager = this);
+		return instances;
 	}
 
 	/// <summary>Where instances, the instance list and the download cache live: AMP_DATA, else ~/.ampdata.</summary>
@@ -156,7 +162,8 @@ public sealed partial class LocalInstanceManager : IInstanceAuthInfoProvider
 	{
 		["Core.AMP.AppModule"] = instance.Module,
 		["Core.Webserver.IPBinding"] = instance.IP,
-		["Core.Webserver.Port"] = instance.Port.ToString()
+		["Core.Webserver.Port"] = instance.Port.ToString(),
+		["Core.AMP.VersionManifestURL"] = VersionManifest.ManifestURL
 	};
 
 	private void AddCreatedInstance(LocalAMPInstance instance)
@@ -199,7 +206,7 @@ public sealed partial class LocalInstanceManager : IInstanceAuthInfoProvider
 
 	/// <summary>
 	/// Configures an instance through the server's command line: "+Node value" for each argument and
-	/// "-setpass" for the first user's password. The configuring run is stopped once it serves its port.
+	/// "-setpass" for the first user's password. The configuring run is stopped once its web server has started.
 	/// </summary>
 	private async Task<ActionResult> ConfigureAMP(LocalAMPInstance instance, Dictionary<string, string> baseArgs, Dictionary<string, string> deployArgs)
 	{
@@ -208,27 +215,27 @@ public sealed partial class LocalInstanceManager : IInstanceAuthInfoProvider
 		{
 			if (node == "Core.Login.Password")
 				args.AddRange(["-setpass", Convert.ToBase64String(Encoding.UTF8.GetBytes(value))]);
-			else if (node.StartsWith("Core.") && value != null)
+			else if ((node.StartsWith("Core.") || node.StartsWith(instance.Module + ".")) && value != null)
 				args.AddRange(["+" + node, value]);
 		}
 		log.Info($"Configuring instance {instance.InstanceName}...");
+		string consoleLog = Path.Combine(instance.Path, "console.log");
+		long logStart = File.Exists(consoleLog) ? new FileInfo(consoleLog).Length : 0;
+		string RunOutput()
+		{
+			if (!File.Exists(consoleLog)) return "";
+			using var log = new FileStream(consoleLog, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+			log.Seek(logStart, SeekOrigin.Begin);
+			return new StreamReader(log).ReadToEnd();
+		}
 		Process process = Process.Start(InstanceStartInfo(instance, args));
 		instance.KnownProcess = process;
-		string host = BindAddress(instance.IP).Equals(IPAddress.Any) ? "127.0.0.1" : instance.IP;
-		for (int i = 0; i < 600 && !process.HasExited; i++)
-		{
-			try
-			{
-				(await cl.GetAsync($"http://{host}:{instance.Port}/")).Dispose();
-				break;
-			}
-			catch (HttpRequestException)
-			{
-				await Task.Delay(100);
-			}
-		}
+		// The run is ready once its own web server says it has started; another program answering
+		// on the port is not this run.
+		for (int i = 0; i < 600 && !process.HasExited && !RunOutput().Contains("Webserver started on"); i++)
+			await Task.Delay(100);
 		if (process.HasExited && process.ExitCode != 0)
-			return ActionResult.FailureReason($"The instance's configuration run failed with exit code {process.ExitCode}.");
+			return ActionResult.FailureReason($"The instance's configuration run failed with exit code {process.ExitCode}. {RunOutput().Split('\n').FirstOrDefault(l => l.StartsWith("Unhandled exception."))}".Trim());
 		await Utilities.RunUtilityAsync(Utilities.UnixUtils.Kill, $"-SIGINT {process.Id}", instance.Path);
 		return ActionResult.Success;
 	}
@@ -285,7 +292,14 @@ public sealed partial class LocalInstanceManager : IInstanceAuthInfoProvider
 
 	private static string PortUsageKey(PortUsage usage) => usage.ProvisionNodeName ?? $"{usage.PortNumber}/{usage.Protocol}";
 
-	private LocalAMPInstance Find(Guid instanceId) => _LocalInstances.FirstOrDefault(i => i.InstanceID == instanceId);
+	/// <summary>The instance with this id; one made since the list was read (by ampinstmgr, say) is read from the saved list.</summary>
+	private LocalAMPInstance Find(Guid instanceId)
+	{
+		LocalAMPInstance found = _LocalInstances.FirstOrDefault(i => i.InstanceID == instanceId);
+		if (found == null && ReadInstanceList().FirstOrDefault(i => i.InstanceID == instanceId) is { } made)
+			_LocalInstances.Add(found = made);
+		return found;
+	}
 
 	public async Task<ActionResult> StartInstance(Guid instanceId)
 	{
@@ -408,8 +422,18 @@ public sealed partial class LocalInstanceManager : IInstanceAuthInfoProvider
 	{
 		LocalAMPInstance instance = Find(InstanceId);
 		if (instance == null) return ActionResult.FailureReason("No such instance.");
+		var previous = Args.Keys.ToDictionary(node => node, node => instance.DeploymentArgs.GetValueOrDefault(node));
+		bool wasRunning = InstanceIsRunning(instance);
 		foreach (var (node, value) in Args) instance.DeploymentArgs[node] = value;
-		return await ReconfigureInstance(instance, Task, false);
+		ActionResult result = await ReconfigureInstance(instance, Task, false);
+		if (result.Status) return result;
+		// A refused configuration leaves the instance as it was: its previous values, and running if it ran.
+		foreach (var (node, value) in previous)
+			if (value == null) instance.DeploymentArgs.Remove(node);
+			else instance.DeploymentArgs[node] = value;
+		SaveLocalInstances(false);
+		if (wasRunning && !InstanceIsRunning(instance)) await StartInstance(InstanceId);
+		return result;
 	}
 
 	/// <summary>Saves the instance; unless only saving, also runs its configuration again (stopping it meanwhile).</summary>

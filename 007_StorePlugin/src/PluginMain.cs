@@ -9,7 +9,7 @@ public class StoreSettings : SettingStore
     public class SpigetSettings : SettingSectionStore
     {
         [WebSetting("Spiget API address", "The Spiget API that the store reads its plugins from.", requiresRestart: true)]
-        public string APIAddress = "http://127.0.0.1:8084/v2/";
+        public string APIAddress = "https://api.spiget.org/v2/";
     }
 }
 

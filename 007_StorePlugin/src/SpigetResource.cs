@@ -65,7 +65,7 @@ public class SpigetResource
     public bool Premium { get; set; }
     
     [JsonProperty("price")]
-    public int Price { get; set; }
+    public decimal Price { get; set; }
     
     [JsonProperty("currency")]
     public string Currency { get; set; } = string.Empty;

@@ -105,7 +105,10 @@ namespace SQLiteNetExtensions.Extensions
                 {
                     fk.SetValue(child, pk);
                     WriteBlobs(child);
-                    conn.InsertOrReplace(child, childType);
+                    if (mapping.PK.IsAutoInc && Convert.ToInt64(mapping.PK.GetValue(child)) == 0)
+                        conn.Insert(child, childType); // a new row: the database assigns its key
+                    else
+                        conn.InsertOrReplace(child, childType);
                 }
             }
         }

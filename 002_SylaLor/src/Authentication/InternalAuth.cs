@@ -1915,17 +1915,20 @@ public partial class InternalAuth : IAuthenticationProvider, ITokenRequester, ID
 		return targetToken;
     }
     
-    public Task<ActionResult> SetPassword(string Username, string? NewPassword)
+    public async Task<ActionResult> SetPassword(string Username, string? NewPassword)
 	{
 		AuthUser? User = GetUser(Username);
 
 		if (User is null)
-			return Task.FromResult(ActionResult.FailureReason( "No such user"));
+			return ActionResult.FailureReason( "No such user");
 
 		audit.AddAuditLogEntry(AuthAuditEvents.PasswordChange, $"User {User.Name} had their password changed by another user.");
 
 		// Change password always enables 90 day password expiry
-		return Task.FromResult(User.SetPassword(NewPassword, true, 90));
+		ActionResult Result = User.SetPassword(NewPassword, true, 90);
+		if (Result.Status)
+			await SaveAuthDataAsync();
+		return Result;
 	}
 
 	public async Task<ActionResult> ChangePassword(string Username, string OldPassword, string NewPassword, string? TwoFactorPIN)

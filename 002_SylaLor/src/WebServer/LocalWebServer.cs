@@ -235,7 +235,7 @@ namespace SylaLor.WebServer
             // Only letters and '-' are kept, so separators and dots cannot reach the path. For
             // example, "../dark.v2" becomes "darkv".
             theme = new string(theme.Where(c => char.IsLetter(c) || c == '-').ToArray());
-            FileInfo previewImage = new FileInfo(Path.Combine(Environment.CurrentDirectory, "WebRoot", "Themes", "AMPThemes", theme, "preview.png"));
+            FileInfo previewImage = new FileInfo(Path.Combine(WebRootBase, "Themes", "AMPThemes", theme, "preview.png"));
 
             if (!previewImage.Exists)
             {
@@ -263,7 +263,7 @@ namespace SylaLor.WebServer
             theme = string.IsNullOrWhiteSpace(theme) ? config.Global.AMP.Theme : theme;
             theme = new string(theme.Where(c => char.IsLetter(c) || c == '-').ToArray());
             FileInfo themeFile = new FileInfo(Path.GetFullPath(Path.Combine(WebRootBase, "Themes", $"{theme}.css")));
-            FileInfo amptheme = new FileInfo(Path.GetFullPath(Path.Combine(Environment.CurrentDirectory, "WebRoot", "Themes", "AMPThemes", theme, $"{theme}.css")));
+            FileInfo amptheme = new FileInfo(Path.GetFullPath(Path.Combine(WebRootBase, "Themes", "AMPThemes", theme, $"{theme}.css")));
             // The CSS directly under Themes wins over the one in the AMPThemes folder. If neither
             // exists the result is null.
             themeFile = new[] { themeFile, amptheme }.FirstOrDefault(c => c.Exists);

@@ -144,7 +144,7 @@ namespace SylaLor.WebServer
             // carried over unchanged.
             updateTrigger.EnabledState = Enabled
                 ? updateTrigger.EnabledState | ScheduleEnabledState.Enabled
-                : updateTrigger.EnabledState ^ ScheduleEnabledState.Enabled;
+                : updateTrigger.EnabledState & ~ScheduleEnabledState.Enabled;
 
             schedule.EditTrigger(updateTrigger);
             messagePusher.Push(PushMessage_ScheduleModified, (int)PushMessageType.InstanceKeyed);

@@ -108,6 +108,14 @@ namespace SylaLor.WebServer
             }
         }
 
+        /// <summary>Sets and saves a setting given on the command line, as SetConfig does for a session.</summary>
+        public ActionResult SetConfigFromCommandLine(string node, string value)
+        {
+            BuildSettingSpec();
+            lock (_methodSyncLock)
+                return SettingEntryCache.TryGetValue(node, out var entry) ? UpdateSetting(node, value, entry, SettingSpecInfo[node]) : ActionResult.FailureReason($"No such node '{node}'");
+        }
+
         [JSONMethod("Returns the settings of the server and its plugins, by category.")]
         public Dictionary<string, IEnumerable<SettingSpec>> GetSettingsSpec()
         {
@@ -129,6 +137,7 @@ namespace SylaLor.WebServer
                 State = Application?.State ?? ApplicationState.Stopped,
                 Uptime = (Application?.Uptime ?? TimeSpan.Zero).ToString(@"d\.hh\:mm\:ss"),
                 IsSuspended = config.Global.AMP.Suspended,
+                Ports = GetPortSummaries(),
                 Metrics = new()
                 {
                     ["CPU Usage"] = new { RawValue = (int)(Application?.GetCPUUsage() ?? 0), MaxValue = 100, Units = "%" },
