@@ -224,9 +224,9 @@ public sealed partial class LocalInstanceManager : IInstanceAuthInfoProvider
 		string RunOutput()
 		{
 			if (!File.Exists(consoleLog)) return "";
-			using var log = new FileStream(consoleLog, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-			log.Seek(logStart, SeekOrigin.Begin);
-			return new StreamReader(log).ReadToEnd();
+			using var output = new FileStream(consoleLog, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+			output.Seek(logStart, SeekOrigin.Begin);
+			return new StreamReader(output).ReadToEnd();
 		}
 		Process process = Process.Start(InstanceStartInfo(instance, args));
 		instance.KnownProcess = process;
