@@ -44,6 +44,19 @@ public class CoreRuleTests
         Assert.Equal(42, read.Main.Count);
         Assert.Equal("hidden value", read.Main.Secret);
         Assert.Equal(["a", "b"], read.Main.Names);
+
+        Settings.WriteToFile(file, store, WriteHeadings: true);
+        var headed = new TestStore();
+        Settings.ReadFromFile(file, headed, HasHeaders: true);
+        Assert.Equal(["a", "b"], headed.Main.Names);
+        Assert.Equal(42, headed.Main.Count);
+
+        var crypto = new AESSecureValueStore("passphrase", new byte[16], Utilities.DefaultLogger);
+        Assert.NotEqual(crypto.EncryptValue("same"), crypto.EncryptValue("same"));
+        using var aes = System.Security.Cryptography.Aes.Create();
+        aes.Key = System.Security.Cryptography.SHA256.HashData("passphrase"u8.ToArray());
+        string older = "enc:" + Convert.ToBase64String(aes.EncryptCbc("saved before"u8.ToArray(), new byte[16]));
+        Assert.Equal("saved before", crypto.DecryptValue(older));
     }
 
     [Fact]
@@ -70,8 +83,31 @@ public class CoreRuleTests
         Assert.Equal(["10.0.0.1"], loaded.IPWhitelist);
         Assert.Equal("remember me", Assert.Single(loaded.Tokens).Description);
 
+        var twice = new SylaLor.Authentication.AuthUser { Name = "carl" };
+        Assert.ThrowsAny<SQLite.SQLiteException>(() => db.Set<SylaLor.Authentication.AuthUser>([twice, twice]));
+        Assert.Equal("bob", Assert.Single(store.LoadUsers()).Value.Name);
+
         store.SaveUsers([]);
         Assert.Empty(store.LoadUsers());
+    }
+
+    public class Row
+    {
+        [SQLite.PrimaryKey] public int Key { get; set; }
+        public string Name { get; set; }
+    }
+
+    [Theory]
+    [InlineData(typeof(JSONDataProvider))]
+    [InlineData(typeof(MemoryDataProvider))]
+    public void JsonAndMemoryProvidersUpdateListAndDeleteRecords(Type provider)
+    {
+        var db = (IDataStoreProvider)Activator.CreateInstance(provider);
+        db.RegisterRecordType<Row>();
+        db.AddRange([new Row { Key = 1, Name = "a" }, new Row { Key = 2, Name = "b" }, new Row { Key = 3, Name = "b" }]);
+        db.Update(new Row { Key = 1, Name = "c" });
+        Assert.Equal(2, db.DeleteRange<Row>(r => r.Name == "b"));
+        Assert.Equal("c", Assert.Single(db.Table<Row>()).Name);
     }
 
     [Fact]

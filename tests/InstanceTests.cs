@@ -148,6 +148,7 @@ public class InstanceTests
 
         LocalAMPInstance five = Spec("Five", FreePort());
         five.Module = "FiveMModule";
+        five.DeploymentArgs = null;
         Assert.True((await manager.CreateInstance(five)).Status);
         int gamePort = FreePort();
         await manager.UpdateInstancePortMappings(five.InstanceID, new() { ["FiveMModule.ServerSettings.Port"] = gamePort }, mustStop: true);
@@ -168,8 +169,22 @@ public class InstanceTests
         LocalAMPInstance spec = Spec("Boxed", port);
         spec.IsContainerInstance = true;
 
+        var refused = new RunningTask();
+        spec.DeploymentArgs["$$ContainerCPUs"] = "many";
+        Assert.False((await manager.CreateInstance(spec, WithTask: refused)).Status);
+        Assert.Equal(TaskState.Failed, refused.State);
+        Assert.Equal(CreateInstanceStage.Failed, manager.CurrentStage);
+        spec.DeploymentArgs.Remove("$$ContainerCPUs");
+
         Assert.True((await manager.CreateInstance(spec)).Status);
         Assert.Contains("AMP_Boxed", Utilities.GetUtilityOutput(Path.Combine(stubs, "docker"), "ps --format {{.Names}}"));
+        Assert.NotNull(await LoginTo(port));
+        Guid? ended = null;
+        manager.InstanceProcessEnded += (_, e) => ended = e.Instance.InstanceID;
+        Utilities.GetUtilityOutput(Path.Combine(stubs, "docker"), "stop AMP_Boxed");
+        manager.RefreshRunningDockerInstances();
+        Assert.Equal(spec.InstanceID, ended);
+        Assert.True((await manager.StartInstance(spec.InstanceID)).Status);
         Assert.NotNull(await LoginTo(port));
         Assert.True(await manager.StopInstance(spec.InstanceID));
         Assert.DoesNotContain("AMP_Boxed", Utilities.GetUtilityOutput(Path.Combine(stubs, "docker"), "ps --format {{.Names}}"));

@@ -10,16 +10,17 @@ public sealed class Server : IAsyncDisposable
     public string Folder { get; }
     public int Port { get; }
     public Task<ModuleShared.AMPExitCode> Run { get; private set; }
-    private readonly HttpClient http = new();
+    private readonly HttpClient http;
 
-    public Server(string folder = null)
+    public Server(string folder = null, bool https = false)
     {
         Folder = folder ?? Directory.CreateTempSubdirectory("amp").FullName;
         var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
         listener.Start();
         Port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
-        http.BaseAddress = new Uri($"http://127.0.0.1:{Port}/");
+        http = new(new HttpClientHandler { ServerCertificateCustomValidationCallback = HttpClientHandler.DangerousAcceptAnyServerCertificateValidator })
+            { BaseAddress = new Uri($"{(https ? "https" : "http")}://127.0.0.1:{Port}/") };
     }
 
     public async Task StartAsync(params string[] extraArgs)
@@ -42,11 +43,12 @@ public sealed class Server : IAsyncDisposable
         await Run;
     }
 
-    public async Task<JToken> Call(string method, object body = null, string session = null, string module = "Core")
+    public async Task<JToken> Call(string method, object body = null, string session = null, string module = "Core", string forwardedFor = null)
     {
         var request = new HttpRequestMessage(HttpMethod.Post, $"API/{module}/{method}") { Content = JsonContent.Create(body ?? new { }) };
         request.Headers.Add("Accept", "application/json");
         if (session != null) request.Headers.Add("Authorization", "Bearer " + session);
+        if (forwardedFor != null) request.Headers.Add("X-Forwarded-For", forwardedFor);
         string text = await (await http.SendAsync(request)).Content.ReadAsStringAsync();
         return string.IsNullOrEmpty(text) ? null : JToken.Parse(text);
     }

@@ -58,6 +58,20 @@ public class ServerStartTests
     }
 
     [Fact]
+    public async Task ServerServesHttpsWithTheConfiguredCertificate()
+    {
+        await using var server = new Server(https: true);
+        using var key = System.Security.Cryptography.RSA.Create(2048);
+        var request = new System.Security.Cryptography.X509Certificates.CertificateRequest("CN=localhost", key,
+            System.Security.Cryptography.HashAlgorithmName.SHA256, System.Security.Cryptography.RSASignaturePadding.Pkcs1);
+        using var certificate = request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
+        string file = Path.Combine(server.Folder, "certificate.pfx");
+        File.WriteAllBytes(file, certificate.Export(System.Security.Cryptography.X509Certificates.X509ContentType.Pfx, "pfx-pass"));
+        await server.StartAsync("+Core.Webserver.CertificatePath", file, "+Core.Webserver.CertificatePassword", "pfx-pass");
+        Assert.NotNull(await server.Login());
+    }
+
+    [Fact]
     public async Task CommandLineSetsAndSavesConfigValues()
     {
         var config = new SylaLor.Config(Path.Combine(Directory.CreateTempSubdirectory().FullName, "test.conf"));

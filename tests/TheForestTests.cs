@@ -13,8 +13,12 @@ public class TheForestTests
         string folder = Path.Combine(server.Folder, "TheForest/556450");
         string Pid() => File.ReadAllText(Path.Combine(folder, "forest-server.pid"));
 
-        Assert.True((bool)(await server.Call("UpdateApplication", session: s))["Status"]);
+        await server.Call("Stop", session: s);
+        Assert.Equal(0, await State());
+        Assert.Equal("Updating The Forest Dedicated Server", (string)(await server.Call("Start", session: s))["Name"]);
         await Server.Until(async () => await State() == 0 && File.Exists(Path.Combine(folder, "TheForestDedicatedServer")));
+        Assert.True((bool)(await server.Call("UpdateApplication", session: s))["Status"]);
+        await Server.Until(async () => await State() == 0);
         Assert.Contains((await server.Call("GetUpdates", session: s))["ConsoleEntries"], e => (string)e["Source"] == "SteamCMD" && ((string)e["Contents"]).StartsWith("Success!"));
 
         await server.Call("SetConfig", new { node = "TheForestModule.Config.ServerName", value = "My \"Base\"" }, s);

@@ -83,6 +83,8 @@ namespace CubeWorldModule {
 		}
 
 		private void SetupProcess() {
+			// The previous run's process has ended; it is released before the next one is made.
+			ApplicationProcess?.Dispose();
 			ApplicationProcess = new AMPProcess();
 			string ServerExecutable = Path.Combine(module.settings.CubeWorld.Path, module.settings.CubeWorld.ServerBinary);
 			ModifyServer(ServerExecutable, module.settings.CubeWorld.IPAddress, module.settings.CubeWorld.MaxPlayers);

@@ -89,9 +89,9 @@ namespace SylaLor
                     Settings.ReadFromFile(FullPath, Store, KVPSeparator, true);
                     break;
                 case PluginSaveMethod.Json:
-                    // JSON replaces the settings object with a new instance, so
-                    // ExistingSettingsObject and the autosave handler stay bound to the old one.
-                    settings = Serialization.Deserialize<T>(File.ReadAllText(FullPath));
+                    // JSON is read into the same settings object, so ExistingSettingsObject and the
+                    // autosave handler stay bound to it.
+                    JsonConvert.PopulateObject(File.ReadAllText(FullPath), settings, new JsonSerializerSettings { ObjectCreationHandling = ObjectCreationHandling.Replace });
                     break;
                 case PluginSaveMethod.Xml:
                     throw new NotImplementedException("XML is currently not supported.");

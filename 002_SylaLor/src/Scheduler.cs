@@ -645,12 +645,14 @@ namespace SylaLor {
 
                                     if (scheduleTaskResult is not null) {
                                         // A failed result is recorded only when the error
-                                        // behaviour is Stop. Any other behaviour falls through to
-                                        // the running-task handling below.
+                                        // behaviour is Stop, and it ends the chain as a cancelled
+                                        // task does. Any other behaviour falls through to the
+                                        // running-task handling below.
                                         if (!scheduleTaskResult.Status && taskDef.ErrorBehaviour == ModuleShared.ScheduleErrorBehaviour.Stop) {
                                             log.Warning($"Scheduled task failed. '{task.Name}' was not completed. {scheduleTaskResult.Reason}");
                                             taskDef.LastExecuteError = true;
                                             taskDef.LastErrorReason = scheduleTaskResult.Reason;
+                                            cancelled = true;
                                         }
                                         else if (scheduleTaskResult is ModuleShared.RunningTask task_Instance) {
                                             if (task_Instance.State == ModuleShared.TaskState.Cancelled) {
@@ -722,6 +724,9 @@ namespace SylaLor {
                 // firings can start a run.
                 trigger.EndExecution();
             }
+            // A firing queued after the last dequeue, while the flag was still set, found the run
+            // executing and left its args in the queue; they are taken up here.
+            if (trigger.QueueConcurrentFirings && trigger.HasQueuedFirings) Key_Fired(sender, null);
 
 
 
@@ -790,24 +795,31 @@ namespace SylaLor {
 
             internal bool EnqueueAndTryBegin(EventArgs e, out EventArgs next)
             {
-                if (QueueConcurrentFirings)
+                // A null e queues nothing and only takes up firings already queued.
+                if (QueueConcurrentFirings && e != null)
                 {
-                    _pendingEventArgs.Enqueue(e ?? EventArgs.Empty);
+                    _pendingEventArgs.Enqueue(e);
                 }
 
                 // Only one caller at a time can move _executing from 0 to 1. Every other caller
-                // gets false and either leaves its args in the queue or drops the firing.
-                if (Interlocked.CompareExchange(ref _executing, 1, 0) == 0)
+                // gets false and either leaves its args in the queue or drops the firing. A queuing
+                // run begins only with a firing in hand: when another run has already taken the
+                // queued ones, it ends again and looks once more for one queued meanwhile.
+                while (Interlocked.CompareExchange(ref _executing, 1, 0) == 0)
                 {
                     // we own the run; use the firing's own args when not queuing
                     next = QueueConcurrentFirings ? _pendingEventArgs.TryDequeue(out var queued) ? queued : null : e;
-                    return true;
+                    if (next != null || !QueueConcurrentFirings) return true;
+                    EndExecution();
+                    if (_pendingEventArgs.IsEmpty) break;
                 }
                 next = null;
                 return false;
             }
 
             internal bool TryDequeueNext(out EventArgs next) => _pendingEventArgs.TryDequeue(out next);
+
+            internal bool HasQueuedFirings => !_pendingEventArgs.IsEmpty;
 
             internal void EndExecution() => Interlocked.Exchange(ref _executing, 0);
             protected ScheduleTrigger() { }
@@ -873,7 +885,7 @@ namespace SylaLor {
             public SpecificTimeTrigger(string name) : base(name, "") { }
             public DateTime TriggerTime { get; private set; }
             public override string Name { get; set; }
-            public override Guid Id { get; set; }
+            public override Guid Id { get; set; } = Guid.NewGuid();
             public override int Order { get; set; }
             [JsonIgnore]
             public override bool DoNotSave { get; set; }
@@ -941,13 +953,15 @@ namespace SylaLor {
                     return;
                 }
 
-                if (EnabledState.HasFlag(ModuleShared.ScheduleEnabledState.RunOnce))
+                bool runOnce = EnabledState.HasFlag(ModuleShared.ScheduleEnabledState.RunOnce);
+                if (!Hidden) ModuleShared.Utilities.DefaultLogger.Debug($"Scheduled task {Name} ({Id}) was fired");
+                base.Fire(source, e);
+                // Disabled only once fired, since base.Fire and the run both skip a disabled trigger.
+                if (runOnce)
                 {
                     ModuleShared.Utilities.DefaultLogger.Debug($"Schedule trigger {Name} ({Id}) was set to run once. It is now disabled.");
                     EnabledState = ModuleShared.ScheduleEnabledState.Disabled;
                 }
-                if (!Hidden) ModuleShared.Utilities.DefaultLogger.Debug($"Scheduled task {Name} ({Id}) was fired");
-                base.Fire(source, e);
             }
         }
 

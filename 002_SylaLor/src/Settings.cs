@@ -172,7 +172,7 @@ namespace SylaLor
                     if (line.StartsWith('#') || line.StartsWith(';') || line.IsNullOrEmpty())
                         continue;
 
-                    if (HasHeaders && line.Match(@"\[(.+?)\]", out Match heading))
+                    if (HasHeaders && line.Match(@"^\[(.+?)\]$", out Match heading))
                     {
                         headingKey = heading.Groups[1].Value.ToLowerInvariant() + ".";
                         continue;
@@ -401,6 +401,22 @@ namespace SylaLor
                 else if (SecondField.FieldType == typeof(bool))
                 {
                     converted = Value.ToString().GetBool();
+                }
+                else if (SecondField.FieldType == typeof(Version))
+                {
+                    converted = Version.Parse(Value.ToString());
+                }
+                else if (SecondField.FieldType == typeof(Guid))
+                {
+                    converted = Guid.Parse(Value.ToString());
+                }
+                else if (SecondField.FieldType == typeof(IPAddress))
+                {
+                    converted = IPAddress.Parse(Value.ToString());
+                }
+                else if (SecondField.FieldType.IsGenericType && Value is string json)
+                {
+                    converted = JsonConvert.DeserializeObject(json, SecondField.FieldType);
                 }
                 else
                 {

@@ -60,7 +60,8 @@ internal partial class SignatureVerification
 			// not-yet-valid certificates are accepted.
 			chain.ChainPolicy.VerificationFlags = OperatingSystem.IsLinux() ? X509VerificationFlags.IgnoreNotTimeValid | X509VerificationFlags.AllowUnknownCertificateAuthority : X509VerificationFlags.IgnoreNotTimeValid;
 
-			// A failed chain build is only logged. The thumbprint match alone decides the result.
+			// A chain that fails fails the verification, unless only its revocation status could
+			// not be fetched (an offline check). The thumbprint match then decides the result.
 			if (!chain.Build(cert))
 			{
 				Utilities.DefaultLogger.Warning($"Certificate chain is invalid!");
@@ -68,6 +69,8 @@ internal partial class SignatureVerification
 				{
 					Utilities.DefaultLogger.Warning($"Bad status for {c.Certificate.Issuer} ({c.Certificate.Thumbprint}) : {c.ChainElementStatus[0].Status} - {c.ChainElementStatus[0].StatusInformation}");
 				}
+				if (Array.Exists(chain.ChainStatus, s => s.Status is not (X509ChainStatusFlags.RevocationStatusUnknown or X509ChainStatusFlags.OfflineRevocation)))
+					return false;
 			}
 
 			// Info and Authority are set before the thumbprint check, so they describe the

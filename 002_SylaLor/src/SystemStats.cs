@@ -25,15 +25,15 @@ public class SystemStats
 	{
 		// Matches the first output line that begins with /dev/ and captures the device name
 		// without that prefix.
-		Match m = Regex.Match(GetUtilityOutput("df", QuoteArgument(Path)), @"^\/dev\/(.+?)\s+.+$");
+		Match m = Regex.Match(GetUtilityOutput("df", QuoteArgument(Path)), @"^\/dev\/(.+?)\s+.+$", RegexOptions.Multiline);
 		if (m.Success)
 		{
 			string deviceName = m.Groups[1].Value;
-			// Device names starting with "disk" are replaced by the output of readlink, with the
-			// /dev/ prefix removed.
+			// Device names starting with "disk" (a /dev/disk/by-... link) are replaced by the
+			// device that readlink resolves it to, with the /dev/ prefix removed.
 			if (deviceName.StartsWith("disk"))
 			{
-				deviceName = GetUtilityOutput("readlink", "-f -s \"\"", "./").Replace("/dev/", "");
+				deviceName = GetUtilityOutput("readlink", "-f -s " + QuoteArgument("/dev/" + deviceName), "./").Trim().Replace("/dev/", "");
 			}
 			return deviceName;
 		}
@@ -109,8 +109,9 @@ public class SystemStats
 		// With -BM, the columns are size, used and available in megabytes. Group 1 captures the
 		// available column.
 		Match m = Regex.Match(
-			GetUtilityOutput("df -BM", QuoteArgument(Path)),
-			@"^\/dev\/.+?\s+\d+\D\s+\d+\D\s+(\d+)\D.+$"
+			GetUtilityOutput("df", "-BM " + QuoteArgument(Path)),
+			@"^\/dev\/.+?\s+\d+\D\s+\d+\D\s+(\d+)\D.+$",
+			RegexOptions.Multiline
 		);
 		if (!m.Success)
 		{
@@ -128,9 +129,10 @@ public class SystemStats
 		{
 			string[] split = Regex.Split(line, @"\s+");
 
-			// Only lines that split into exactly 15 fields are read. The device name is field 3,
-			// and field 13 is taken as the I/O time in ms.
-			if (split.Length != 15)
+			// Lines have 14 fields, or 18 or 20 on newer kernels, after the empty one before the
+			// leading spaces; the added fields come last. The device name is field 3, and field 13
+			// is taken as the I/O time in ms.
+			if (split.Length < 15)
 			{
 				continue;
 			}

@@ -92,8 +92,9 @@ public class UpdateHandler(ILogger log, IPlatformInfo platform) : IAMPUpdateHand
 
 			return true;
 		}
-		catch
+		catch (Exception ex)
 		{
+			log.Error($"Unable to check for updates: {ex.Message}");
 			return false;
 		}
 	}

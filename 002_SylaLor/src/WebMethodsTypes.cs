@@ -63,13 +63,13 @@ public struct TypeInfoSummary
     public static TypeInfoSummary FromType(Type t)
     {
         // Every member is filled before the enum branch, so non-enum types go through the same
-        // initializer.
+        // initializer; only an enum has an underlying type.
         var summary = new TypeInfoSummary
         {
             Name = t.Name,
             Description = t.GetCustomAttribute<DescriptionAttribute>()?.Description ?? string.Empty,
             IsEnum = t.IsEnum,
-            EnumBaseType = t.GetEnumUnderlyingType().GetFriendlyTypeName(false),
+            EnumBaseType = t.IsEnum ? t.GetEnumUnderlyingType().GetFriendlyTypeName(false) : null,
             IsGenercic = t.IsGenericType,
             IsEnumerable = t.IsArray || Array.Exists(t.GetInterfaces(), i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(IEnumerable<>)),
             GenericTypeParameters = t.GetGenericArguments().Select(g => g.GetFriendlyTypeName(false))

@@ -55,6 +55,13 @@ public class FiveMApp(FiveMConfig settings, ILogger log, IPlatformInfo platform,
 
     public void Kill()
     {
+        // With no server running there is nothing to kill; Killed would then never be cleared by
+        // the Exited handler and Start would refuse from then on.
+        if (!ProcessRunning)
+        {
+            return;
+        }
+
         State = ApplicationState.Killed;
 
         ApplicationProcess?.Kill();
@@ -62,10 +69,19 @@ public class FiveMApp(FiveMConfig settings, ILogger log, IPlatformInfo platform,
 
     public void Restart()
     {
+        if (!ProcessRunning)
+        {
+            return;
+        }
+
         // Restart only asks the server to shut down; the Exited handler sees Restarting and starts
-        // it again when AutoRestart is on.
+        // it again when AutoRestart is on. Before the server is ready there is no RCON connection,
+        // so the process is ended instead.
         State = ApplicationState.Restarting;
-        WriteLine("shutdown \"Server restarting...\"");
+        if (rconClient == null)
+            ApplicationProcess.Kill();
+        else
+            WriteLine("shutdown \"Server restarting...\"");
     }
 
     public ActionResult Sleep() => throw new NotSupportedException();
@@ -146,9 +162,9 @@ public class FiveMApp(FiveMConfig settings, ILogger log, IPlatformInfo platform,
         {
             // On Linux the executable is the musl dynamic loader, so this first argument tells it
             // where the libraries are and which binary to run, ahead of the server's own "+"
-            // arguments. FullBaseDir is a full path without a trailing separator, so these paths
-            // are joined directly onto its last folder name.
-            arguments.Insert(0, $"--library-path \"{FullBaseDir}alpine/usr/lib/v8:{FullBaseDir}server-bin/alpine/lib/:{FullBaseDir}server-bin/alpine/usr/lib/\" -- \"{LinuxBasePath}/FXServer\"");
+            // arguments. The library folders under server-bin are joined with Path.Combine, as
+            // FullBaseDir may or may not end with a separator.
+            arguments.Insert(0, $"--library-path \"{Path.Combine(FullBaseDir, "server-bin/alpine/usr/lib/v8")}:{Path.Combine(FullBaseDir, "server-bin/alpine/lib/")}:{Path.Combine(FullBaseDir, "server-bin/alpine/usr/lib/")}\" -- \"{LinuxBasePath}/FXServer\"");
         }
 
         if (settings.ServerSettings.EnableOneSync)
@@ -189,6 +205,7 @@ public class FiveMApp(FiveMConfig settings, ILogger log, IPlatformInfo platform,
         bool willRestart = wasUnplanned || State == ApplicationState.Restarting;
 
         State = ApplicationState.Stopped;
+        Users.Clear();
 
         if (rconClient != null)
         {
@@ -494,7 +511,14 @@ public class FiveMApp(FiveMConfig settings, ILogger log, IPlatformInfo platform,
     public void Stop()
     {
         // Setting Killed before the shutdown command means the Exited handler will not restart the
-        // server.
+        // server. Before the server is ready there is no RCON connection to send it over, so the
+        // process is killed instead; with no server running there is nothing to stop.
+        if (rconClient == null)
+        {
+            Kill();
+            return;
+        }
+
         State = ApplicationState.Killed;
         WriteLine("shutdown \"Server shutting down\"");
     }
@@ -520,8 +544,8 @@ public class FiveMApp(FiveMConfig settings, ILogger log, IPlatformInfo platform,
     public void WriteLine(string message)
     {
         // This needs an RCON connection, which exists only after the ready message; before that,
-        // and after the process exits, rconClient is null.
-        rconClient!.SendMessage(message).UnwrapTask();
+        // and after the process exits, rconClient is null and the line is dropped.
+        rconClient?.SendMessage(message).UnwrapTask();
     }
 
     #endregion

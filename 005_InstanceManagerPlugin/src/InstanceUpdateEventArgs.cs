@@ -4,11 +4,10 @@ using ModuleShared;
 namespace InstanceManagerPlugin
 {
     /// <summary>
-    /// Event data naming the instance an update concerns; the id can only be set from inside this
-    /// class.
+    /// Event data naming the instance an update concerns; the id is set by whoever raises it.
     /// </summary>
     public class InstanceUpdateEventArgs : EventArgs
     {
-        public Guid InstanceId { get; private set; }
+        public Guid InstanceId { get; set; }
     }
 }

@@ -54,7 +54,7 @@ namespace InstanceManagerPlugin
 				{
 					Version adsVersion = Instances.FirstOrDefault(i => i.Module == "ADS")?.AMPVersion ?? new Version("0.0.0.0");
 					Version instVersion = Spec.AMPVersion ?? new Version("0.0.0.0");
-					Version minVersion = new Version(Spec.DeploymentArgs["GenericModule.Meta.MinAMPVersion"]) ?? new Version("0.0.0.0");
+					Version minVersion = new Version(Spec.DeploymentArgs.ValueOrDefault("GenericModule.Meta.MinAMPVersion", "0.0.0.0")) ?? new Version("0.0.0.0");
 
 					if (adsVersion < minVersion)
 					{
@@ -547,6 +547,9 @@ namespace InstanceManagerPlugin
 			string output = Utilities.GetUtilityOutput(containerManagerPath, "ps --format {{.Names}}", timeout: 5000);
 			if (string.IsNullOrWhiteSpace(output))
 			{
+				// Nothing runs any more, so each container seen running last time has ended.
+				if (!SuppressEvents)
+					Instances.Where(i => RunningDockerInstances.Contains(i.InstanceName)).ToList().ForEach(i => InstanceProcessEnded?.Invoke(this, new InstanceEventArgs(i)));
 				RunningDockerInstances.Clear();
 				return;
 			}
@@ -575,6 +578,7 @@ namespace InstanceManagerPlugin
 			RunningDockerInstances.AddRange(lastCheckResult);
 		}
 
+		[MethodImpl(MethodImplOptions.Synchronized)]
 		private bool DockerInstanceIsRunning(LocalAMPInstance instance)
 		{
 			// Do not poll Docker if we've been told not to

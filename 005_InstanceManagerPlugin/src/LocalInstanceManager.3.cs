@@ -183,14 +183,14 @@ public sealed partial class LocalInstanceManager : IInstanceManager, IDisposable
         // Another instance clashes only if its address collides with the new bind address, a port
         // block overlaps and the protocols overlap. The instance's own usages are excluded, so
         // re-saving unchanged ports passes.
+        // Usages on port 0 are skipped because they name no fixed port.
         var dupUsage = AllPortUsages
             .FirstOrDefault(u =>
+                u.PortNumber != 0 && // ignore PortNumber-0 usages: ephemeral/inheritance-less consumers
                 u.ByInstance.InstanceID != instance.InstanceID &&
                 AppIP.CollidesWith(u.AssociatedAddress) &&
                 prospective.Any(p => PortBlocksOverlap(p, u) && PortProtocolsOverlap(p.Protocol, u.Protocol)));
-        // Usages on port 0 are skipped because they name no fixed port, but only the first match
-        // is checked, so a port-0 match can hide a real clash further down the list.
-        if (dupUsage is not null && dupUsage.PortNumber != 0) // ignore PortNumber-0 usages: ephemeral/inheritance-less consumers
+        if (dupUsage is not null)
             return ActionResult.FailureReason($"Specified port {dupUsage.PortNumber} is already in use by {dupUsage.ByInstance.InstanceName} ({dupUsage.Description}) on {dupUsage.AssociatedAddress}");
 
         // Instance-internal overlap validation. Without this, two linked ports whose blocks

@@ -106,8 +106,20 @@ public sealed partial class LocalInstanceManager: IInstanceManager, IDisposable
 
 		localInstance.Path = string.IsNullOrEmpty(localInstance.Path) ? GetDefaultPath(localInstance) : localInstance.Path;
 
+		// A refused argument fails the stage and ends the task, as every later failure does.
+		ActionResult Fail(string reason)
+		{
+			CurrentStage = CreateInstanceStage.Failed;
+			t.End(TaskState.Failed, reason);
+			return ActionResult.FailureReason(reason);
+		}
+
 		try
 		{
+			// The deployment argument dictionary may be null; it is created before any keys are
+			// read or written.
+			Spec.DeploymentArgs ??= [];
+
 			if (localInstance.IsContainerInstance)
 			{
 				// Container limits come from "$$" deployment arguments. Giving a memory limit also
@@ -118,7 +130,7 @@ public sealed partial class LocalInstanceManager: IInstanceManager, IDisposable
 				{
 					if(!float.TryParse(cpusStr, out float cpus))
 					{
-						return ActionResult.FailureReason($"$$ContainerCPUs value {cpusStr} is not a valid float");
+						return Fail($"$$ContainerCPUs value {cpusStr} is not a valid float");
 					}
 
 					localInstance.ContainerCPUs = cpus;
@@ -129,7 +141,7 @@ public sealed partial class LocalInstanceManager: IInstanceManager, IDisposable
 				{
 					if(!int.TryParse(memStr, out int mem))
 					{
-						return ActionResult.FailureReason($"$$ContainerMemoryMB value {memStr} is not a valid int");
+						return Fail($"$$ContainerMemoryMB value {memStr} is not a valid int");
 					}
 
 					localInstance.ContainerMemoryMB = mem;
@@ -142,7 +154,7 @@ public sealed partial class LocalInstanceManager: IInstanceManager, IDisposable
 				{
 					if(!int.TryParse(swapStr, out int swap))
 					{
-						return ActionResult.FailureReason($"$$ContainerSwapMB value {swapStr} is not a valid int");
+						return Fail($"$$ContainerSwapMB value {swapStr} is not a valid int");
 					}
 
 					localInstance.ContainerSwapMB = swap;
@@ -153,7 +165,7 @@ public sealed partial class LocalInstanceManager: IInstanceManager, IDisposable
 				{
 					if(!Enum.TryParse(memPolicyStr, true, out ContainerMemoryPolicy memoryPolicy))
 					{
-						return ActionResult.FailureReason($"$$ContainerMemoryPolicy value {memPolicyStr} is not a valid memory policy");
+						return Fail($"$$ContainerMemoryPolicy value {memPolicyStr} is not a valid memory policy");
 					}
 
 					localInstance.ContainerMemoryPolicy = memoryPolicy;
@@ -187,10 +199,6 @@ public sealed partial class LocalInstanceManager: IInstanceManager, IDisposable
 
 			// configure instance
 			CurrentStage = CreateInstanceStage.ConfigureAMP;
-
-			// The deployment argument dictionary may be null; it is created before any keys are
-			// written to it.
-			Spec.DeploymentArgs ??= [];
 
 			Dictionary<string, string> BaseDeployArgs = BuildBaseDeployArgs(localInstance);
 			BaseDeployArgs["Core.AMP.InstanceID"] = localInstance.InstanceID.ToString();
@@ -234,7 +242,7 @@ public sealed partial class LocalInstanceManager: IInstanceManager, IDisposable
 					catch (Exception ex)
 					{
 						log.WriteException(ex);
-						return ActionResult.FailureReason($"Failed to parse existing app settings: {ex.Message}");
+						return Fail($"Failed to parse existing app settings: {ex.Message}");
 					}
 				}
 				else
@@ -279,6 +287,7 @@ public sealed partial class LocalInstanceManager: IInstanceManager, IDisposable
 			if (!Result.Status)
 			{
 				log.Error($"Configuration Failed: {Result.Reason}");
+				CurrentStage = CreateInstanceStage.Failed;
 				t.End(TaskState.Failed, Result.Reason);
 				return Result;
 			}
@@ -302,26 +311,31 @@ public sealed partial class LocalInstanceManager: IInstanceManager, IDisposable
 			log.Debug($"Post create actions: {AfterProvision} ({(int)(AfterProvision)})");
 
 			// Live container state is queried while waiting for the new instance to exit and
-			// start, then the previous caching preference is restored. An exception in between
-			// skips the restore.
+			// start, then the previous caching preference is restored, also after an exception.
 			var oldPreferCache = PreferCachedDockerRunningInfo;
 			PreferCachedDockerRunningInfo = false;
-			if (!DryRun)
+			try
 			{
-				if (localInstance.IsContainerInstance)
+				if (!DryRun)
 				{
-					// Wait a few seconds after Docker exits before fetching status.
-					// Not ideal, but "docker inspect" indicates that the container
-					// is still running, until the app exits.
-					await Task.Delay(5000);
+					if (localInstance.IsContainerInstance)
+					{
+						// Wait a few seconds after Docker exits before fetching status.
+						// Not ideal, but "docker inspect" indicates that the container
+						// is still running, until the app exits.
+						await Task.Delay(5000);
+					}
+
+					// The instance is started only after the configuration run has exited.
+					await WaitForInstanceToExit(localInstance);
+
+					await StartInstance(localInstance.InstanceID);
 				}
-
-				// The instance is started only after the configuration run has exited.
-				await WaitForInstanceToExit(localInstance);
-
-				await StartInstance(localInstance.InstanceID);
 			}
-			PreferCachedDockerRunningInfo = oldPreferCache;
+			finally
+			{
+				PreferCachedDockerRunningInfo = oldPreferCache;
+			}
 			CurrentStage = CreateInstanceStage.Finished;
 
 			AfterCreateInstance?.Invoke(this, new InstanceEventArgs(localInstance));
@@ -382,8 +396,7 @@ public sealed partial class LocalInstanceManager: IInstanceManager, IDisposable
 	private async Task<ActionResult<string>> EnsureVersionAvailable(ReleaseVersion release, AMPReleaseStreams stream, bool skipCache = false, bool isPrefetch = false)
 	{
 		// Only one version check or download runs at a time. Every return path below must release
-		// the semaphore; an exception after this point that escapes the catch, such as the retry
-		// delay being cancelled, would leave it held.
+		// the semaphore, including a cancellation during the retry delay.
 		await NoConcurrentVersionChecks.WaitAsync();
 		string targetPath = GetLocalPathForRelease(release, stream);
 		log.Debug($"Target path: {targetPath}");
@@ -465,11 +478,20 @@ public sealed partial class LocalInstanceManager: IInstanceManager, IDisposable
 				success = false;
 			}
 
-			if (!success)
+			// No retry is announced or waited for after the last attempt.
+			if (!success && ++attempts <= 5)
 			{
-				attempts++;
 				log.Warning($"Download failed, retrying (attempt {attempts} of {5})...");
-				await Task.Delay(5000, cts.Token);
+				try
+				{
+					await Task.Delay(5000, cts.Token);
+				}
+				catch (OperationCanceledException)
+				{
+					log.Warning("Download cancelled.");
+					NoConcurrentVersionChecks.Release();
+					return ActionResult<string>.FailureReason("Download cancelled by user.");
+				}
 			}
 		} while (!success && attempts <= 5);
 

@@ -19,7 +19,7 @@ namespace InstanceManagerPlugin
         [DllImport(LIBC)]
         internal static extern int getegid();
 
-        [DllImport(LIBC, CharSet = CharSet.Unicode, SetLastError = true, BestFitMapping = true)]
+        [DllImport(LIBC, CharSet = CharSet.Ansi, SetLastError = true, BestFitMapping = true)]
         private static extern long readlink(string path, byte[] buf, ulong bufsiz);
 
         internal static string ResolveSymbolicLinks(string Pathname)
@@ -28,7 +28,7 @@ namespace InstanceManagerPlugin
             long length = readlink(Pathname, buffer, (ulong)buffer.Length);
             if (length > 0)
             {
-                string result = System.Text.Encoding.ASCII.GetString(buffer, 0, (int)length);
+                string result = System.Text.Encoding.UTF8.GetString(buffer, 0, (int)length);
                 if (string.IsNullOrWhiteSpace(result))
                     return Pathname;
                 else

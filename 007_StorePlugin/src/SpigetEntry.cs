@@ -63,9 +63,9 @@ class SpigetEntry(SpigetResource spigetResource) : IStoreEntry
     /// </summary>
     public int? RatingCount => res.Likes;
     /// <summary>
-    /// Rounds up, so a size of 0.2 reports 1.
+    /// Rounds up, so a size of 0.2 reports 1. A size given in megabytes is converted.
     /// </summary>
-    public int SizeKB => (int)Math.Ceiling(res.File.Size);
+    public int SizeKB => (int)Math.Ceiling(res.File.SizeUnit == "MB" ? res.File.Size * 1024 : res.File.Size);
     public bool IsInstalled { get; set; }
     public string InstalledVersion { get; set; } = string.Empty;
     public string InstalledPath { get; set; } = string.Empty;

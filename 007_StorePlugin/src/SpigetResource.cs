@@ -24,8 +24,8 @@ public class SpigetResource
     public int Likes { get; set; }
     
     /// <summary>
-    /// File.Size is read as decimal and rounded up by SpigetEntry.SizeKB, which does not look at
-    /// SizeUnit.
+    /// File.Size is read as decimal and rounded up by SpigetEntry.SizeKB, which converts a size in
+    /// megabytes by its SizeUnit.
     /// </summary>
     [JsonProperty("file")]
     public File File { get; set; } = new();

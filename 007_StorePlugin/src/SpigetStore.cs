@@ -77,10 +77,9 @@ class SpigetStore : StoreBase
     public override async Task<PagedStoreRecords> GetEntriesForCategory(
         IStoreEntryType entryType, string? categoryId, int page = 0, int pageSize = 50)
     {
-        // The popular query sorts all resources by downloads descending and sends no page number,
-        // so it always returns the first page.
+        // The popular query sorts all resources by downloads descending.
         var uri = categoryId == PopularMetaCategory
-            ? $"{SpigetServerBaseURI}resources?size={pageSize}&sort=-downloads"
+            ? $"{SpigetServerBaseURI}resources?page={page}&size={pageSize}&sort=-downloads"
             : $"{SpigetServerBaseURI}categories/{categoryId}/resources?page={page}&size={pageSize}";
         
         var response = HttpClient.GetAsync(uri);

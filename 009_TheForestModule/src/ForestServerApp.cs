@@ -171,9 +171,8 @@ namespace TheForestModule
                 Arguments = gameArgsStr
             };
 
-            // Exited is subscribed below, but with EnableRaisingEvents false a plain Process would
-            // not raise it.
-            ApplicationProcess.EnableRaisingEvents = false;
+            // Exited is subscribed below, and is raised only with EnableRaisingEvents on.
+            ApplicationProcess.EnableRaisingEvents = true;
 
             ApplicationProcess.Exited += ApplicationProcess_Exited;
             ApplicationProcess.OutputDataReceived += ApplicationProcess_OutputDataReceived;
@@ -242,13 +241,17 @@ namespace TheForestModule
         [ScheduleableTask("")]
         public ActionResult Start()
         {
-            // Start installs first if the executable is missing; the second check below catches an
-            // install that returned without producing it.
+            // Start installs first if the executable is missing. From Stopped the install runs in
+            // the background and its task is returned in place of the start; otherwise Update only
+            // stops the server, and the second check below fails the start.
             if (!IsGameServerInstalled())
             {
                 try
                 {
-                    Update();
+                    bool installs = State == ApplicationState.Stopped;
+                    RunningTask update = Update();
+                    if (installs)
+                        return update;
                 }
                 catch
                 {
@@ -279,10 +282,10 @@ namespace TheForestModule
         [ScheduleableTask("")]
         public void Stop()
         {
-            State = ApplicationState.Stopping;
-            // Stop reaches this line even when no process exists, unlike Kill and Restart, which
-            // use ?. here.
-            ApplicationProcess.Kill();
+            // With no running process there is no exit to wait for, so the state goes straight to
+            // Stopped.
+            State = ProcessRunning ? ApplicationState.Stopping : ApplicationState.Stopped;
+            ApplicationProcess?.Kill();
         }
 
         /// <summary>

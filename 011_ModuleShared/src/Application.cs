@@ -92,13 +92,6 @@ namespace ModuleShared
         public bool Win32RequiresConsoleAssistant { get; set; }
         public bool Win32CAUnityCompatibility { get; set; }
 
-        /// <summary>The process is always watched, so Exited is raised even where EnableRaisingEvents was left false.</summary>
-        public new bool Start()
-        {
-            EnableRaisingEvents = true;
-            return base.Start();
-        }
-
         /// <summary>Starts a program, waiting for it to be ready for input where asked (Windows only).</summary>
         public static Process Start(ProcessStartInfo info, bool waitForInputIdle)
         {
@@ -155,7 +148,7 @@ namespace ModuleShared
         public virtual SupportedOS SupportedOperatingSystems => SupportedOS.Windows | SupportedOS.Linux;
         public virtual bool CanUpdateApplication => true;
 
-        private bool ProcessRunning
+        protected bool ProcessRunning
         {
             get { try { return ApplicationProcess != null && !ApplicationProcess.HasExited; } catch { return false; } }
         }

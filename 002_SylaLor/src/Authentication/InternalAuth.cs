@@ -481,7 +481,7 @@ public partial class InternalAuth : IAuthenticationProvider, ITokenRequester, ID
             OwnedByInstance = AmpSession.Current?.RemoteInstanceID,
             IsLDAPUser = IsSSOUser,
             IsOIDCUser = IsOIDCUser,
-            CannotChangePassword = !IsSSOUser,
+            CannotChangePassword = IsSSOUser,
             CreatedByUser  = AmpSession.Current?.UserId
         };
         
@@ -680,7 +680,7 @@ public partial class InternalAuth : IAuthenticationProvider, ITokenRequester, ID
 	{
 		if (config.Global.Security.LogAuthFailures)
 		{
-			using StreamWriter writer = new StreamWriter(config.Global.Security.AuthFailureLogPath);
+			using StreamWriter writer = new StreamWriter(config.Global.Security.AuthFailureLogPath, true);
 
 			writer.WriteLine($"{DateTime.UtcNow.ToString("s", System.Globalization.CultureInfo.InvariantCulture)} {remoteAddress}");
 		}
@@ -708,6 +708,16 @@ public partial class InternalAuth : IAuthenticationProvider, ITokenRequester, ID
 			};
 		}
 
+		// A user found by name that already belongs to another OIDC identity is not taken over.
+		if (user is not null && !string.IsNullOrEmpty(user.OIDCSub) && user.OIDCSub != info.Sub)
+		{
+			return new AuthenticationResponse
+			{
+				Result = AuthenticationResult.Failure,
+				Reason = "User already exists with another OIDC identity"
+			};
+		}
+
 		IPAddress remoteAddress = config.Global.Webserver.GetEndpointAddress(request);
 		string username = info.Username;
 
@@ -723,6 +733,12 @@ public partial class InternalAuth : IAuthenticationProvider, ITokenRequester, ID
 			user = GetOIDCUser(info.Sub, true)!;
 			user.IsOIDCUser = true;
 			user.Disabled = config.Global.Login.OIDCNewUsersDisabledAtCreation;
+		}
+
+		if (user.Disabled)
+		{
+			audit.AddAuditLogEntry("Authentication", user.Name, AuthAuditEvents.LoginFailure, "OIDC: Account is disabled.");
+			return new AuthenticationResponse { Result = AuthenticationResult.Disabled };
 		}
 
 		user.OIDCSub = info.Sub;
@@ -1353,7 +1369,7 @@ public partial class InternalAuth : IAuthenticationProvider, ITokenRequester, ID
 	    bool isTwoFactorResponse = !Password.IsNullOrEmpty() && !Token.IsNullOrEmpty();
 	    
 	    IPAddress remoteAddress = config.Global.Webserver.GetEndpointAddress(Request);
-	    string userAgent = Request.Headers.UserAgent;
+	    string userAgent = Request?.Headers.UserAgent.ToString();
 
 	    if (!AddAuthAttempt(remoteAddress))
 	    {
@@ -1390,6 +1406,8 @@ public partial class InternalAuth : IAuthenticationProvider, ITokenRequester, ID
         }
 
 		AuthUser? FullUserInfo = GetFullUser(Username, ServerId);
+		// An LDAP user is exempt from the local password check only once LDAP has accepted the password.
+		bool ldapVerified = false;
 
 		if (OperatingSystem.IsWindows() && UseLDAPAuth)
 		{
@@ -1422,6 +1440,7 @@ public partial class InternalAuth : IAuthenticationProvider, ITokenRequester, ID
 				if (!string.IsNullOrEmpty(Password))
 				{
 					LDAPAuthResponse LDAPResponse = ldap.Authenticate(Username, Password);
+					ldapVerified = LDAPResponse.success;
 
 					if (LDAPResponse.success && FullUserInfo is null)
 					{
@@ -1440,7 +1459,7 @@ public partial class InternalAuth : IAuthenticationProvider, ITokenRequester, ID
 						FullUserInfo = Users.Values.FirstOrDefault(kvp => kvp.Name.Equals(LDAPResponse.validatedName));
 						FullUserInfo.Roles = Roles.Values
 							.Where(r => r.MemberIDs.Contains(FullUserInfo.ID))
-							.Concat(LDAPResponse.groupNames.Select(g => Roles.Values.FirstOrDefault(r => r.Name == g)))
+							.Concat(LDAPResponse.groupNames.Select(g => Roles.Values.FirstOrDefault(r => r.Name == g)).Where(r => r is not null))
 							.Concat(Roles.Values.Where(r => r.Id == FullUserInfo.ID))
 							.ToList();
 
@@ -1641,7 +1660,7 @@ public partial class InternalAuth : IAuthenticationProvider, ITokenRequester, ID
 				return response;
 			}
 
-			if (!User.IsLDAPUser && !User.IsOIDCUser && !User.VerifyPassword(Password))
+			if (!(User.IsLDAPUser && ldapVerified) && !User.IsOIDCUser && !User.VerifyPassword(Password))
 			{
 				audit.AddAuditLogEntry("Authentication", Username, AuthAuditEvents.LoginFailure,
 					$"Authentication failure from {remoteAddress} - Bad Password.");
@@ -1784,14 +1803,14 @@ public partial class InternalAuth : IAuthenticationProvider, ITokenRequester, ID
 		};
 
         WebSession SessionObj = apiService.CreateSession(response.UserInfo.Username, remoteAddress,
-			(string)Request.Headers.ValueOrDefault<string, StringValues>("User-Agent", "UnknownUA"), null, remoteAdmin ? "Remote Server Login" : "API Login", 
-			Request.HttpContext.Connection.RemoteIpAddress, Request);
+			Request?.Headers.ValueOrDefault<string, StringValues>("User-Agent", "UnknownUA").ToString() ?? "UnknownUA", null, remoteAdmin ? "Remote Server Login" : "API Login", 
+			Request?.HttpContext.Connection.RemoteIpAddress, Request);
 		SessionObj.LoggedIn = true;
 		SessionObj.Username = response.UserInfo.Username;
 		SessionObj.UserId = response.UserInfo.ID;
 		SessionObj.Email = response.UserInfo.EmailAddress;
 		SessionObj.AlternateSource = LoginToken is not null && !string.IsNullOrWhiteSpace(LoginToken?.RequestedByIP) ? IPAddress.Parse(LoginToken?.RequestedByIP) : null;
-		SessionObj.SessionType = Request.Protocol == "SFTP" ? "SFTP" : "API";
+		SessionObj.SessionType = Request?.Protocol == "SFTP" ? "SFTP" : "API";
 
 		response.Session = SessionObj;
 
@@ -2330,13 +2349,16 @@ public partial class InternalAuth : IAuthenticationProvider, ITokenRequester, ID
 	{
 		AuthRole source = Roles.FirstOrDefault(r => r.Key == sourceRole).Value;
 
-		if (source is null)
+		if (source is null || !UserMayAccessRole(source, AmpSession.Current))
 			return ActionResult.FailureReason($"No such source role ID {sourceRole}");
 
 		AuthRole target = Roles.FirstOrDefault(r => r.Key == targetRole).Value;
 
-		if (target is null)
+		if (target is null || !UserMayAccessRole(target, AmpSession.Current))
 			return ActionResult.FailureReason($"No such target role ID {targetRole}");
+
+		if (target.DisableEdits)
+			return ActionResult.FailureReason("This role cannot be edited");
 
 		target.Permissions.Clear();
 		target.Permissions.AddRange(source.Permissions);
@@ -2357,7 +2379,8 @@ public partial class InternalAuth : IAuthenticationProvider, ITokenRequester, ID
 		
 		source.OwnedByInstance = Instance;
 		
-		List<string> updatedPermissions = source.Permissions.Select(s => s.Replace(oldInstance.ToString(), Instance.ToString())).ToList();
+		// A role that had no owning instance has no instance id in its permissions to replace.
+		List<string> updatedPermissions = source.Permissions.Select(s => oldInstance.HasValue ? s.Replace(oldInstance.Value.ToString(), Instance.ToString()) : s).ToList();
 		
 		source.Permissions.Clear();
 		source.Permissions.AddRange(updatedPermissions);

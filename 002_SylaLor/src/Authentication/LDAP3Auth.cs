@@ -45,13 +45,14 @@ namespace SylaLor.Authentication
         private LdapConnection GetLDAPConnection()
         {
             // AuthType.Basic sends the query account's password as a simple bind, so the
-            // credentials are protected only if the connection itself is encrypted.
+            // connection is encrypted with StartTLS before any bind.
             var connection = new LdapConnection(LDAPHost)
             {
                 AuthType = AuthType.Basic
             };
             connection.Credential = new NetworkCredential(queryUser, queryPassword);
             connection.SessionOptions.ProtocolVersion = 3;
+            connection.SessionOptions.StartTransportLayerSecurity(null);
             // Referrals are not followed, so an entry held on another server is not reached
             // through this connection.
             connection.SessionOptions.ReferralChasing = ReferralChasingOptions.None;
@@ -75,6 +76,7 @@ namespace SylaLor.Authentication
                 if (user == null) return new LDAPAuthResponse(false, null, null, "Invalid username");
                 using var userConnection = new LdapConnection(LDAPHost) { AuthType = AuthType.Basic };
                 userConnection.SessionOptions.ProtocolVersion = 3;
+                userConnection.SessionOptions.StartTransportLayerSecurity(null);
                 userConnection.Bind(new NetworkCredential(user.DistinguishedName, password));
                 return new LDAPAuthResponse(true, GetUserGroups(username).ToList(), username, "Success");
             }

@@ -78,9 +78,9 @@ internal partial class LDAPDSAuth : ILDAPAuth
         var personPath = LDAPBasePath + distinguishedName;
         log.Debug($"LDAP user search path: {personPath}");
         // With userDomain empty, the name is used as typed. Otherwise pre2000DC gives "DOM\jo" and
-        // the other form gives "jo@DOM". The domain is added to the unstripped name, so "jo@x"
-        // would become "jo@x@DOM".
-        var authUsername = string.IsNullOrWhiteSpace(userDomain) ? username : pre2000DC ? userDomain + "\\" + username : username + "@" + userDomain;
+        // the other form gives "jo@DOM". The domain is added to the stripped name, so with
+        // stripping on "jo@x" also becomes "jo@DOM".
+        var authUsername = string.IsNullOrWhiteSpace(userDomain) ? username : pre2000DC ? userDomain + "\\" + strippedUsername : strippedUsername + "@" + userDomain;
         log.Debug($"LDAP auth user: {authUsername}");
         using var personDirectoryEntry = new DirectoryEntry(personPath, authUsername, password);
         try

@@ -98,8 +98,8 @@ public sealed class OidcAuth : IDisposable
         var json = JObject.Parse(response);
 
         _settings.OIDCAuthorizeEndpoint = json["authorization_endpoint"]!.Value<string>();
-        _settings.OIDCClientID = json["client_id"]!.Value<string>();
-        _settings.OIDCClientSecret = json["client_secret"]!.Value<string>();
+        _settings.OIDCTokenEndpoint = json["token_endpoint"]!.Value<string>();
+        _settings.OIDCUserInfoEndpoint = json["userinfo_endpoint"]!.Value<string>();
     }
     public async Task<OidcTokenResponse> ExchangeAuthCodeForTokenAsync(string code, string redirect_uri)
     {
@@ -254,7 +254,7 @@ public sealed class OidcAuth : IDisposable
 
     public bool ValidateToken(string token, CancellationToken cancellationToken = default)
     {
-        var requestMessage = new HttpRequestMessage(HttpMethod.Get, _settings.OIDCValidationEndpoint)
+        var requestMessage = new HttpRequestMessage(HttpMethod.Post, _settings.OIDCValidationEndpoint)
         {
             Content = new FormUrlEncodedContent(new Dictionary<string, string>
             {

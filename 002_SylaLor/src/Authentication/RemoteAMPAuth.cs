@@ -81,7 +81,8 @@ namespace SylaLor.Authentication {
 
             var RemotingCredentials = $"{Username}@{this.InstanceID}";
 
-            var remoteAddress = Request.HttpContext.Connection.RemoteIpAddress!;
+            // The two-argument overload has no request, and so no remote address.
+            var remoteAddress = Request?.HttpContext.Connection.RemoteIpAddress ?? System.Net.IPAddress.None;
             var timestamp = DateTime.UtcNow;
             var slidingWindowStart = timestamp.AddMinutes(-config.Global.Security.AuthFailureTimeWindow);
 
@@ -159,10 +160,10 @@ namespace SylaLor.Authentication {
                 var session = apiService.CreateSession(
                         Response.UserInfo.Username,
                         sessionIpAddress,
-                        Request.Headers.ValueOrDefault("User-Agent", "UnknownUA"),
+                        Request?.Headers.ValueOrDefault("User-Agent", "UnknownUA").ToString() ?? "UnknownUA",
                         sessionGuid,
                         "API Login",
-                        Request.HttpContext.Connection.RemoteIpAddress,
+                        Request?.HttpContext.Connection.RemoteIpAddress,
                         Request
                 );
                 session.LoggedIn = true;

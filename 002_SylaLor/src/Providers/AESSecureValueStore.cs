@@ -35,14 +35,17 @@ namespace SylaLor.Providers
 			}
             try
             {
+                // Each value gets its own random IV, written before the ciphertext, so equal
+                // values encrypt differently.
+                byte[] iv = RandomNumberGenerator.GetBytes(16);
                 using MemoryStream targetstream = new MemoryStream();
-                using CryptoStream cryptostream = new CryptoStream(targetstream, Crypto.CreateEncryptor(Key, EncIV), CryptoStreamMode.Write);
+                using CryptoStream cryptostream = new CryptoStream(targetstream, Crypto.CreateEncryptor(Key, iv), CryptoStreamMode.Write);
 				byte[] in1 = Encoding.UTF8.GetBytes(Value);
                 cryptostream.Write(in1, 0, in1.Length);
                 cryptostream.FlushFinalBlock();
                 // The "enc:" prefix marks ciphertext so DecryptValue can tell it apart from
                 // plaintext values.
-                return "enc:" + Convert.ToBase64String(targetstream.ToArray());
+                return "enc:" + Convert.ToBase64String(iv) + ":" + Convert.ToBase64String(targetstream.ToArray());
 			}
             catch
             {
@@ -64,9 +67,12 @@ namespace SylaLor.Providers
                     return Value;
                 }
 
-                using MemoryStream sourcestream = new MemoryStream(Convert.FromBase64String(Value));
+                // A value with its own IV holds it before a ':'; an older one used the store's IV.
+                string[] parts = Value.Split(':');
+                byte[] iv = parts.Length == 2 ? Convert.FromBase64String(parts[0]) : EncIV;
+                using MemoryStream sourcestream = new MemoryStream(Convert.FromBase64String(parts[^1]));
                 using MemoryStream output = new MemoryStream();
-				using CryptoStream cryptostream = new CryptoStream(sourcestream, Crypto.CreateDecryptor(Key, EncIV), CryptoStreamMode.Read);
+				using CryptoStream cryptostream = new CryptoStream(sourcestream, Crypto.CreateDecryptor(Key, iv), CryptoStreamMode.Read);
 				int b;
                 while ((b = cryptostream.ReadByte()) != -1)
                 {

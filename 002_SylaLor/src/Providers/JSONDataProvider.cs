@@ -39,9 +39,10 @@ namespace SylaLor.Providers
 
 			if (DataStore[recordTypeName] != null)
 			{
-				// Only Id is checked here, even though GetPrimaryKey also accepts a [PrimaryKey]
-				// property.
-				if (typeof(T).GetProperty("Id") == null)
+				// The key is Id or, failing that, the [PrimaryKey] property, as in GetPrimaryKey.
+				PropertyInfo keyProperty = typeof(T).GetProperty("Id") ?? typeof(T).GetProperties().SingleOrDefault(p =>
+					 p.GetCustomAttribute<PrimaryKeyAttribute>() != null);
+				if (keyProperty == null)
 				{
 					throw new ArgumentException("Object does not have an Id field!", nameof(obj));
 				}
@@ -51,7 +52,7 @@ namespace SylaLor.Providers
 				foreach (JToken item in (JArray)DataStore[recordTypeName])
 				{
 					// Keys are compared by string form, so for example Guid and string IDs match.
-					if (item["Id"].ToString() == primaryKey.ToString())
+					if (item[keyProperty.Name].ToString() == primaryKey.ToString())
 					{
 						removedItems.Add(item);
 					}
@@ -119,7 +120,7 @@ namespace SylaLor.Providers
 			string typeName = typeof(TRecord).Name;
 			if (DataStore[typeName] != null)
 			{
-				IEnumerable<TRecord> records = DataStore[typeName].Values<TRecord>();
+				IEnumerable<TRecord> records = DataStore[typeName].ToObject<List<TRecord>>();
 
 				if (Predicate != null)
 				{
@@ -137,8 +138,8 @@ namespace SylaLor.Providers
 
 		public int DeleteRange<TRecord>(Expression<Func<TRecord, bool>> predExpr) where TRecord : class, new()
 		{
-			var filtered = Get<TRecord>(null).AsQueryable().Where(predExpr);
-			int count = filtered.Count();
+			var filtered = Get<TRecord>(null).AsQueryable().Where(predExpr).ToList();
+			int count = filtered.Count;
 			filtered.ForEach(Delete);
 			return count;
 		}

@@ -75,10 +75,9 @@ namespace SylaLor.Providers
 
 		public int DeleteRange<TRecord>(Expression<Func<TRecord, bool>> predExpr) where TRecord : class, new()
 		{
-			var filtered = Get<TRecord>(null).AsQueryable().Where(predExpr);
-			int count = filtered.Count();
-			// The matches are materialized by Count, then deleted one by one, which re-runs the
-			// query over a list that is shrinking.
+			// The matches are listed first, then deleted one by one from the backing list.
+			var filtered = Get<TRecord>(null).AsQueryable().Where(predExpr).ToList();
+			int count = filtered.Count;
 			filtered.ForEach(Delete);
 			return count;
 		}

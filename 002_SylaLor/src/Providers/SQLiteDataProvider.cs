@@ -84,12 +84,20 @@ namespace SylaLor.Providers
 		public void Set<TRecord>(IEnumerable<TRecord> Records) where TRecord : class, new()
 		{
 			// Disposing the operation commits, so the delete and insert land together. An
-			// exception still commits whatever already ran, because Dispose always commits.
-			using (BeginTransaction())
+			// exception rolls both back first, so the stored records are kept.
+			using (IAtomicOperation operation = BeginTransaction())
 			{
-				db.DeleteAll<TRecord>();
-				// Children are inserted non-recursively; only direct relations are written.
-				db.InsertAllWithChildren(Records, false);
+				try
+				{
+					db.DeleteAll<TRecord>();
+					// Children are inserted non-recursively; only direct relations are written.
+					db.InsertAllWithChildren(Records, false);
+				}
+				catch
+				{
+					operation.Rollback();
+					throw;
+				}
 			}
 		}
 

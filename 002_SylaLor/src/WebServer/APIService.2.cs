@@ -116,13 +116,16 @@ namespace SylaLor.WebServer {
 
 			log.Debug($"Session {sessionId.Substring(0, 8)}... requested websockets upgrade.");
 
-			return upgradeRequest.AcceptUpgrade(s => {
+			var accepted = upgradeRequest.AcceptUpgrade(s => {
 				// The read loop runs on the thread pool and is not awaited, so the upgrade
 				// response returns at once while the socket is served for its whole lifetime.
 				_ = Task.Run(() => {
 					return HandleWebSocketSession(s, session, request);
 				});
 			});
+			// The thread goes on to serve other requests, so the ambient session is cleared again.
+			AMPSession.Current = null;
+			return accepted;
 		}
 
 		/// <summary>
@@ -139,7 +142,13 @@ namespace SylaLor.WebServer {
 						switch(message.MessageType) {
 							case WebSocketMessage.Type.Text:
 								var textMessage = (WebSocketMessage.Text)message;
-								var packet = JsonConvert.DeserializeObject<WebSocketAPICall>(textMessage.Payload);
+								WebSocketAPICall packet;
+								try { packet = JsonConvert.DeserializeObject<WebSocketAPICall>(textMessage.Payload); }
+								catch (JsonException) { packet = null; }
+								// A malformed or empty message is skipped without closing the connection.
+								if(packet == null) {
+									break;
+								}
 
 								// Websocket calls record the invoked method here as well as inside
 								// InvokeAPI, since they bypass HandleRequest and its activity

@@ -123,10 +123,10 @@ namespace SylaLor.WebServer
                 options.AllowSynchronousIO = true;
                 options.Listen(config.Global.Webserver.IPBinding, config.Global.Webserver.Port, (listenOptions) =>
                 {
-                    if (HttpsEnabled == false)
-                        return;
-
+                    // HTTPS is used whenever a certificate is configured and loads.
                     var cert = GetCertificate();
+                    if (cert == null)
+                        return;
 
                     log.Debug($"Using HTTPS certificate {cert.Subject} issued by {cert.Issuer}");
                     if (cert.Issuer == cert.Subject)

@@ -122,9 +122,9 @@ internal static class MethodInvocation
         if (!MayInvokeMethod(Method, Session, out string FailingPermissionNode))
         {
             string DefaultErrorMsg = $"You do not have permission to use this method ({MethodsClass.GetType().Namespace}.{MethodName}) at this time. This method requires the {FailingPermissionNode} permission.";
-            // A denial is returned as a value only for these exact return types. Everything else
-            // throws, including a closed ActionResult<T>.
-            if (Method.ReturnType == typeof(ActionResult) || Method.ReturnType == typeof(ActionResult<>) || Method.ReturnType == typeof(Task<ActionResult>))
+            // A denial is returned as a value only for these return types, ActionResult<T> for any
+            // T. Everything else throws.
+            if (Method.ReturnType == typeof(ActionResult) || (Method.ReturnType.IsGenericType && Method.ReturnType.GetGenericTypeDefinition() == typeof(ActionResult<>)) || Method.ReturnType == typeof(Task<ActionResult>))
             {
                 return ActionResult.AccessDeniedReason((RawString)DefaultErrorMsg);
             }
@@ -239,7 +239,8 @@ internal static class MethodInvocation
                 Task task => await task.ContinueWith(a => {
                     try
                     {
-                        return task.GetType().GetProperty("Result")?.GetValue(task);
+                        // A plain Task has no result, though its runtime type may show one.
+                        return Method.ReturnType == typeof(Task) ? null : task.GetType().GetProperty("Result")?.GetValue(task);
                     }
                     catch (Exception ex)
                     {

@@ -117,7 +117,9 @@ namespace AMPAPI
 		/// <summary>
 		/// The session token a call actually uses on the wire.
 		/// On a first attempt outside a system-operation scope this is the ambient session's
-		/// remote token when there is one; otherwise it is this remote's LoginToken.
+		/// remote token when there is one; otherwise it is this remote's LoginToken. Only a call
+		/// made with the LoginToken is retried after re-authentication, so a user's call is never
+		/// repeated with this remote's own credentials.
 		/// </summary>
 		private string ResolveAuthToken(bool afterReauthentication)
 		{
@@ -181,7 +183,7 @@ namespace AMPAPI
 					var resp = await SendRequestAsync(request).ConfigureAwait(false);
 					var responseBody = await resp.Content.ReadAsStringAsync().ConfigureAwait(false);
 
-					if (retryCount == 0 && IsAuthenticationFailure(responseBody))
+					if (retryCount == 0 && authToken == loginTokenAtSend && IsAuthenticationFailure(responseBody))
 					{
 						//Attempt re-authentication
 						ModuleShared.Utilities.DefaultLogger.Debug($"Authentication failure detected for {Module}.{Method}, attempting re-authentication...");
@@ -257,7 +259,7 @@ namespace AMPAPI
 					var resp = await SendRequestAsync(request).ConfigureAwait(false);
 					responseString = await resp.Content.ReadAsStringAsync().ConfigureAwait(false);
 
-					if (retryCount == 0 && IsAuthenticationFailure(responseString))
+					if (retryCount == 0 && authToken == loginTokenAtSend && IsAuthenticationFailure(responseString))
 					{
 						//Attempt re-authentication
 						ModuleShared.Utilities.DefaultLogger.Debug($"Authentication failure detected for {Module}.{Method}, attempting re-authentication...");
