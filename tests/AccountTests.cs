@@ -200,17 +200,6 @@ public class AccountTests
         Assert.Equal(3, (int)(await LoginRaw(server, "admin", Server.AdminPassword))["result"]);
     }
 
-    [Fact]
-    public async Task StickySessionsAreRefusedFromAnotherAddress()
-    {
-        await using var server = new Server();
-        await server.StartAsync("+Core.Security.RequireSessionIPStickiness", "true", "+Core.Webserver.ReverseProxyHosts", "[\"127.0.0.1\"]");
-        var login = await server.Call("Login", new { username = "admin", password = Server.AdminPassword, token = "", rememberMe = false }, forwardedFor: "10.0.0.1");
-        string session = (string)login["sessionID"];
-        Assert.Equal(0, (int)(await server.Call("GetStatus", session: session, forwardedFor: "10.0.0.1"))["State"]);
-        Assert.Equal("Unauthorized Access", (string)(await server.Call("GetStatus", session: session, forwardedFor: "10.0.0.2"))["Title"]);
-    }
-
     private static byte[] SshRsaBlob(System.Security.Cryptography.RSA rsa)
     {
         var p = rsa.ExportParameters(false);

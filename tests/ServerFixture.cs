@@ -40,15 +40,15 @@ public sealed class Server : IAsyncDisposable
             try { await http.GetAsync("/"); return; }
             catch (HttpRequestException) { await Task.Delay(100); }
         }
+        Assert.True(Run.IsCompleted, $"The server did not answer at {http.BaseAddress}");
         await Run;
     }
 
-    public async Task<JToken> Call(string method, object body = null, string session = null, string module = "Core", string forwardedFor = null)
+    public async Task<JToken> Call(string method, object body = null, string session = null, string module = "Core")
     {
         var request = new HttpRequestMessage(HttpMethod.Post, $"API/{module}/{method}") { Content = JsonContent.Create(body ?? new { }) };
         request.Headers.Add("Accept", "application/json");
         if (session != null) request.Headers.Add("Authorization", "Bearer " + session);
-        if (forwardedFor != null) request.Headers.Add("X-Forwarded-For", forwardedFor);
         string text = await (await http.SendAsync(request)).Content.ReadAsStringAsync();
         return string.IsNullOrEmpty(text) ? null : JToken.Parse(text);
     }

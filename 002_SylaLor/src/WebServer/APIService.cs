@@ -621,7 +621,7 @@ namespace SylaLor.WebServer
 				{
 					// With IP stickiness on, either the session's primary or alternate address
 					// must match the request's endpoint address or its raw connection address.
-					if (!config.Global.Security.RequireSessionIPStickiness || session.Source.Equals(address) || Equals(session.AlternateSource, address) || ((alternateAddress != null) && (session.Source.Equals(alternateAddress) || Equals(session.AlternateSource, alternateAddress))))
+					if (!config.Global.Security.RequireSessionIPStickiness || session.Source.Equals(address) || session.AlternateSource.Equals(address) || ((alternateAddress != null) && (session.Source.Equals(alternateAddress) || session.AlternateSource.Equals(alternateAddress))))
 					{
 						return session;
 					}
