@@ -725,8 +725,9 @@ namespace SylaLor {
                 trigger.EndExecution();
             }
             // A firing queued after the last dequeue, while the flag was still set, found the run
-            // executing and left its args in the queue; they are taken up here.
-            if (trigger.QueueConcurrentFirings && trigger.HasQueuedFirings) Key_Fired(sender, null);
+            // executing and left its args in the queue; they are taken up here. A disabled trigger
+            // keeps them queued, as the loop above does.
+            if (trigger.QueueConcurrentFirings && trigger.HasQueuedFirings && trigger.EnabledState.HasFlag(ModuleShared.ScheduleEnabledState.Enabled)) Key_Fired(sender, null);
 
 
 

@@ -29,7 +29,7 @@ namespace ModuleShared
         public event EventHandler<SettingModifiedEventArgs> SettingModified;
         public void NotifySettingModified(object sender, SettingModifiedEventArgs args) => SettingModified?.Invoke(sender, args);
 
-        public IEnumerable<FieldInfo> SectionFields => GetType().GetFields().Where(f => f.FieldType.IsSubclassOf(typeof(SettingSectionStore)));
+        [Newtonsoft.Json.JsonIgnore] public IEnumerable<FieldInfo> SectionFields => GetType().GetFields().Where(f => f.FieldType.IsSubclassOf(typeof(SettingSectionStore)));
 
         /// <summary>Puts every section back to its defaults.</summary>
         public void Reset()
