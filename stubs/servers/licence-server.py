@@ -1,6 +1,6 @@
 #!/usr/bin/env python3
 """Stand-in for the licence server (outside this project): answers the SOAP 1.1 contract of the
-WCF proxy in 006_CaldaNix (ActivationService.IService) and always refuses: every activation
+WCF proxy in CaldaNix (ActivationService.IService) and always refuses: every activation
 answers NoSuchKey, and any other operation answers a SOAP fault.
 Usage: licence-server.py [port]  (default 8082; the server's Core.AMP.LicenceServerURL points here)"""
 import sys
