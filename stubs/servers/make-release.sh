@@ -11,8 +11,8 @@ version="${2:-1.0.0.0}"
 build="$(sed -n 's/.*BuildNumber = "\(.*\)";.*/\1/p' "$root/003_InstanceManagerCLI/src/SylaLor/Build.cs")"
 case "$(uname -m)" in aarch64|arm64) rid=linux-arm64 platform=Linux_AArch64 ;; *) rid=linux-x64 platform=Linux_x86_64 ;; esac
 work="$(mktemp -d)"
-dotnet publish "$root/002_SylaLor/SylaLor.csproj" -c Release -r $rid --self-contained false -p:PublishSingleFile=true -o "$work/server" > "$work/publish.log" || { cat "$work/publish.log"; exit 1; }
-cp -r "$root/002_SylaLor/bin/Debug/net10.0/Plugins" "$work/server/"
+dotnet publish "$root/SylaLor/SylaLor.csproj" -c Release -r $rid --self-contained false -p:PublishSingleFile=true -o "$work/server" > "$work/publish.log" || { cat "$work/publish.log"; exit 1; }
+cp -r "$root/SylaLor/bin/Debug/net10.0/Plugins" "$work/server/"
 mkdir -p "$folder/AMP/Mainline/$build" "$folder/manifest"
 python3 - "$work/server" "$folder/AMP/Mainline/$build/AMP_$platform.zip" <<'PY'
 import os, sys, zipfile
