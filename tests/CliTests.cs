@@ -6,7 +6,7 @@ namespace Tests;
 [Collection("server")]
 public class CliTests
 {
-    private static readonly string Tools = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../003_InstanceManagerCLI/bin/Debug/net10.0"));
+    private static readonly string Tools = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../InstanceManagerCLI/bin/Debug/net10.0"));
 
     private static (int Code, string Output) Run(string data, string manifest, string input, params string[] args)
     {
