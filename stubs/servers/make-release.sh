@@ -8,7 +8,7 @@ set -euo pipefail
 root="$(cd "$(dirname "$0")/../.." && pwd)"
 folder="$(mkdir -p "$1" && cd "$1" && pwd)"
 version="${2:-1.0.0.0}"
-build="$(sed -n 's/.*BuildNumber = "\(.*\)";.*/\1/p' "$root/InstanceManagerCLI/src/SylaLor/Build.cs")"
+build="$(sed -n 's/.*BuildNumber = "\(.*\)";.*/\1/p' "$root/SylaLor/src/Build.cs")"
 case "$(uname -m)" in aarch64|arm64) rid=linux-arm64 platform=Linux_AArch64 ;; *) rid=linux-x64 platform=Linux_x86_64 ;; esac
 work="$(mktemp -d)"
 dotnet publish "$root/SylaLor/SylaLor.csproj" -c Release -r $rid --self-contained false -p:PublishSingleFile=true -o "$work/server" > "$work/publish.log" || { cat "$work/publish.log"; exit 1; }
