@@ -10,8 +10,8 @@ using static CaldaNix.LicencingClient.Licencing;
 namespace SylaLor.WebServer
 {
     /// <summary>
-    /// The fourth part of the Core API: permissions, status, login, the settings spec, app control
-    /// and the information methods that the remote client (AMPAPI API_Core) calls.
+    /// The Core API's permissions, status, login, the settings spec, app control and the
+    /// information methods that the remote client (AMPAPI API_Core) calls.
     /// </summary>
     public partial class WebMethods
     {
