@@ -88,7 +88,7 @@ namespace CubeWorldModule {
 			ApplicationProcess = new AMPProcess();
 			string ServerExecutable = Path.Combine(module.settings.CubeWorld.Path, module.settings.CubeWorld.ServerBinary);
 			ModifyServer(ServerExecutable, module.settings.CubeWorld.IPAddress, module.settings.CubeWorld.MaxPlayers);
-			((Process)ApplicationProcess).StartInfo = new ProcessStartInfo {
+			ApplicationProcess.StartInfo = new ProcessStartInfo {
 				RedirectStandardOutput = true,
 				RedirectStandardInput = true,
 				RedirectStandardError = true,
@@ -102,10 +102,10 @@ namespace CubeWorldModule {
 				FileName = module.os == SupportedOS.Windows ? ServerExecutable : "wine",
 				Arguments = module.os == SupportedOS.Windows ? "" : module.settings.CubeWorld.ServerBinary
 			};
-			((Process)ApplicationProcess).EnableRaisingEvents = true;
-			((Process)ApplicationProcess).Exited += ApplicationProcess_Exited;
+			ApplicationProcess.EnableRaisingEvents = true;
+			ApplicationProcess.Exited += ApplicationProcess_Exited;
 			ApplicationProcess.OutputDataReceived += ApplicationProcess_OutputDataReceived;
-			((Process)ApplicationProcess).ErrorDataReceived += ApplicationProcess_OutputDataReceived;
+			ApplicationProcess.ErrorDataReceived += ApplicationProcess_OutputDataReceived;
 		}
 
 		private void ApplicationProcess_OutputDataReceived(object sender, DataReceivedEventArgs e) {
@@ -183,8 +183,8 @@ namespace CubeWorldModule {
 				// start.
 				SetupProcess();
 				ApplicationProcess.Start();
-				((Process)ApplicationProcess).BeginOutputReadLine();
-				((Process)ApplicationProcess).BeginErrorReadLine();
+				ApplicationProcess.BeginOutputReadLine();
+				ApplicationProcess.BeginErrorReadLine();
 				State = ApplicationState.Starting;
 			}
 			return ActionResult.Success;
@@ -194,7 +194,7 @@ namespace CubeWorldModule {
 			if(State == ApplicationState.NoApplication)
 				return;
 			State = andRestart ? ApplicationState.Restarting : ApplicationState.Stopping;
-			((Process)ApplicationProcess).StandardInput.WriteLine("q");
+			ApplicationProcess.StandardInput.WriteLine("q");
 		}
 
 		[ScheduleableTask("")]
@@ -225,8 +225,8 @@ namespace CubeWorldModule {
 				// The message is written as raw UTF-8 to the base stream, followed by a newline
 				// from the writer.
 				var bytes = System.Text.Encoding.UTF8.GetBytes(message);
-				((Process)ApplicationProcess).StandardInput.BaseStream.Write(bytes, 0, bytes.Length);
-				((Process)ApplicationProcess).StandardInput.WriteLine();
+				ApplicationProcess.StandardInput.BaseStream.Write(bytes, 0, bytes.Length);
+				ApplicationProcess.StandardInput.WriteLine();
 			}
 		}
 
