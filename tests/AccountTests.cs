@@ -26,7 +26,7 @@ public class AccountTests
             Assert.Contains(await server.Call("GetAMPUsersSummary", session: admin), u => (string)u["Username"] == "bob");
             Assert.Contains(await server.Call("GetAllAMPUserInfo", session: admin), u => (string)u["Name"] == "bob");
 
-            string role = (string)(await server.Call("GetRoleIds", session: admin)).Cast<JProperty>().Single(p => (string)p.Value == "bobRole").Name;
+            string role = (await server.Call("GetRoleIds", session: admin)).Cast<JProperty>().Single(p => (string)p.Value == "bobRole").Name;
             Assert.True((bool)(await server.Call("RenameRole", new { RoleId = role, NewName = "Auditors" }, admin))["Status"]);
             Assert.Equal("Auditors", (string)(await server.Call("GetRole", new { RoleId = role }, admin))["Name"]);
             Assert.Contains(await server.Call("GetRoleData", session: admin), r => (string)r["Name"] == "Auditors");
@@ -74,7 +74,7 @@ public class AccountTests
             Assert.True((bool)(await LoginRaw(again, "admin", "", adminToken))["success"]);
             Assert.True((bool)(await LoginRaw(again, "admin", "", remoteToken))["success"]);
             string admin = await again.Login();
-            string role = (string)(await again.Call("GetRoleIds", session: admin)).Cast<JProperty>().Single(p => (string)p.Value == "Auditors").Name;
+            string role = (await again.Call("GetRoleIds", session: admin)).Cast<JProperty>().Single(p => (string)p.Value == "Auditors").Name;
             Assert.True((bool)(await again.Call("DeleteRole", new { RoleId = role }, admin))["Status"]);
         }
     }

@@ -241,11 +241,11 @@ namespace SylaLor
         /// <summary>
         /// Attempts to replace a matching entry in a list with a provided value
         /// </summary>
-        /// <typeparam name="t">Object Type</typeparam>
+        /// <typeparam name="T">Object Type</typeparam>
         /// <param name="list"></param>
         /// <param name="original">Original List Item</param>
         /// <param name="newValue">New Value</param>
-        public static void ReplaceIfExists<t>(this List<t> list, t original, t newValue)
+        public static void ReplaceIfExists<T>(this List<T> list, T original, T newValue)
         {
             // Only the first equal item is removed, and the new value goes at the end of the list,
             // not at the old position.
@@ -271,11 +271,11 @@ namespace SylaLor
         /// <summary>
         /// Removes the key /value pair defined by the provided key if said key exists
         /// </summary>
-        /// <typeparam name="t">Object Type</typeparam>
-        /// <typeparam name="v">Value Type</typeparam>
+        /// <typeparam name="TKey">Object Type</typeparam>
+        /// <typeparam name="TValue">Value Type</typeparam>
         /// <param name="dict"></param>
         /// <param name="key"></param>
-        public static void RemoveIfExists<t, v>(this Dictionary<t, v> dict, t key)
+        public static void RemoveIfExists<TKey, TValue>(this Dictionary<TKey, TValue> dict, TKey key)
         {
             if (dict.ContainsKey(key))
                 dict.Remove(key);
