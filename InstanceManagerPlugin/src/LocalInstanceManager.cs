@@ -452,7 +452,7 @@ public sealed partial class LocalInstanceManager: IInstanceManager, IDisposable
 
 				if (t.State == TaskState.Failed)
 				{
-					log.Error(((ActionResult)t).Reason);
+					log.Error(t.Reason);
 				}
 				
 				FileInfo fi = new(targetPath);
