@@ -53,20 +53,20 @@ namespace TheForestModule
         private string WorkingDir => Path.Combine(module.settings.Config.SteamCMDPath, CurrentApp.ID.ToString());
 
         /// <summary>
-        /// SRCDS executable file name
+        /// Server executable file name
         /// </summary>
-        readonly Dictionary<SupportedOS, string> SRCDSAppPath = new Dictionary<SupportedOS, string>()
+        readonly Dictionary<SupportedOS, string> ServerExecutableNames = new Dictionary<SupportedOS, string>()
         {
             { SupportedOS.Windows, "TheForestDedicatedServer.exe" },
             { SupportedOS.Linux, "TheForestDedicatedServer" }
         };
 
-        private string ServerFile => Path.Combine(WorkingDir, SRCDSAppPath[module.os]);
+        private string ServerFile => Path.Combine(WorkingDir, ServerExecutableNames[module.os]);
         readonly string ConfigFile = "Server.cfg";
         private string SavesDir => Path.Combine(WorkingDir, "Saves");
 
         /// <summary>
-        /// Tests whether the current SRCDS server is installed
+        /// Tests whether the game server is installed
         /// </summary>
         /// <returns></returns>
         public bool IsGameServerInstalled()
@@ -132,8 +132,6 @@ namespace TheForestModule
                 Win32RequiresConsoleAssistant = true,
                 Win32CAUnityCompatibility = true
             };
-
-            int gameId = CurrentApp.ID;
 
             List<string> gameArgs = new List<string>()
             {
@@ -210,16 +208,15 @@ namespace TheForestModule
 
             if (process == null)
                 return;
-            // Despite its name, expectedStop is true when the exit was not asked for: any state
-            // other than Stopping or Restarting means the process ended on its own.
-            bool expectedStop = this.State != ApplicationState.Stopping && this.State != ApplicationState.Restarting;
+            // Any state other than Stopping or Restarting means the process ended on its own.
+            bool unexpectedStop = this.State != ApplicationState.Stopping && this.State != ApplicationState.Restarting;
             bool restart = this.State == ApplicationState.Restarting;
 
             // State must be read into the two flags before this reset, or every exit would look
             // like a normal stop and a restart would be lost.
             this.State = ApplicationState.Stopped;
 
-            if (expectedStop)
+            if (unexpectedStop)
             {
                 this.module.log.Warning($"The application stopped unexpectedly. Exit code {process.ExitCode}");
                 this.UnexpectedStop.InvokeSafe(this, new ServerStoppedEventArgs(DateTime.UtcNow));
@@ -277,7 +274,7 @@ namespace TheForestModule
         }
 
         /// <summary>
-        /// Stops the SRCDS server
+        /// Stops the game server
         /// </summary>
         [ScheduleableTask("")]
         public void Stop()
@@ -302,7 +299,7 @@ namespace TheForestModule
         }
 
         /// <summary>
-        /// Restarts the SRCDS server
+        /// Restarts the game server
         /// </summary>
         public void Restart()
         {
