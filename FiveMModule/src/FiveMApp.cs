@@ -12,7 +12,7 @@ public class FiveMApp(FiveMConfig settings, ILogger log, IPlatformInfo platform,
     private readonly FiveMConfig settings = settings;
     private readonly ILogger log = log;
     private readonly Updater updater = new Updater(platform, taskManager, messages, log, settings);
-    private int FailedStartAtttempts;
+    private int FailedStartAttempts;
 
     private readonly string[] configFileNames = [
         "admin.cfg",
@@ -221,12 +221,12 @@ public class FiveMApp(FiveMConfig settings, ILogger log, IPlatformInfo platform,
 
         if (failedToStart)
         {
-            FailedStartAtttempts++;
+            FailedStartAttempts++;
         }
 
         // After five failed starts in a row, automatic restarts give up; the counter is cleared
         // again only when the server reports it is ready.
-        if (FailedStartAtttempts > 4)
+        if (FailedStartAttempts > 4)
         {
             log.Error("Too many failed startup attempts. Not restarting.");
             return;
@@ -417,7 +417,7 @@ public class FiveMApp(FiveMConfig settings, ILogger log, IPlatformInfo platform,
         await rconClient.Connect(udpLogger!.ListeningIP, settings.ServerSettings.Port, RandomRCONPassword, tokenSource.Token);
 
         State = ApplicationState.Ready;
-        FailedStartAtttempts = 0;
+        FailedStartAttempts = 0;
         return true;
     }
 

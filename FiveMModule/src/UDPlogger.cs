@@ -1,5 +1,4 @@
 using System.Net;
-using ModuleShared;
 using System.Net.Sockets;
 using System.Text;
 
@@ -41,6 +40,3 @@ public class UDPlogger : IDisposable
 
     public void Dispose() => client.Dispose();
 }
-
-/// <summary>The module's API methods: none beyond the core's.</summary>
-public class WebMethods : WebMethodsBase { }
