@@ -460,21 +460,21 @@ public sealed partial class LocalInstanceManager : IInstanceAuthInfoProvider
 	public Task<ActionResult> ModifyCustomFirewallRule(Guid instanceId, int PortNumber, int Range, PortProtocol Protocol, string Description, bool Open)
 	{
 		LocalAMPInstance instance = Find(instanceId);
-		if (instance == null) return System.Threading.Tasks.Task.FromResult(ActionResult.FailureReason("No such instance."));
+		if (instance == null) return Task.FromResult(ActionResult.FailureReason("No such instance."));
 		var rule = new PortUsage { PortNumber = PortNumber, Range = Math.Max(1, Range), Protocol = Protocol, Description = Description, IsUserDefined = true, Verified = true };
 		if (Open)
 		{
 			PortUsage clash = AllPortUsages.FirstOrDefault(u => PortBlocksOverlap(u, rule) && PortProtocolsOverlap(u.Protocol, Protocol) && u.AssociatedAddress.CollidesWith(instance.ApplicationIPAddress));
 			if (clash != null)
-				return System.Threading.Tasks.Task.FromResult(ActionResult.FailureReason($"Port {PortNumber} is already in use by {clash.ByInstance?.InstanceName} ({clash.Description})."));
+				return Task.FromResult(ActionResult.FailureReason($"Port {PortNumber} is already in use by {clash.ByInstance?.InstanceName} ({clash.Description})."));
 			instance.CustomPorts.Add(rule);
 		}
 		else if (instance.CustomPorts.RemoveAll(p => p.PortNumber == PortNumber && p.Protocol == Protocol) == 0)
 		{
-			return System.Threading.Tasks.Task.FromResult(ActionResult.FailureReason($"Instance {instance.InstanceName} has no custom rule for port {PortNumber} {Protocol}."));
+			return Task.FromResult(ActionResult.FailureReason($"Instance {instance.InstanceName} has no custom rule for port {PortNumber} {Protocol}."));
 		}
 		SaveLocalInstances(false);
-		return System.Threading.Tasks.Task.FromResult(ActionResult.Success);
+		return Task.FromResult(ActionResult.Success);
 	}
 
 	/// <summary>The provisioning settings of a module, read from the module's assembly in the server's Plugins folder.</summary>
@@ -499,7 +499,7 @@ public sealed partial class LocalInstanceManager : IInstanceAuthInfoProvider
 	public Task<IEnumerable<EndpointInfo>> GetApplicationEndpoints(Guid instanceId)
 	{
 		LocalAMPInstance instance = Find(instanceId);
-		if (instance == null) return System.Threading.Tasks.Task.FromResult<IEnumerable<EndpointInfo>>([]);
+		if (instance == null) return Task.FromResult<IEnumerable<EndpointInfo>>([]);
 		string host = BindAddress(instance.IP).Equals(IPAddress.Any) ? Dns.GetHostName() : instance.IP;
 		IEnumerable<EndpointInfo> endpoints = instance.GetPortUsage().Select(u => new EndpointInfo
 		{
@@ -507,7 +507,7 @@ public sealed partial class LocalInstanceManager : IInstanceAuthInfoProvider
 			Endpoint = $"{(u.AssociatedAddress == null || u.AssociatedAddress.Equals(IPAddress.Any) ? host : u.AssociatedAddress.ToString())}:{u.PortNumber}",
 			Uri = u.ProvisionNodeName == "Core.Webserver.Port" ? $"http://{host}:{u.PortNumber}/" : null
 		}).ToList();
-		return System.Threading.Tasks.Task.FromResult(endpoints);
+		return Task.FromResult(endpoints);
 	}
 
 	public Task<JSONRawResponse> MakeInstanceRequest(Guid InstanceId, string Args, string RemoteEndPoint, IHeaderDictionary RequestHeaders, JObject Body) =>
