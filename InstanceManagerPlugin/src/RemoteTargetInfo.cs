@@ -101,22 +101,9 @@ namespace InstanceManagerPlugin
         /// </summary>
         public string FriendlyName { get; set; } = string.Empty;
     }
-}
 
-namespace InstanceManagerPlugin
-{
     /// <summary>An instance as a remote controller lists it (ADSModule.GetInstances); nothing here reads its members.</summary>
     public class InstanceSummary
     {
-    }
-}
-
-namespace InstanceManagerPlugin
-{
-    /// <summary>Where the overlays (extra files unpacked over new instances) are published: one for every module, and one per module.</summary>
-    public class OverlayManifest
-    {
-        public string CommonOverlayURL { get; set; }
-        public Dictionary<string, string> ModuleOverlays { get; set; }
     }
 }
