@@ -458,7 +458,7 @@ namespace InstanceManagerPlugin
 		}
 
 		[System.Runtime.Versioning.SupportedOSPlatform("windows")]
-		private void UpdateWindowsAcccessPermissions(string AMPVerPath)
+		private void UpdateWindowsAccessPermissions(string AMPVerPath)
 		{
 			try
 			{

@@ -507,7 +507,7 @@ public sealed partial class LocalInstanceManager: IInstanceManager, IDisposable
 
 		if (OperatingSystem.IsWindows())
 		{
-			UpdateWindowsAcccessPermissions(targetPath);
+			UpdateWindowsAccessPermissions(targetPath);
 		}
 
 		return targetPath;
