@@ -204,8 +204,7 @@ namespace AMPAPI
 					using (var sr = new System.IO.StringReader(responseBody))
 					using (var reader = new JsonTextReader(sr))
 					{
-						var rtv = json.Deserialize<T>(reader);
-						return rtv;
+						return json.Deserialize<T>(reader);
 					}
 				}
 			}
