@@ -369,8 +369,7 @@ namespace SylaLor
                 if (Field.FieldType == typeof(bool))
                     return ((bool)Field.GetValue(FirstField)) ? "true" : "false";
 
-                string s = Field.GetValue(FirstField).ToString();
-                return s;
+                return Field.GetValue(FirstField).ToString();
             }
             catch
             {

@@ -280,8 +280,7 @@ public sealed class OidcAuth : IDisposable
         };
         var resp = OAuthHttpClient.SendAsync(requestMessage, cancellationToken).UnwrapTask();
         var json = JObject.Parse(resp.Content.ReadAsStringAsync(cancellationToken).UnwrapTask());
-        var newToken = json["access_token"]!.Value<string>();
-        return newToken;
+        return json["access_token"]!.Value<string>();
     }
     public void RevokeToken(string token, CancellationToken cancellationToken = default)
     {

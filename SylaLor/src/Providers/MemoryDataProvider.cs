@@ -64,8 +64,7 @@ namespace SylaLor.Providers
 
 			if (Predicate != null)
 			{
-				var filtered = records.AsQueryable().Where(Predicate);
-				return filtered;
+				return records.AsQueryable().Where(Predicate);
 			}
 			return records;
 		}

@@ -63,8 +63,7 @@ namespace SylaLor.WebServer
         {
             // The schedule decides success or failure, including an unknown Id, and its result is
             // returned unchanged.
-            var result = schedule.RunImmediately(triggerId);
-            return result;
+            return schedule.RunImmediately(triggerId);
         }
 
         [JSONMethod]
