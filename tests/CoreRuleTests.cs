@@ -31,7 +31,7 @@ public class CoreRuleTests
     public void SettingsFileKeepsValuesAndEncryptsMarkedFields()
     {
         string file = Path.GetTempFileName();
-        Settings.ValueCrypro = new AESSecureValueStore("passphrase", new byte[16], Utilities.DefaultLogger);
+        Settings.ValueCrypto = new AESSecureValueStore("passphrase", new byte[16], Utilities.DefaultLogger);
         var store = new TestStore();
         store.Main.Count = 42;
         store.Main.Secret = "hidden value";

@@ -56,7 +56,7 @@ public static class Core
         if (!File.Exists("secret.key"))
             File.WriteAllBytes("secret.key", RandomNumberGenerator.GetBytes(48));
         byte[] secret = File.ReadAllBytes("secret.key");
-        Settings.ValueCrypro = new AESSecureValueStore(Convert.ToBase64String(secret[..32]), secret[32..], logger);
+        Settings.ValueCrypto = new AESSecureValueStore(Convert.ToBase64String(secret[..32]), secret[32..], logger);
 
         var config = new Config();
         ApplyCommandLine(args, config);

@@ -25,7 +25,7 @@ namespace SylaLor
             set;
         } = false;
 
-        public static ISecureValueProvider? ValueCrypro { get; set; } = null;
+        public static ISecureValueProvider? ValueCrypto { get; set; } = null;
 
         private static string? MACAddressFromIPAddress(string IP)
         {
@@ -130,7 +130,7 @@ namespace SylaLor
                             //If the StoreEncrypted attribute is set, store it encrypted.
                             if (fV.GetCustomAttribute<StoreEncryptedAttribute>() != null)
                             {
-                                value = ValueCrypro?.EncryptValue(value) ?? value;
+                                value = ValueCrypto?.EncryptValue(value) ?? value;
                             }
 
                             string pair = WriteHeadings ? $"{fV.Name}{KVPSeparator}{value}" : $"{SettingName}.{fV.Name}{KVPSeparator}{value}";
@@ -225,9 +225,9 @@ namespace SylaLor
                         if (settings.TryGetValue(searchingKey, out string value))
                         {
                             StoreEncryptedAttribute? encr = fV.GetCustomAttribute<StoreEncryptedAttribute>();
-                            if (encr != null && ValueCrypro != null)
+                            if (encr != null && ValueCrypto != null)
                             {
-                                value = ValueCrypro.DecryptValue(value, encr.EmptyOnFailure);
+                                value = ValueCrypto.DecryptValue(value, encr.EmptyOnFailure);
                             }
 
                             SetFieldValue(value, SettingCategory, fV);
