@@ -229,14 +229,11 @@ namespace ModuleShared
     {
         public string Name { get; } = name;
     }
-}
 
-namespace ModuleShared
-{
     /// <summary>A plugin that the server loads beside the module.</summary>
     public abstract class AMPPlugin
     {
-        public abstract System.Threading.Tasks.Task<WebMethodsBase> InitAsync();
+        public abstract Task<WebMethodsBase> InitAsync();
         public virtual bool HasFrontendContent => false;
         public virtual IEnumerable<SettingStore> SettingStores => [];
     }

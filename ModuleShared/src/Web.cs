@@ -214,10 +214,7 @@ namespace ModuleShared
         public string JSON { get; set; }
         public Stream Stream { get; set; }
     }
-}
 
-namespace ModuleShared
-{
     /// <summary>The answer to an API call that failed.</summary>
     public class ErrorResponse(string Title, string StackTrace, string Message = null)
     {
